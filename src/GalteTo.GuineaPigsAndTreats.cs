@@ -96,7 +96,10 @@ namespace GuineaPigsAndTreats
             return Format(text, args);
         }
 
-        public static string PigName(PigDefinition pig) => Get("pig." + pig.Key + ".name");
+        public static string PigName(PigDefinition pig) => pig.CustomName ?? Get("pig." + pig.Key + ".name");
+
+        // Whether the key has a text in the current or the fallback language.
+        public static bool Has(string key) => TryLookup(Current, key, out _) || TryLookup(Fallback, key, out _);
 
         public static string FoodRefusal(PigDefinition pig, string item, FoodVerdict verdict)
         {
@@ -118,9 +121,11 @@ namespace GuineaPigsAndTreats
             return ForPig(pig, verdictKey, ("item", item));
         }
 
-        private static string Lookup(string key, char? gender)
+        private static string Lookup(string key, char? gender) => InLanguage(Current, key, gender);
+
+        // The same lookup for a named language.
+        public static string InLanguage(string language, string key, char? gender)
         {
-            string language = Current;
             // 'f' is the base form, so a female pig uses the plain key; any other gender first
             // tries "key#gender" in the current language, then in the fallback, and only then the
             // plain key.
@@ -294,6 +299,12 @@ namespace GuineaPigsAndTreats
         }
     }
     
+    // What BepInEx's build tooling generates for a plug-in.
+    internal static class MyPluginInfo
+    {
+        public const string PLUGIN_GUID = Plugin.Id;
+    }
+
     [BepInDependency("com.github.PEAKModding.PEAKLib.Core", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.github.PEAKModding.PEAKLib.Items", BepInDependency.DependencyFlags.HardDependency)]
     [BepInPlugin(Id, "Guinea Pigs and Their Treats", "0.9.2")]
@@ -313,6 +324,9 @@ namespace GuineaPigsAndTreats
         internal static ConfigEntry<float> PigSize { get; private set; }
         internal static ConfigEntry<string> RearViewKey { get; private set; }
         internal static ConfigEntry<bool> TreatsGrow { get; private set; }
+        internal static ConfigEntry<string> CommandKey { get; private set; }
+        internal static ConfigEntry<string> MenuLayout { get; private set; }
+        internal static ConfigEntry<bool> ShowMenuTip { get; private set; }
 
         private void Awake()
         {
@@ -325,6 +339,8 @@ namespace GuineaPigsAndTreats
             RearViewKey = Config.Bind("Controls", "LookBackKey", "J",
                                       "Hold to see your own back in a small window - with your guinea pigs " +
                                       "riding in the backpack. Empty = off.");
+            CommandKey = Config.Bind("Controls", "CommandKey", "H",
+                                     "Key that opens the command wheel for your guinea pigs. Empty = off.");
             Language = Config.Bind("General", "Language", "auto",
                                    "Language of the mod's texts: 'auto' follows the game's language; or a code such " +
                                    "as en, ru, de. Can also be switched in the guinea pig menu.");
@@ -337,6 +353,10 @@ namespace GuineaPigsAndTreats
                                      "Iceberg lettuce, cucumbers and zucchini sometimes grow on the berry bushes of " +
                                      "the Shore and the Tropics. Only the host's setting matters (the host spawns the " +
                                      "items). Restart the game after changing it.");
+            MenuLayout = Config.Bind("General", "MenuLayout", "list",
+                                     "Layout of the guinea pig menu: list or carousel. The menu's layout button switches it.");
+            ShowMenuTip = Config.Bind("General", "ShowMenuTip", true,
+                                      "Show the tip that names the menu key, until the menu is first opened.");
             VerboseLogging = Config.Bind("Debug", "VerboseLogging", false,
                                          "Write extra diagnostic messages to the BepInEx log.");
             
@@ -366,6 +386,7 @@ namespace GuineaPigsAndTreats
             host.AddComponent<GuineaPigsAndTreats.Riding.CarrierBaskets>();
             host.AddComponent<RidingHud>();
             host.AddComponent<GuineaPigsAndTreats.Riding.RearView>();
+            host.AddComponent<PigStudio>();
             
             Log.LogInfo($"Plugin {Name} {Version} is loaded!");
         }

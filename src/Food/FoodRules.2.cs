@@ -6,25 +6,6 @@ using Zorro.Core;
 
 namespace GuineaPigsAndTreats.Food;
 
-/// <summary>What a pig makes of an item.</summary>
-internal enum FoodVerdict
-{
-    NotFood,     // anything that isn't food
-    Edible,      // fills you up
-    Favourite,   // a registered treat
-    Cooked,
-    Mushroom,
-    Spicy,       // Pepper Berry
-    Thorny,      // Prickleberries
-    Poisonous,   // curses and poisons
-    Sleepy,      // Napberry
-    Sweet,       // candy and honey
-    Suspicious,  // Mandrake
-    Packaged,    // packaged rations
-    Animal,      // eggs, insects and meat
-    Dubious,
-}
-
 /// <summary>
 /// How a pig judges an item offered to it.
 /// </summary>

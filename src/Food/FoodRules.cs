@@ -4,6 +4,27 @@ using Peak.Afflictions;
 
 namespace GuineaPigsAndTreats.Food;
 
+/// <summary>What a pig makes of an item.</summary>
+internal enum FoodVerdict
+{
+    NotFood,     // anything that isn't food
+    Edible,      // fills you up
+    Accepted = Edible, // what the pig eats
+    Fatty,
+    Favourite,   // a registered treat
+    Cooked,
+    Mushroom,
+    Spicy,       // Pepper Berry
+    Thorny,      // Prickleberries
+    Poisonous,   // curses and poisons
+    Sleepy,      // Napberry
+    Sweet,       // candy and honey
+    Suspicious,  // Mandrake
+    Packaged,    // packaged rations
+    Animal,      // eggs, insects and meat
+    Dubious,
+}
+
 /// <summary>
 /// Decides whether a pig eats an item offered to it, and how it reacts.
 /// </summary>

@@ -123,11 +123,9 @@ internal static class PigSocial
 
         public override bool Tick(float dt)
         {
-            if (_boss == null || _other == null)
-                return false;
-            // The owner limit here is 9, against 7 to start, so a scene begun near the edge isn't
-            // cut off at once.
-            if (!_boss.InSocial || !_other.InSocial || _boss.State == PigState.InBackpack
+            // A pig destroyed mid-scene ends it for the other. The owner limit here is 9, against 7
+            // to start, so a scene begun near the edge isn't cut off at once.
+            if (_boss == null || _other == null || !_boss.InSocial || !_other.InSocial || _boss.State == PigState.InBackpack
                 || _other.State == PigState.InBackpack || _boss.OwnerDistance > 9f || _other.OwnerDistance > 9f)
             {
                 End(2f, 2f);

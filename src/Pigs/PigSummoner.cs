@@ -167,6 +167,7 @@ internal sealed class PigSummoner : MonoBehaviour
         }
 
         PigSocial.Tick(Time.deltaTime);
+        UI.CommandWheel.Tick();
         UI.Support.Tick(MyPigs().Any(), Time.unscaledDeltaTime);
     }
 
@@ -233,9 +234,9 @@ internal sealed class PigSummoner : MonoBehaviour
             int side0 = def.IsCustom
                 ? (MyPigs().Any(p => p.LeftSide) ? 1 : 0)
                 : def.Id % 2;
-            // Two metres in front of the feet, 0.6 m to the right when side0 is 0 and to the left
-            // otherwise. The rotation faces the pig back at the player.
-            Vector3 position = character.data.groundPos + look * 2f + side * (side0 == 0 ? 0.6f : -0.6f);
+            // Two metres in front of the feet, 0.6 m to the left when side0 is 0 (a LeftSide pig)
+            // and to the right otherwise. The rotation faces the pig back at the player.
+            Vector3 position = character.data.groundPos + look * 2f + side * (side0 == 0 ? -0.6f : 0.6f);
             Quaternion rotation = Quaternion.LookRotation(-look);
 
             object[] data = def.IsCustom

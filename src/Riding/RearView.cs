@@ -14,7 +14,8 @@ internal sealed class RearView : MonoBehaviour
 
     private Camera _camera;
     private Key _key = Key.J;
-    private string _parsedKey = "";
+    // No key name can equal the start value, so the first LateUpdate always parses the setting.
+    private string _parsedKey = "\0";
 
     private void LateUpdate()
     {

@@ -41,7 +41,7 @@ internal static class PeaGas
     public static void Init()
     {
         PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
-        Harmony.CreateAndPatchAll(typeof(CurePatches), Plugin.PluginGUID);
+        Harmony.CreateAndPatchAll(typeof(CurePatches), Plugin.Id);
         PeaJarParts.Init();
     }
 

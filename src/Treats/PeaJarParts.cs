@@ -125,7 +125,7 @@ internal sealed class PeaJarParts : MonoBehaviour
     /// <summary>
     /// Both phases stop counting once _snackUntil passes.
     /// </summary>
-    private bool PigComing => _snackPhase is GuineaPig.JarPhase.Approaching or GuineaPig.JarPhase.Feeding
+    private bool PigComing => _snackPhase is GuineaPig.JarPhase.Approach or GuineaPig.JarPhase.Poke
                               && Time.time < _snackUntil;
 
     private void Start()

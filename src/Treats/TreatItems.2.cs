@@ -99,7 +99,6 @@ internal static class TreatItems
         // Patches are applied only after at least the database and source were found; an early
         // return leaves cooking and spawning unpatched.
         Harmony.CreateAndPatchAll(typeof(CookingPatch), "GalteTo.GuineaPigsAndTreats");
-        Harmony.CreateAndPatchAll(typeof(SpawnPatch), "GalteTo.GuineaPigsAndTreats");
     }
 
     /// <summary>
@@ -557,29 +556,6 @@ internal static class TreatItems
         finally
         {
             LootData.AllSpawnWeightData = null;
-        }
-    }
-
-    /// <summary>
-    /// A random pick that resolves to one of ours is swapped for the plain berry if the lobby has
-    /// anyone without the mod.
-    /// </summary>
-    [HarmonyPatch(typeof(LootData), nameof(LootData.GetRandomItem))]
-    private static class SpawnPatch
-    {
-        [HarmonyPostfix]
-        private static void Postfix(ref GameObject __result)
-        {
-            if (__result == null || s_source == null || !__result.TryGetComponent(out Item item) || !IsTreat(item))
-                return;
-
-            if (PigNetwork.EveryoneHasSameMod())
-                return;
-
-            Plugin.Verbose($"Treats: {item.name} replaced by {s_source.name} (someone in the lobby lacks the mod)");
-            // Clients without the mod could not spawn a treat id, so the berry's prefab is
-            // returned instead.
-            __result = s_source.gameObject;
         }
     }
 

@@ -134,6 +134,7 @@ internal static class TreatItems
         Harmony.CreateAndPatchAll(typeof(CookingPatch), "GalteTo.GuineaPigsAndTreats");
         Harmony.CreateAndPatchAll(typeof(BushChancePatch), "GalteTo.GuineaPigsAndTreats");
         Harmony.CreateAndPatchAll(typeof(BushPatch), "GalteTo.GuineaPigsAndTreats");
+        Harmony.CreateAndPatchAll(typeof(SpawnPatch), "GalteTo.GuineaPigsAndTreats");
         LogSpawnOdds();
     }
 

@@ -131,7 +131,7 @@ internal sealed class PettingWindow : MenuWindow
             _handScreen = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
         }
         Open();
-        pig.SendPetting(0f, engaged: true);
+        pig.SendPetting(0f, active: true);
     }
 
     public override void Update()
@@ -188,7 +188,7 @@ internal sealed class PettingWindow : MenuWindow
         {
             _nextNetwork = Time.unscaledTime + NetworkInterval;
             _sentPurr = purr;
-            _pig!.SendPetting(purr, engaged: true);
+            _pig!.SendPetting(purr, active: true);
         }
 
         CheckMood(dt);
@@ -438,13 +438,13 @@ internal sealed class PettingWindow : MenuWindow
             // Give bad hands one short chance to respond to the warning.
             if (_warnedAt < 0f || _elapsed - _warnedAt < WarningSeconds) return;
             PigSummoner.ShowMessage(Lang.ForPig(def, "petting.nipped"));
-            End(GuineaPig.Reaction.Nip);
+            End(GuineaPig.Reaction.Nipped);
         }
         else
         {
             // Non-biters and well-behaved pigs end the session instead of nipping.
             PigSummoner.ShowMessage(Lang.ForPig(def, "petting.had_enough"));
-            End(GuineaPig.Reaction.Leave);
+            End(GuineaPig.Reaction.HadEnough);
         }
     }
 
@@ -508,7 +508,7 @@ internal sealed class PettingWindow : MenuWindow
         if (isOpen) Close();
         if (pig != null)
         {
-            pig.SendPetting(0f, engaged: false);
+            pig.SendPetting(0f, active: false);
             if (reaction.HasValue) pig.React(reaction.Value);
         }
     }
@@ -521,7 +521,7 @@ internal sealed class PettingWindow : MenuWindow
             var pig = _pig;
             _pig = null;
             s_lastEnded = Time.time;
-            pig.SendPetting(0f, engaged: false);
+            pig.SendPetting(0f, active: false);
         }
         ClearHearts();
     }

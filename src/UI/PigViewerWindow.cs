@@ -145,7 +145,7 @@ namespace GuineaPigsAndTreats.UI
             grid.spacing = new Vector2(8f, 8f);
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             grid.constraintCount = 3;
-            PoseButton(poses, "viewer.stand", StudioPose.Stand);
+            PoseButton(poses, "viewer.stand", StudioPose.Idle);
             PoseButton(poses, "viewer.lie", StudioPose.Lie);
             PoseButton(poses, "viewer.sleep", StudioPose.Sleep);
             PoseButton(poses, "viewer.groom", StudioPose.Groom);

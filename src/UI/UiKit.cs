@@ -19,6 +19,7 @@ namespace GuineaPigsAndTreats.UI
         private static Sprite s_triangle;
         private static Sprite s_arrow;
         private static Sprite s_circle;
+        private static Sprite s_largeCircle;
         private static Sprite s_badgeDisc;
         private static Sprite s_badgeRing;
         private static Sprite s_bubble;
@@ -351,16 +352,35 @@ namespace GuineaPigsAndTreats.UI
             {
                 if (s_circle == null)
                 {
-                    s_circle = MakeSprite(128, (x, y) =>
-                    {
-                        float distance = Mathf.Sqrt(Sq(x - 63.5f) + Sq(y - 63.5f));
-                        // The edge sits 62 px from the centre, so the outermost pixels are fully
-                        // transparent and clamped sampling cannot smear colour past the disc.
-                        return new Color(1f, 1f, 1f, Mathf.Clamp01(62.5f - distance));
-                    });
+                    s_circle = DiscSprite(128);
                 }
                 return s_circle;
             }
+        }
+
+        /// <summary>A disc large enough for the command wheel's faces (up to 614 px across).</summary>
+        public static Sprite LargeCircleSprite
+        {
+            get
+            {
+                if (s_largeCircle == null)
+                {
+                    s_largeCircle = DiscSprite(640);
+                }
+                return s_largeCircle;
+            }
+        }
+
+        private static Sprite DiscSprite(int size)
+        {
+            float centre = size / 2f - 0.5f;
+            return MakeSprite(size, (x, y) =>
+            {
+                float distance = Mathf.Sqrt(Sq(x - centre) + Sq(y - centre));
+                // The edge sits 2 px inside the border, so the outermost pixels are fully
+                // transparent and clamped sampling cannot smear colour past the disc.
+                return new Color(1f, 1f, 1f, Mathf.Clamp01(centre - 1f - distance));
+            });
         }
 
         /// <summary>Rounded speech bubble with a tail at the lower left.</summary>

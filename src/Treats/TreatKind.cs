@@ -1,0 +1,9 @@
+namespace GuineaPigsAndTreats.Treats;
+
+internal enum TreatKind
+{
+    Iceberg,
+    Cucumber,
+    Zucchini,
+    PeaJar,
+}

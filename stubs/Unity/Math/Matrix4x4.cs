@@ -1,0 +1,325 @@
+// Stand-in for Unity's UnityEngine.Matrix4x4 (the engine cannot be had here).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    // mRC = row R, column C; column vectors (M * v), index = row + column * 4 as in Unity.
+    [Serializable]
+    public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+        }
+
+        public float this[int row, int column]
+        {
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
+        }
+
+        public float this[int index]
+        {
+            get => index switch
+            {
+                0 => m00, 1 => m10, 2 => m20, 3 => m30,
+                4 => m01, 5 => m11, 6 => m21, 7 => m31,
+                8 => m02, 9 => m12, 10 => m22, 11 => m32,
+                12 => m03, 13 => m13, 14 => m23, 15 => m33,
+                _ => throw new IndexOutOfRangeException("Invalid matrix index!"),
+            };
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break;
+                    case 1: m10 = value; break;
+                    case 2: m20 = value; break;
+                    case 3: m30 = value; break;
+                    case 4: m01 = value; break;
+                    case 5: m11 = value; break;
+                    case 6: m21 = value; break;
+                    case 7: m31 = value; break;
+                    case 8: m02 = value; break;
+                    case 9: m12 = value; break;
+                    case 10: m22 = value; break;
+                    case 11: m32 = value; break;
+                    case 12: m03 = value; break;
+                    case 13: m13 = value; break;
+                    case 14: m23 = value; break;
+                    case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 zero => new Matrix4x4();
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public bool isIdentity => this == identity;
+
+        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
+        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
+
+        public void SetColumn(int index, Vector4 column)
+        {
+            this[0, index] = column.x;
+            this[1, index] = column.y;
+            this[2, index] = column.z;
+            this[3, index] = column.w;
+        }
+
+        public void SetRow(int index, Vector4 row)
+        {
+            this[index, 0] = row.x;
+            this[index, 1] = row.y;
+            this[index, 2] = row.z;
+            this[index, 3] = row.w;
+        }
+
+        public Vector3 MultiplyPoint(Vector3 point)
+        {
+            float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
+            float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
+            float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
+            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
+            w = 1f / w;
+            return new Vector3(x * w, y * w, z * w);
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
+            m00 * point.x + m01 * point.y + m02 * point.z + m03,
+            m10 * point.x + m11 * point.y + m12 * point.z + m13,
+            m20 * point.x + m21 * point.y + m22 * point.z + m23);
+
+        public Vector3 MultiplyVector(Vector3 vector) => new Vector3(
+            m00 * vector.x + m01 * vector.y + m02 * vector.z,
+            m10 * vector.x + m11 * vector.y + m12 * vector.z,
+            m20 * vector.x + m21 * vector.y + m22 * vector.z);
+
+        public static Matrix4x4 Translate(Vector3 vector)
+        {
+            Matrix4x4 m = identity;
+            m.m03 = vector.x;
+            m.m13 = vector.y;
+            m.m23 = vector.z;
+            return m;
+        }
+
+        public static Matrix4x4 Scale(Vector3 vector)
+        {
+            Matrix4x4 m = identity;
+            m.m00 = vector.x;
+            m.m11 = vector.y;
+            m.m22 = vector.z;
+            return m;
+        }
+
+        public static Matrix4x4 Rotate(Quaternion q)
+        {
+            float x = q.x * 2f, y = q.y * 2f, z = q.z * 2f;
+            float xx = q.x * x, yy = q.y * y, zz = q.z * z;
+            float xy = q.x * y, xz = q.x * z, yz = q.y * z;
+            float wx = q.w * x, wy = q.w * y, wz = q.w * z;
+            Matrix4x4 m = identity;
+            m.m00 = 1f - (yy + zz); m.m01 = xy - wz; m.m02 = xz + wy;
+            m.m10 = xy + wz; m.m11 = 1f - (xx + zz); m.m12 = yz - wx;
+            m.m20 = xz - wy; m.m21 = yz + wx; m.m22 = 1f - (xx + yy);
+            return m;
+        }
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Matrix4x4 m = Rotate(q);
+            m.m00 *= s.x; m.m10 *= s.x; m.m20 *= s.x;
+            m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
+            m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
+            m.m03 = pos.x;
+            m.m13 = pos.y;
+            m.m23 = pos.z;
+            return m;
+        }
+
+        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
+
+        public Vector3 lossyScale => new Vector3(
+            new Vector3(m00, m10, m20).magnitude * (determinant < 0f ? -1f : 1f),
+            new Vector3(m01, m11, m21).magnitude,
+            new Vector3(m02, m12, m22).magnitude);
+
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 f = new Vector3(m02, m12, m22);
+                Vector3 u = new Vector3(m01, m11, m21);
+                if (f.sqrMagnitude < 1e-12f || u.sqrMagnitude < 1e-12f) return Quaternion.identity;
+                return Quaternion.LookRotation(f, u);
+            }
+        }
+
+        public bool ValidTRS() => Math.Abs(determinant) > 1e-12f && m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f;
+
+        // Camera matrices (OpenGL-style clip space, view space looks down -z as in Unity).
+        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        {
+            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
+            Matrix4x4 m = zero;
+            m.m00 = f / aspect;
+            m.m11 = f;
+            m.m22 = (zFar + zNear) / (zNear - zFar);
+            m.m23 = 2f * zFar * zNear / (zNear - zFar);
+            m.m32 = -1f;
+            return m;
+        }
+
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            Matrix4x4 m = identity;
+            m.m00 = 2f / (right - left);
+            m.m11 = 2f / (top - bottom);
+            m.m22 = -2f / (zFar - zNear);
+            m.m03 = -(right + left) / (right - left);
+            m.m13 = -(top + bottom) / (top - bottom);
+            m.m23 = -(zFar + zNear) / (zFar - zNear);
+            return m;
+        }
+
+        // Object-to-world matrix at "from" whose +z points at "to".
+        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
+
+        public float determinant => Determinant(this);
+
+        public static float Determinant(Matrix4x4 m)
+        {
+            float s0 = m.m00 * m.m11 - m.m10 * m.m01;
+            float s1 = m.m00 * m.m12 - m.m10 * m.m02;
+            float s2 = m.m00 * m.m13 - m.m10 * m.m03;
+            float s3 = m.m01 * m.m12 - m.m11 * m.m02;
+            float s4 = m.m01 * m.m13 - m.m11 * m.m03;
+            float s5 = m.m02 * m.m13 - m.m12 * m.m03;
+            float c5 = m.m22 * m.m33 - m.m32 * m.m23;
+            float c4 = m.m21 * m.m33 - m.m31 * m.m23;
+            float c3 = m.m21 * m.m32 - m.m31 * m.m22;
+            float c2 = m.m20 * m.m33 - m.m30 * m.m23;
+            float c1 = m.m20 * m.m32 - m.m30 * m.m22;
+            float c0 = m.m20 * m.m31 - m.m30 * m.m21;
+            return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+        }
+
+        public Matrix4x4 inverse => Inverse(this);
+
+        public static Matrix4x4 Inverse(Matrix4x4 m)
+        {
+            float s0 = m.m00 * m.m11 - m.m10 * m.m01;
+            float s1 = m.m00 * m.m12 - m.m10 * m.m02;
+            float s2 = m.m00 * m.m13 - m.m10 * m.m03;
+            float s3 = m.m01 * m.m12 - m.m11 * m.m02;
+            float s4 = m.m01 * m.m13 - m.m11 * m.m03;
+            float s5 = m.m02 * m.m13 - m.m12 * m.m03;
+            float c5 = m.m22 * m.m33 - m.m32 * m.m23;
+            float c4 = m.m21 * m.m33 - m.m31 * m.m23;
+            float c3 = m.m21 * m.m32 - m.m31 * m.m22;
+            float c2 = m.m20 * m.m33 - m.m30 * m.m23;
+            float c1 = m.m20 * m.m32 - m.m30 * m.m22;
+            float c0 = m.m20 * m.m31 - m.m30 * m.m21;
+            float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+            if (Math.Abs(det) < 1e-30f) return zero;
+            float inv = 1f / det;
+            Matrix4x4 r;
+            r.m00 = (m.m11 * c5 - m.m12 * c4 + m.m13 * c3) * inv;
+            r.m01 = (-m.m01 * c5 + m.m02 * c4 - m.m03 * c3) * inv;
+            r.m02 = (m.m31 * s5 - m.m32 * s4 + m.m33 * s3) * inv;
+            r.m03 = (-m.m21 * s5 + m.m22 * s4 - m.m23 * s3) * inv;
+            r.m10 = (-m.m10 * c5 + m.m12 * c2 - m.m13 * c1) * inv;
+            r.m11 = (m.m00 * c5 - m.m02 * c2 + m.m03 * c1) * inv;
+            r.m12 = (-m.m30 * s5 + m.m32 * s2 - m.m33 * s1) * inv;
+            r.m13 = (m.m20 * s5 - m.m22 * s2 + m.m23 * s1) * inv;
+            r.m20 = (m.m10 * c4 - m.m11 * c2 + m.m13 * c0) * inv;
+            r.m21 = (-m.m00 * c4 + m.m01 * c2 - m.m03 * c0) * inv;
+            r.m22 = (m.m30 * s4 - m.m31 * s2 + m.m33 * s0) * inv;
+            r.m23 = (-m.m20 * s4 + m.m21 * s2 - m.m23 * s0) * inv;
+            r.m30 = (-m.m10 * c3 + m.m11 * c1 - m.m12 * c0) * inv;
+            r.m31 = (m.m00 * c3 - m.m01 * c1 + m.m02 * c0) * inv;
+            r.m32 = (-m.m30 * s3 + m.m31 * s1 - m.m32 * s0) * inv;
+            r.m33 = (m.m20 * s3 - m.m21 * s1 + m.m22 * s0) * inv;
+            return r;
+        }
+
+        public Matrix4x4 transpose => Transpose(this);
+
+        public static Matrix4x4 Transpose(Matrix4x4 m)
+        {
+            Matrix4x4 r = m;
+            for (int row = 0; row < 4; row++)
+            {
+                for (int col = 0; col < 4; col++)
+                {
+                    r[row, col] = m[col, row];
+                }
+            }
+            return r;
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Matrix4x4 r = zero;
+            for (int row = 0; row < 4; row++)
+            {
+                for (int col = 0; col < 4; col++)
+                {
+                    r[row, col] = a[row, 0] * b[0, col] + a[row, 1] * b[1, col] + a[row, 2] * b[2, col] + a[row, 3] * b[3, col];
+                }
+            }
+            return r;
+        }
+
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
+            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
+
+        public bool Equals(Matrix4x4 other)
+        {
+            for (int i = 0; i < 16; i++)
+            {
+                if (this[i] != other[i]) return false;
+            }
+            return true;
+        }
+
+        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+        public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+        public override string ToString() => ToString(null, null);
+        public string ToString(string format) => ToString(format, null);
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            if (string.IsNullOrEmpty(format)) format = "F5";
+            formatProvider ??= CultureInfo.InvariantCulture;
+            var sb = new System.Text.StringBuilder();
+            for (int row = 0; row < 4; row++)
+            {
+                for (int col = 0; col < 4; col++)
+                {
+                    sb.Append(this[row, col].ToString(format, formatProvider));
+                    sb.Append(col < 3 ? "\t" : "\n");
+                }
+            }
+            return sb.ToString();
+        }
+    }
+}
