@@ -891,6 +891,32 @@ internal static class TreatItems
         }
     }
 
+    /// <summary>
+    /// A random pick that resolves to one of ours is swapped for its source item if the lobby has
+    /// anyone without the mod.
+    /// </summary>
+    [HarmonyPatch(typeof(LootData), nameof(LootData.GetRandomItem))]
+    private static class SpawnPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(ref GameObject __result)
+        {
+            if (__result == null || !__result.TryGetComponent(out Item item) || !TryGet(item, out TreatDefinition def))
+                return;
+
+            if (PigNetwork.EveryoneHasSameMod())
+                return;
+
+            Item source = FindItem(SingletonAsset<ItemDatabase>.Instance, def.Source);
+            if (source == null)
+                return;
+            Plugin.Verbose($"Treats: {item.name} replaced by {source.name} (someone in the lobby lacks the mod)");
+            // Clients without the mod could not spawn a treat id, so the treat's source item's
+            // prefab is returned instead.
+            __result = source.gameObject;
+        }
+    }
+
     /// <summary>Reapplies a treat's stats whenever it is cooked.</summary>
     [HarmonyPatch(typeof(ItemCooking), "UpdateCookedBehavior")]
     private static class CookingPatch

@@ -122,8 +122,10 @@ namespace UnityEngine
             }
             set
             {
+                var checkedIndices = Checked(value ?? Array.Empty<int>());
+                if (checkedIndices == null) return;
                 _subMeshes.Clear();
-                _subMeshes.Add(Checked(value ?? Array.Empty<int>()));
+                _subMeshes.Add(checkedIndices);
                 RecalculateBounds();
             }
         }
@@ -156,18 +158,27 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
 
+        // Bad input is refused with an error, leaving the mesh as it was, as in Unity.
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
             if (submesh < 0 || submesh >= _subMeshes.Count)
-                throw new IndexOutOfRangeException($"Mesh.SetTriangles: sub-mesh {submesh} out of range (subMeshCount {_subMeshes.Count})");
-            _subMeshes[submesh] = Checked(triangles ?? Array.Empty<int>());
+            {
+                Debug.LogError("Failed setting triangles. Submesh index is out of bounds.");
+                return;
+            }
+            var checkedIndices = Checked(triangles ?? Array.Empty<int>());
+            if (checkedIndices == null) return;
+            _subMeshes[submesh] = checkedIndices;
             if (calculateBounds) RecalculateBounds();
         }
 
         public int[] GetTriangles(int submesh)
         {
             if (submesh < 0 || submesh >= _subMeshes.Count)
-                throw new IndexOutOfRangeException($"Mesh.GetTriangles: sub-mesh {submesh} out of range");
+            {
+                Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
+                return Array.Empty<int>();
+            }
             return _readable ? (int[])_subMeshes[submesh].Clone() : Array.Empty<int>();
         }
 
@@ -175,10 +186,18 @@ namespace UnityEngine
 
         int[] Checked(int[] indices)
         {
-            if (indices.Length % 3 != 0) throw new ArgumentException("Mesh: the index count must be a multiple of 3");
+            if (indices.Length % 3 != 0)
+            {
+                Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+                return null;
+            }
             foreach (int i in indices)
                 if (i < 0 || i >= _vertices.Length)
-                    throw new ArgumentException($"Mesh: index {i} is out of bounds (vertex count {_vertices.Length})");
+                {
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: "
+                        + indices.Length + ", VertexCount: " + _vertices.Length);
+                    return null;
+                }
             return (int[])indices.Clone();
         }
 

@@ -41,21 +41,35 @@ namespace UnityEngine.InputSystem.Controls
         // The control is down from frame _downFrom to frame _downUntil, both included.
         private int _downFrom = int.MinValue;
         private int _downUntil = int.MinValue;
+        // The frame the host last set this control in; a clock that went back (Engine.Reset) makes that state stale.
+        private int _stamp;
 
         public float pressPoint = 0.5f;
 
         public virtual bool isPressed => IsDownAt(Time.frameCount);
-        public virtual bool wasPressedThisFrame => _downFrom <= _downUntil && Time.frameCount == _downFrom;
-        public virtual bool wasReleasedThisFrame => _downFrom <= _downUntil && _downUntil != int.MaxValue
+        public virtual bool wasPressedThisFrame => !Stale() && _downFrom <= _downUntil && Time.frameCount == _downFrom;
+        public virtual bool wasReleasedThisFrame => !Stale() && _downFrom <= _downUntil && _downUntil != int.MaxValue
             && Time.frameCount == _downUntil + 1;
 
         public override float ReadValue() => isPressed ? 1f : 0f;
 
-        private bool IsDownAt(int frame) => frame >= _downFrom && frame <= _downUntil;
+        private bool IsDownAt(int frame) => !Stale() && frame >= _downFrom && frame <= _downUntil;
+
+        private bool Stale()
+        {
+            if (Time.frameCount >= _stamp)
+            {
+                return false;
+            }
+            Clear();
+            return true;
+        }
 
         // Host side: down during the next frame only.
         public void Press()
         {
+            Stale();
+            _stamp = Time.frameCount;
             int next = Time.frameCount + 1;
             if (IsDownAt(next))
             {
@@ -68,12 +82,15 @@ namespace UnityEngine.InputSystem.Controls
         // Host side: held down from the next frame on, or released from the next frame on.
         public void Hold(bool down)
         {
+            Stale();
+            _stamp = Time.frameCount;
             int next = Time.frameCount + 1;
             if (down)
             {
-                if (!IsDownAt(next - 1) || _downUntil < next - 1)
+                // Down now or already due next frame: the press goes on without a new edge.
+                if (!IsDownAt(next - 1) && !IsDownAt(next))
                 {
-                    _downFrom = IsDownAt(next) ? _downFrom : next;
+                    _downFrom = next;
                 }
                 _downUntil = int.MaxValue;
             }
@@ -87,6 +104,7 @@ namespace UnityEngine.InputSystem.Controls
         {
             _downFrom = int.MinValue;
             _downUntil = int.MinValue;
+            _stamp = 0;
         }
     }
 
@@ -125,7 +143,15 @@ namespace UnityEngine.InputSystem.Controls
         private int _frame = int.MinValue;
         private bool _perFrame;
 
-        public override Vector2 ReadValue() => !_perFrame || Time.frameCount == _frame ? _value : Vector2.zero;
+        public override Vector2 ReadValue()
+        {
+            if (_perFrame && _frame != int.MinValue && Time.frameCount < _frame - 1)
+            {
+                // Set before the clock went back (Engine.Reset): stale.
+                Clear();
+            }
+            return !_perFrame || Time.frameCount == _frame ? _value : Vector2.zero;
+        }
 
         // Host side: the value from now on.
         public void Set(Vector2 value)
@@ -137,6 +163,7 @@ namespace UnityEngine.InputSystem.Controls
         // Host side: the value during the next frame only; several calls before that frame add up.
         public void SetForNextFrame(Vector2 value)
         {
+            ReadValue();
             int next = Time.frameCount + 1;
             _value = _perFrame && _frame == next ? _value + value : value;
             _frame = next;

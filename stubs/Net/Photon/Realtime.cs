@@ -1,0 +1,197 @@
+// Stand-in for Photon's Photon.Realtime (Player, Room, LoadBalancingClient, event options, callback interfaces); the networking library cannot be had here.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ExitGames.Client.Photon;
+
+namespace Photon.Realtime
+{
+    public enum ReceiverGroup : byte
+    {
+        Others = 0,
+        All = 1,
+        MasterClient = 2,
+    }
+
+    public class RaiseEventOptions
+    {
+        public static readonly RaiseEventOptions Default = new RaiseEventOptions();
+
+        public ReceiverGroup Receivers;
+
+        public int[] TargetActors;
+    }
+
+    public interface IOnEventCallback
+    {
+        void OnEvent(EventData photonEvent);
+    }
+
+    public interface IInRoomCallbacks
+    {
+        void OnPlayerEnteredRoom(Player newPlayer);
+
+        void OnPlayerLeftRoom(Player otherPlayer);
+
+        void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
+
+        void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
+
+        void OnMasterClientSwitched(Player newMasterClient);
+    }
+
+    public interface IMatchmakingCallbacks
+    {
+        void OnCreatedRoom();
+
+        void OnJoinedRoom();
+
+        void OnLeftRoom();
+    }
+
+    public class Player
+    {
+        internal Player(string nickName, int actorNumber, bool isLocal)
+        {
+            NickName = nickName;
+            ActorNumber = actorNumber;
+            IsLocal = isLocal;
+            UserId = "user-" + actorNumber;
+        }
+
+        protected internal Room RoomReference { get; set; }
+
+        public int ActorNumber { get; }
+
+        public string NickName { get; set; }
+
+        public string UserId { get; internal set; }
+
+        public bool IsLocal { get; }
+
+        public bool IsInactive { get; internal set; }
+
+        public bool IsMasterClient => RoomReference != null && RoomReference.MasterClientId == ActorNumber;
+
+        public Hashtable CustomProperties { get; set; } = new Hashtable();
+
+        // Applied at once (one machine); a null value removes the key. expectedProperties must all match, else nothing changes.
+        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
+        {
+            if (propertiesToSet == null || propertiesToSet.Count == 0)
+            {
+                return false;
+            }
+            if (expectedProperties != null && expectedProperties.Any(kv => !Equals(CustomProperties[kv.Key], kv.Value)))
+            {
+                return false;
+            }
+            var changed = new Hashtable();
+            foreach (KeyValuePair<object, object> kv in propertiesToSet)
+            {
+                if (kv.Value == null)
+                {
+                    CustomProperties.Remove(kv.Key);
+                }
+                else
+                {
+                    CustomProperties[kv.Key] = kv.Value;
+                }
+                changed[kv.Key] = kv.Value;
+            }
+            if (RoomReference != null && RoomReference.Players.TryGetValue(ActorNumber, out Player inRoom) && inRoom == this)
+            {
+                RoomReference.Client?.RaiseInRoom(c => c.OnPlayerPropertiesUpdate(this, changed));
+            }
+            return true;
+        }
+
+        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
+    }
+
+    public class Room
+    {
+        internal Room(string name, LoadBalancingClient client)
+        {
+            Name = name;
+            Client = client;
+        }
+
+        internal LoadBalancingClient Client { get; }
+
+        public string Name { get; }
+
+        public int MasterClientId { get; internal set; }
+
+        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+
+        public int PlayerCount => Players.Count;
+
+        public Player GetPlayer(int id) => Players.TryGetValue(id, out Player player) ? player : null;
+
+        internal void Add(Player player)
+        {
+            player.RoomReference = this;
+            Players[player.ActorNumber] = player;
+        }
+
+        public override string ToString() => $"Room: '{Name}' {PlayerCount} players";
+    }
+
+    // The one client on this machine: its player, its room, its event and callback targets.
+    public class LoadBalancingClient
+    {
+        private readonly List<object> _callbackTargets = new List<object>();
+
+        public LoadBalancingClient()
+        {
+            LocalPlayer = new Player("Player", 1, true);
+            CurrentRoom = new Room("OfflineRoom", this) { MasterClientId = 1 };
+            CurrentRoom.Add(LocalPlayer);
+        }
+
+        public Player LocalPlayer { get; }
+
+        public Room CurrentRoom { get; }
+
+        public event Action<EventData> EventReceived;
+
+        public void AddCallbackTarget(object target)
+        {
+            if (target != null && !_callbackTargets.Contains(target))
+            {
+                _callbackTargets.Add(target);
+            }
+        }
+
+        public void RemoveCallbackTarget(object target)
+        {
+            _callbackTargets.Remove(target);
+        }
+
+        internal void DeliverEvent(EventData data)
+        {
+            EventReceived?.Invoke(data);
+            ForEachTarget<IOnEventCallback>(c => c.OnEvent(data));
+        }
+
+        internal void RaiseInRoom(Action<IInRoomCallbacks> call) => ForEachTarget(call);
+
+        // Snapshot, so callbacks may add or remove targets; destroyed Unity objects are skipped.
+        private void ForEachTarget<T>(Action<T> call)
+        {
+            foreach (object target in _callbackTargets.ToArray())
+            {
+                if (target is UnityEngine.Object unityObject && unityObject == null)
+                {
+                    _callbackTargets.Remove(target);
+                    continue;
+                }
+                if (target is T typed)
+                {
+                    call(typed);
+                }
+            }
+        }
+    }
+}
