@@ -28,7 +28,7 @@ public class ItemCooking : MonoBehaviour
     public bool ignoreDefaultPoisonBehavior;
     public AdditionalCookingBehavior[] additionalCookingBehaviors = Array.Empty<AdditionalCookingBehavior>();
 
-    private readonly Dictionary<Action_RestoreHunger, float> _rawHunger = new Dictionary<Action_RestoreHunger, float>();
+    [NonSerialized] private readonly Dictionary<Action_RestoreHunger, float> _rawHunger = new Dictionary<Action_RestoreHunger, float>();
 
     private void Start()
     {

@@ -93,13 +93,11 @@ public class Item : MonoBehaviourPun
     public bool isUsingPrimary;
     public bool isUsingSecondary;
     public float castProgress;
-    public ItemInstanceData data = new ItemInstanceData();
+    // Each copy starts with data of its own, not the prefab's.
+    [NonSerialized] public ItemInstanceData data = new ItemInstanceData();
 
     protected virtual void Awake()
     {
-        // Each instance starts with data of its own, not the prefab's.
-        data = new ItemInstanceData();
-        UIData = CopyUI(UIData);
         if (rig == null) rig = GetComponent<Rigidbody>();
         if (cooking == null) cooking = GetComponent<ItemCooking>();
         if (totalUses > 0)
@@ -213,23 +211,5 @@ public class Item : MonoBehaviourPun
                 action.RunAction();
             }
         }
-    }
-
-    private static ItemUIData CopyUI(ItemUIData ui)
-    {
-        if (ui == null) return new ItemUIData();
-        return new ItemUIData
-        {
-            itemName = ui.itemName,
-            icon = ui.icon,
-            altIcon = ui.altIcon,
-            hasAltIcon = ui.hasAltIcon,
-            hasColorBlindIcon = ui.hasColorBlindIcon,
-            iconPositionOffset = ui.iconPositionOffset,
-            iconRotationOffset = ui.iconRotationOffset,
-            iconScaleOffset = ui.iconScaleOffset,
-            mainInteractPrompt = ui.mainInteractPrompt,
-            secondaryInteractPrompt = ui.secondaryInteractPrompt,
-        };
     }
 }

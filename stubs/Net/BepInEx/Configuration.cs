@@ -118,16 +118,6 @@ namespace BepInEx.Configuration
             "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue,
@@ -176,9 +166,9 @@ namespace BepInEx.Configuration
             return Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         }
 
-        protected void OnSettingChanged(object sender)
+        protected void OnSettingChanged()
         {
-            ConfigFile.OnSettingChanged(sender, this);
+            ConfigFile.OnSettingChanged();
         }
 
         // The block written to the file for this entry, description first.
@@ -230,7 +220,7 @@ namespace BepInEx.Configuration
                 }
                 _typedValue = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                OnSettingChanged();
             }
         }
 
@@ -278,8 +268,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
 
         public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -405,9 +393,8 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet && !_reloading)
             {
                 Save();

@@ -135,9 +135,9 @@ namespace UnityEngine.UI
 
         private static bool Ignored(RectTransform child)
         {
-            foreach (Component component in child.GetComponents<Component>())
+            foreach (Component component in LayoutRebuilder.Live(child))
             {
-                if (component is ILayoutIgnorer ignorer && (component is not Behaviour b || b.isActiveAndEnabled) && ignorer.ignoreLayout)
+                if (component is ILayoutIgnorer ignorer && LayoutRebuilder.Enabled(component) && ignorer.ignoreLayout)
                 {
                     return true;
                 }
@@ -540,9 +540,10 @@ namespace UnityEngine.UI
             }
             float result = defaultValue;
             int maxPriority = int.MinValue;
-            foreach (Component component in rect.GetComponents<Component>())
+            List<Component> components = LayoutRebuilder.Live(rect);
+            for (int i = 0; i < components.Count; i++)
             {
-                if (component is not ILayoutElement element || (component is Behaviour b && !b.isActiveAndEnabled))
+                if (components[i] is not ILayoutElement element || !LayoutRebuilder.Enabled(components[i]))
                 {
                     continue;
                 }
@@ -585,12 +586,39 @@ namespace UnityEngine.UI
             {
                 return;
             }
-            Calculate(layoutRoot, e => e.CalculateLayoutInputHorizontal());
-            Control(layoutRoot, c => c.SetLayoutHorizontal());
-            Calculate(layoutRoot, e => e.CalculateLayoutInputVertical());
-            Control(layoutRoot, c => c.SetLayoutVertical());
+            bool outer = !RectTransform.s_inLayout;
+            RectTransform.s_layoutEpoch++;
+            RectTransform.s_inLayout = true;
+            try
+            {
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                Calculate(layoutRoot, e => e.CalculateLayoutInputHorizontal());
+                T[0] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+                Control(layoutRoot, c => c.SetLayoutHorizontal());
+                T[1] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+                Calculate(layoutRoot, e => e.CalculateLayoutInputVertical());
+                T[2] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+                Control(layoutRoot, c => c.SetLayoutVertical());
+                T[3] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+            }
+            finally
+            {
+                if (outer)
+                {
+                    RectTransform.s_inLayout = false;
+                }
+            }
+            var sw2 = System.Diagnostics.Stopwatch.StartNew();
             AfterLayout(layoutRoot);
+            T[4] += sw2.Elapsed.TotalMilliseconds;
         }
+        public static double[] T = new double[5];
+
+        // The live components of an object (no copy is made; callers only read it).
+        internal static List<Component> Live(Transform node) => node.gameObject.ComponentList;
+
+        internal static bool Enabled(Component component) =>
+            !component.m_destroyed && (component is not Behaviour b || b.isActiveAndEnabled);
 
         // Children before parents, as a parent's sizes come from its children's.
         private static void Calculate(Transform node, Action<ILayoutElement> action)
@@ -603,9 +631,10 @@ namespace UnityEngine.UI
                     Calculate(child, action);
                 }
             }
-            foreach (Component component in node.GetComponents<Component>())
+            List<Component> components = Live(node);
+            for (int i = 0; i < components.Count; i++)
             {
-                if (component is ILayoutElement element && (component is not Behaviour b || b.isActiveAndEnabled))
+                if (components[i] is ILayoutElement element && Enabled(components[i]))
                 {
                     action(element);
                 }
@@ -615,18 +644,17 @@ namespace UnityEngine.UI
         // Parents before children; on each object the self-fitting controllers go before the groups.
         private static void Control(Transform node, Action<ILayoutController> action)
         {
-            Component[] components = node.GetComponents<Component>();
+            Component[] components = Live(node).ToArray();
             foreach (Component component in components)
             {
-                if (component is ILayoutSelfController controller && (component is not Behaviour b || b.isActiveAndEnabled))
+                if (component is ILayoutSelfController controller && Enabled(component))
                 {
                     action(controller);
                 }
             }
             foreach (Component component in components)
             {
-                if (component is ILayoutController controller && component is not ILayoutSelfController
-                    && (component is not Behaviour b || b.isActiveAndEnabled))
+                if (component is ILayoutController controller && component is not ILayoutSelfController && Enabled(component))
                 {
                     action(controller);
                 }
@@ -644,9 +672,9 @@ namespace UnityEngine.UI
         // What Unity does when it draws: auto-sized text settles on its size, and scroll views follow their content.
         private static void AfterLayout(Transform node)
         {
-            foreach (Component component in node.GetComponents<Component>())
+            foreach (Component component in Live(node).ToArray())
             {
-                if (component is TMPro.TMP_Text text && text.isActiveAndEnabled)
+                if (component is TMPro.TMP_Text text && Enabled(text))
                 {
                     text.UpdateAutoSize();
                 }

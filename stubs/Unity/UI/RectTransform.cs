@@ -105,16 +105,32 @@ namespace UnityEngine
             }
         }
 
+        // While a layout pass runs nothing but the pass changes rects, so each rect is worked out once per change.
+        [NonSerialized] private Rect _rectCache;
+        [NonSerialized] private int _rectEpoch = -1;
+        internal static int s_layoutEpoch;
+        internal static bool s_inLayout;
+
         public Rect rect
         {
             get
             {
+                if (s_inLayout && _rectEpoch == s_layoutEpoch)
+                {
+                    return _rectCache;
+                }
                 Vector2 size = RootCanvasSize(out bool isRoot);
                 if (!isRoot)
                 {
                     size = _sizeDelta + Vector2.Scale(_anchorMax - _anchorMin, ParentRect().size);
                 }
-                return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+                var result = new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+                if (s_inLayout)
+                {
+                    _rectCache = result;
+                    _rectEpoch = s_layoutEpoch;
+                }
+                return result;
             }
         }
 
@@ -162,9 +178,11 @@ namespace UnityEngine
             var children = new System.Collections.Generic.List<RectTransform>();
             Collect(this, children);
             change();
+            _rectEpoch = -1;
             WriteLocal();
             foreach (RectTransform child in children)
             {
+                child._rectEpoch = -1;
                 child.WriteLocal();
             }
         }

@@ -212,6 +212,24 @@ namespace TMPro
         private Vector2 GetPreferredValues(string sourceText, float width)
         {
             float size = enableAutoSizing ? fontSizeMax : _fontSize;
+            var key = new MeasureKey(sourceText, enableWordWrapping ? width : 0f, size, margin, enableWordWrapping, richText, fontStyle,
+                characterSpacing, wordSpacing, lineSpacing);
+            if (_measured.HasValue && _measured.Value.key.Equals(key))
+            {
+                return _measured.Value.size;
+            }
+            Vector2 result = Estimate(sourceText, width, size);
+            _measured = (key, result);
+            return result;
+        }
+
+        private readonly record struct MeasureKey(string Text, float Width, float Size, Vector4 Margin, bool Wrap, bool Rich,
+            FontStyles Style, float CharacterSpacing, float WordSpacing, float LineSpacing);
+
+        [NonSerialized] private (MeasureKey key, Vector2 size)? _measured;
+
+        private Vector2 Estimate(string sourceText, float width, float size)
+        {
             string parsed = Parse(sourceText);
             float horizontalMargins = margin.x + margin.z;
             float verticalMargins = margin.y + margin.w;
