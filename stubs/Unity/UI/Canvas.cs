@@ -18,11 +18,12 @@ namespace UnityEngine
     {
         private float _scaleFactor = 1f;
         private int _sortingOrder;
+        [NonSerialized] private int? _laidOut;
 
         // Layout is brought up to date at the end of every frame, as Unity does before it draws.
         static Canvas()
         {
-            Engine.EndOfFrame += ForceUpdateCanvases;
+            Engine.EndOfFrame += UpdateCanvases;
         }
 
         public static event Action willRenderCanvases;
@@ -81,14 +82,24 @@ namespace UnityEngine
         public int renderOrder => sortingOrder;
 
         // Rebuilds the layout of every active canvas, then tells listeners (as Unity does before it draws).
-        public static void ForceUpdateCanvases()
+        public static void ForceUpdateCanvases() => UpdateCanvases(true);
+
+        // At the end of a frame a canvas whose layout inputs did not change since its last rebuild is left as it is.
+        private static void UpdateCanvases() => UpdateCanvases(false);
+
+        private static void UpdateCanvases(bool force)
         {
             foreach (Canvas canvas in FindObjectsByType<Canvas>(FindObjectsSortMode.None))
             {
                 if (canvas.isRootCanvas && canvas.isActiveAndEnabled && canvas.transform is RectTransform rect)
                 {
                     canvas.DriveRootTransform();
+                    if (!force && canvas._laidOut == LayoutRebuilder.Signature(rect))
+                    {
+                        continue;
+                    }
                     LayoutRebuilder.ForceRebuildLayoutImmediate(rect);
+                    canvas._laidOut = LayoutRebuilder.Signature(rect);
                 }
             }
             willRenderCanvases?.Invoke();

@@ -145,6 +145,15 @@ namespace UnityEngine.UI
             return false;
         }
 
+        internal virtual void AddSignature(ref HashCode hash)
+        {
+            hash.Add(padding.left);
+            hash.Add(padding.right);
+            hash.Add(padding.top);
+            hash.Add(padding.bottom);
+            hash.Add(childAlignment);
+        }
+
         protected float GetTotalMinSize(int axis) => _totalMinSize[axis];
         protected float GetTotalPreferredSize(int axis) => _totalPreferredSize[axis];
         protected float GetTotalFlexibleSize(int axis) => _totalFlexibleSize[axis];
@@ -197,6 +206,17 @@ namespace UnityEngine.UI
         public bool childScaleWidth { get; set; }
         public bool childScaleHeight { get; set; }
         public bool reverseArrangement { get; set; }
+
+        internal override void AddSignature(ref HashCode hash)
+        {
+            base.AddSignature(ref hash);
+            hash.Add(spacing);
+            hash.Add(childForceExpandWidth);
+            hash.Add(childForceExpandHeight);
+            hash.Add(childControlWidth);
+            hash.Add(childControlHeight);
+            hash.Add(reverseArrangement);
+        }
 
         protected void CalcAlongAxis(int axis, bool isVertical)
         {
@@ -406,6 +426,17 @@ namespace UnityEngine.UI
             SetLayoutInputForAxis(minSpace, minSpace, -1f, 1);
         }
 
+        internal override void AddSignature(ref HashCode hash)
+        {
+            base.AddSignature(ref hash);
+            hash.Add(startCorner);
+            hash.Add(startAxis);
+            hash.Add(cellSize);
+            hash.Add(spacing);
+            hash.Add(constraint);
+            hash.Add(constraintCount);
+        }
+
         public override void SetLayoutHorizontal() => SetCellsAlongAxis(0);
         public override void SetLayoutVertical() => SetCellsAlongAxis(1);
 
@@ -580,6 +611,92 @@ namespace UnityEngine.UI
         {
         }
 
+        // A hash of everything the layout of a canvas reads and writes: when it is unchanged, a rebuild would change nothing.
+        internal static int Signature(RectTransform root)
+        {
+            var hash = new HashCode();
+            hash.Add(Screen.width);
+            hash.Add(Screen.height);
+            bool outer = !RectTransform.s_inLayout;
+            RectTransform.s_layoutEpoch++;
+            RectTransform.s_inLayout = true;
+            try
+            {
+                AddSignature(root, ref hash);
+            }
+            finally
+            {
+                if (outer)
+                {
+                    RectTransform.s_inLayout = false;
+                }
+            }
+            return hash.ToHashCode();
+        }
+
+        private static void AddSignature(Transform node, ref HashCode hash)
+        {
+            GameObject go = node.gameObject;
+            hash.Add(go.GetInstanceID());
+            hash.Add(go.activeSelf);
+            hash.Add(node.childCount);
+            if (!go.activeSelf)
+            {
+                return;
+            }
+            (node as RectTransform)?.AddSignature(ref hash);
+            foreach (Component component in Live(node))
+            {
+                bool enabled = Enabled(component);
+                hash.Add(component.GetInstanceID());
+                hash.Add(enabled);
+                if (!enabled)
+                {
+                    continue;
+                }
+                switch (component)
+                {
+                    case LayoutGroup group:
+                        group.AddSignature(ref hash);
+                        break;
+                    case ContentSizeFitter fitter:
+                        hash.Add(fitter.horizontalFit);
+                        hash.Add(fitter.verticalFit);
+                        break;
+                    case TMPro.TMP_Text text:
+                        text.AddSignature(ref hash);
+                        break;
+                    case ScrollRect scroll:
+                        hash.Add(scroll.verticalScrollbarVisibility);
+                        hash.Add(scroll.horizontalScrollbarVisibility);
+                        hash.Add(scroll.verticalScrollbarSpacing);
+                        hash.Add(scroll.horizontalScrollbarSpacing);
+                        break;
+                    case Canvas canvas:
+                        hash.Add(canvas.scaleFactor);
+                        hash.Add(canvas.renderMode);
+                        break;
+                    case ILayoutElement element:
+                        hash.Add(element.minWidth);
+                        hash.Add(element.preferredWidth);
+                        hash.Add(element.flexibleWidth);
+                        hash.Add(element.minHeight);
+                        hash.Add(element.preferredHeight);
+                        hash.Add(element.flexibleHeight);
+                        hash.Add(element.layoutPriority);
+                        if (element is ILayoutIgnorer ignorer)
+                        {
+                            hash.Add(ignorer.ignoreLayout);
+                        }
+                        break;
+                }
+            }
+            for (int i = 0; i < node.childCount; i++)
+            {
+                AddSignature(node.GetChild(i), ref hash);
+            }
+        }
+
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
         {
             if (layoutRoot == null || !layoutRoot.gameObject.activeInHierarchy)
@@ -591,15 +708,10 @@ namespace UnityEngine.UI
             RectTransform.s_inLayout = true;
             try
             {
-                var sw = System.Diagnostics.Stopwatch.StartNew();
                 Calculate(layoutRoot, e => e.CalculateLayoutInputHorizontal());
-                T[0] += sw.Elapsed.TotalMilliseconds; sw.Restart();
                 Control(layoutRoot, c => c.SetLayoutHorizontal());
-                T[1] += sw.Elapsed.TotalMilliseconds; sw.Restart();
                 Calculate(layoutRoot, e => e.CalculateLayoutInputVertical());
-                T[2] += sw.Elapsed.TotalMilliseconds; sw.Restart();
                 Control(layoutRoot, c => c.SetLayoutVertical());
-                T[3] += sw.Elapsed.TotalMilliseconds; sw.Restart();
             }
             finally
             {
@@ -608,11 +720,8 @@ namespace UnityEngine.UI
                     RectTransform.s_inLayout = false;
                 }
             }
-            var sw2 = System.Diagnostics.Stopwatch.StartNew();
             AfterLayout(layoutRoot);
-            T[4] += sw2.Elapsed.TotalMilliseconds;
         }
-        public static double[] T = new double[5];
 
         // The live components of an object (no copy is made; callers only read it).
         internal static List<Component> Live(Transform node) => node.gameObject.ComponentList;

@@ -204,6 +204,16 @@ namespace UnityEngine
             }
         }
 
+        internal void AddSignature(ref HashCode hash)
+        {
+            hash.Add(_anchorMin);
+            hash.Add(_anchorMax);
+            hash.Add(_pivot);
+            hash.Add(_sizeDelta);
+            hash.Add(_anchoredPosition);
+            hash.Add(m_LocalPosition);
+        }
+
         // The pivot's place in the parent's rect space: the anchor reference point plus anchoredPosition.
         internal Vector3 RectLocalPosition()
         {

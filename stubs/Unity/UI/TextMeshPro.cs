@@ -253,13 +253,19 @@ namespace TMPro
             {
                 return;
             }
+            var key = new MeasureKey(_text, width, height, new Vector4(fontSizeMin, fontSizeMax), enableWordWrapping, richText,
+                fontStyle, characterSpacing, wordSpacing, lineSpacing);
+            if (_autoSized.HasValue && _autoSized.Value.key.Equals(key))
+            {
+                _fontSize = _autoSized.Value.size;
+                return;
+            }
             string parsed = Parse(_text);
             float low = Mathf.Min(fontSizeMin, fontSizeMax);
             float high = fontSizeMax;
             if (Fits(parsed, high, width, height))
             {
-                _fontSize = high;
-                return;
+                low = high;
             }
             for (int i = 0; i < 20 && high - low > 0.05f; i++)
             {
@@ -268,6 +274,26 @@ namespace TMPro
                 else high = middle;
             }
             _fontSize = low;
+            _autoSized = (key, low);
+        }
+
+        [NonSerialized] private (MeasureKey key, float size)? _autoSized;
+
+        // What the layout and the auto-size depend on (see LayoutRebuilder's signature).
+        internal void AddSignature(ref HashCode hash)
+        {
+            hash.Add(_text);
+            hash.Add(_fontSize);
+            hash.Add(enableAutoSizing);
+            hash.Add(fontSizeMin);
+            hash.Add(fontSizeMax);
+            hash.Add(_wrapping);
+            hash.Add(margin);
+            hash.Add(fontStyle);
+            hash.Add(richText);
+            hash.Add(characterSpacing);
+            hash.Add(wordSpacing);
+            hash.Add(lineSpacing);
         }
 
         private bool Fits(string parsed, float size, float width, float height)
