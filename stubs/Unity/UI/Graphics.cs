@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.UI graphics: Graphic, MaskableGraphic, Image, RawImage, RectMask2D, Mask
+// Stand-in for Unity's UnityEngine.UI graphics: Graphic, MaskableGraphic, Image, RawImage, RectMask2D
 // (the engine cannot be had here). They hold their values; nothing is drawn.
 using UnityEngine.EventSystems;
 
@@ -12,9 +12,6 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => _color; set => _color = value; }
         public virtual bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
-        public virtual Material material { get; set; }
-        public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform => transform as RectTransform;
 
@@ -35,15 +32,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
-
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
-
         // Whether a pointer at screen point sp hits this graphic: inside its rect, and no CanvasGroup above blocks raycasts.
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
@@ -55,9 +43,7 @@ namespace UnityEngine.UI
             {
                 return false;
             }
-            Rect r = rectTransform.rect;
-            r = Rect.MinMaxRect(r.xMin - raycastPadding.x, r.yMin - raycastPadding.y, r.xMax + raycastPadding.z, r.yMax + raycastPadding.w);
-            if (!r.Contains(local))
+            if (!rectTransform.rect.Contains(local))
             {
                 return false;
             }
@@ -104,53 +90,27 @@ namespace UnityEngine.UI
             Radial360,
         }
 
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
         public enum Origin360 { Bottom, Right, Top, Left }
 
         private float _fillAmount = 1f;
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
         public Type type { get; set; } = Type.Simple;
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get => _fillAmount; set => _fillAmount = Mathf.Clamp01(value); }
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public bool useSpriteMesh { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
-
-        private Sprite activeSprite => overrideSprite != null ? overrideSprite : sprite;
-
-        public override Texture mainTexture => activeSprite != null ? activeSprite.texture : null;
-
-        public bool hasBorder => activeSprite != null && activeSprite.border.sqrMagnitude > 0f;
 
         // Sprite pixels per canvas unit, as Unity works it out.
         public float pixelsPerUnit
         {
             get
             {
-                float spritePixelsPerUnit = activeSprite != null ? activeSprite.pixelsPerUnit : 100f;
+                float spritePixelsPerUnit = sprite != null ? sprite.pixelsPerUnit : 100f;
                 Canvas c = canvas;
-                float reference = c != null ? c.referencePixelsPerUnit : 100f;
-                return spritePixelsPerUnit / reference * pixelsPerUnitMultiplier;
+                return spritePixelsPerUnit / (c != null ? c.referencePixelsPerUnit : 100f);
             }
-        }
-
-        public override void SetNativeSize()
-        {
-            if (activeSprite == null || rectTransform == null)
-            {
-                return;
-            }
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = activeSprite.rect.size / pixelsPerUnit;
         }
 
         public virtual void CalculateLayoutInputHorizontal() { }
@@ -168,7 +128,7 @@ namespace UnityEngine.UI
 
         private float PreferredSize(int axis)
         {
-            Sprite s = activeSprite;
+            Sprite s = sprite;
             if (s == null)
             {
                 return 0f;
@@ -186,35 +146,10 @@ namespace UnityEngine.UI
     {
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-
-        public override Texture mainTexture => texture;
-
-        public override void SetNativeSize()
-        {
-            if (texture == null || rectTransform == null)
-            {
-                return;
-            }
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height);
-        }
     }
 
-    // Clips its children to its rect (nothing is drawn here, so it only keeps its settings).
+    // Clips its children to its rect: nothing is drawn, but pointer events outside it do not reach them.
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
-
-        public RectTransform rectTransform => transform as RectTransform;
-        public Rect canvasRect => rectTransform != null ? rectTransform.rect : default;
-    }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-
-        public RectTransform rectTransform => transform as RectTransform;
-        public Graphic graphic => GetComponent<Graphic>();
     }
 }
