@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine.Canvas, CanvasGroup, RenderMode, and UnityEngine.UI's CanvasScaler and GraphicRaycaster
-// (the engine cannot be had here). Nothing is drawn; a canvas keeps its settings and its layout is rebuilt at the end of each frame.
+// (the engine cannot be had here). Nothing is drawn; a canvas keeps its settings, and at the end of each frame its layout is
+// rebuilt if anything it depends on changed.
 using System;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -26,15 +27,8 @@ namespace UnityEngine
             Engine.EndOfFrame += UpdateCanvases;
         }
 
-        public static event Action willRenderCanvases;
-
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
         public bool overrideSorting { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public float referencePixelsPerUnit { get; set; } = 100f;
 
         public int sortingOrder
@@ -77,11 +71,7 @@ namespace UnityEngine
             set => _scaleFactor = value;
         }
 
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-
-        public int renderOrder => sortingOrder;
-
-        // Rebuilds the layout of every active canvas, then tells listeners (as Unity does before it draws).
+        // Rebuilds the layout of every active canvas.
         public static void ForceUpdateCanvases() => UpdateCanvases(true);
 
         // At the end of a frame a canvas whose layout inputs did not change since its last rebuild is left as it is.
@@ -102,7 +92,6 @@ namespace UnityEngine
                     canvas._laidOut = LayoutRebuilder.Signature(rect);
                 }
             }
-            willRenderCanvases?.Invoke();
         }
 
         // A screen-space root canvas sits on the screen: its centre at the screen's centre, scaled by its scale factor.
@@ -145,8 +134,6 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
     }
 }
 
@@ -169,15 +156,6 @@ namespace UnityEngine.UI
             Shrink = 2,
         }
 
-        public enum Unit
-        {
-            Centimeters,
-            Millimeters,
-            Inches,
-            Points,
-            Picas,
-        }
-
         private float _matchWidthOrHeight;
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
@@ -186,10 +164,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight { get => _matchWidthOrHeight; set => _matchWidthOrHeight = Mathf.Clamp01(value); }
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         // The factor Unity's scaler would give the canvas for the current screen size.
         internal float ComputeScaleFactor()
@@ -217,38 +191,17 @@ namespace UnityEngine.UI
                     }
                 }
                 case ScaleMode.ConstantPhysicalSize:
-                {
-                    // No screen DPI is known here, so the fallback applies.
-                    float dpi = fallbackScreenDPI;
-                    float unitsPerInch = physicalUnit switch
-                    {
-                        Unit.Centimeters => 2.54f,
-                        Unit.Millimeters => 25.4f,
-                        Unit.Inches => 1f,
-                        Unit.Points => 72f,
-                        _ => 6f,
-                    };
-                    return dpi / unitsPerInch;
-                }
+                    // Sizes in points: 72 to the inch.
+                    return Screen.dpi / 72f;
                 default:
                     return scaleFactor;
             }
         }
     }
 
-    // Lets pointer events reach this canvas's graphics (see EventSystem); it holds its settings only.
+    // Lets pointer events reach this canvas's graphics (see EventSystemPointer.cs).
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects
-        {
-            None = 0,
-            TwoD = 1,
-            ThreeD = 2,
-            All = 3,
-        }
-
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; } = BlockingObjects.None;
     }
 }

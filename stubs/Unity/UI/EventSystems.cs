@@ -16,7 +16,6 @@ namespace UnityEngine.EventSystems
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
@@ -40,17 +39,8 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData : AbstractEventData
     {
-        private readonly EventSystem _eventSystem;
-
         public BaseEventData(EventSystem eventSystem)
         {
-            _eventSystem = eventSystem;
-        }
-
-        public GameObject selectedObject
-        {
-            get => _eventSystem != null ? _eventSystem.currentSelectedGameObject : null;
-            set => _eventSystem?.SetSelectedGameObject(value, this);
         }
     }
 
@@ -70,8 +60,6 @@ namespace UnityEngine.EventSystems
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
-        public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
@@ -79,12 +67,8 @@ namespace UnityEngine.EventSystems
         public float clickTime { get; set; }
         public int clickCount { get; set; }
         public bool eligibleForClick { get; set; }
-        public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
     }
 
     public partial class EventSystem : UIBehaviour
@@ -107,8 +91,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
         public bool alreadySelecting => _selecting;
 
@@ -160,7 +142,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<ISelectHandler> selectHandler => (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler => (h, d) => h.OnDeselect(d);
         public static EventFunction<ISubmitHandler> submitHandler => (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler => (h, d) => h.OnCancel(d);
 
         // Calls the handler on every active and enabled component of target that implements T; true if any did.
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor)

@@ -20,7 +20,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
-        public IReadOnlyList<string> bindingPaths => _bindings;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null)
@@ -44,10 +43,6 @@ namespace UnityEngine.InputSystem
         public bool WasPressedThisFrame() => Any(b => b.wasPressedThisFrame);
 
         public bool WasReleasedThisFrame() => Any(b => b.wasReleasedThisFrame);
-
-        public bool WasPerformedThisFrame() => WasPressedThisFrame();
-
-        public bool triggered => WasPerformedThisFrame();
 
         public TValue ReadValue<TValue>() where TValue : struct
         {

@@ -44,8 +44,6 @@ namespace UnityEngine.InputSystem.Controls
         // The frame the host last set this control in; a clock that went back (Engine.Reset) makes that state stale.
         private int _stamp;
 
-        public float pressPoint = 0.5f;
-
         public virtual bool isPressed => IsDownAt(Time.frameCount);
         public virtual bool wasPressedThisFrame => !Stale() && _downFrom <= _downUntil && Time.frameCount == _downFrom;
         public virtual bool wasReleasedThisFrame => !Stale() && _downFrom <= _downUntil && _downUntil != int.MaxValue
@@ -111,7 +109,6 @@ namespace UnityEngine.InputSystem.Controls
     public class KeyControl : ButtonControl
     {
         public Key keyCode { get; internal set; }
-        public int scanCode => (int)keyCode;
     }
 
     // Down while any key of its keyboard is down.

@@ -29,9 +29,6 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputDevice : InputControl
     {
-        public bool added { get; internal set; } = true;
-
-        internal abstract void ResetState();
     }
 
     public class Keyboard : InputDevice
@@ -77,14 +74,6 @@ namespace UnityEngine.InputSystem
         // Host side: the key stays down (or up) from the next frame on.
         public void Hold(Key key, bool down) => this[key].Hold(down);
 
-        internal override void ResetState()
-        {
-            foreach (KeyControl key in _keys)
-            {
-                key.Clear();
-            }
-        }
-
         public override object ReadValueAsObject() => null;
 
         // "LeftShift" -> "leftShift", "Digit1" -> "1", as the Input System names its key controls.
@@ -126,13 +115,6 @@ namespace UnityEngine.InputSystem
         public DeltaControl delta { get; } = new DeltaControl { name = "delta", displayName = "Delta" };
         public ButtonControl press { get; } = new ButtonControl { name = "press", displayName = "Press" };
 
-        internal override void ResetState()
-        {
-            position.Set(Vector2.zero);
-            delta.Clear();
-            press.Clear();
-        }
-
         public override object ReadValueAsObject() => null;
     }
 
@@ -143,8 +125,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; } = new ButtonControl { name = "leftButton", displayName = "Left Button" };
         public ButtonControl rightButton { get; } = new ButtonControl { name = "rightButton", displayName = "Right Button" };
         public ButtonControl middleButton { get; } = new ButtonControl { name = "middleButton", displayName = "Middle Button" };
-        public ButtonControl forwardButton { get; } = new ButtonControl { name = "forwardButton", displayName = "Forward" };
-        public ButtonControl backButton { get; } = new ButtonControl { name = "backButton", displayName = "Back" };
         public DeltaControl scroll { get; } = new DeltaControl { name = "scroll", displayName = "Scroll" };
 
         public Mouse()
@@ -153,7 +133,7 @@ namespace UnityEngine.InputSystem
             displayName = "Mouse";
             device = this;
             foreach (InputControl control in new InputControl[]
-                { position, delta, press, leftButton, rightButton, middleButton, forwardButton, backButton, scroll })
+                { position, delta, press, leftButton, rightButton, middleButton, scroll })
             {
                 control.device = this;
             }
@@ -194,20 +174,9 @@ namespace UnityEngine.InputSystem
             0 => leftButton,
             1 => rightButton,
             2 => middleButton,
-            3 => forwardButton,
-            4 => backButton,
             _ => throw new ArgumentOutOfRangeException(nameof(button)),
         };
 
-        internal override void ResetState()
-        {
-            base.ResetState();
-            foreach (ButtonControl button in new[] { leftButton, rightButton, middleButton, forwardButton, backButton })
-            {
-                button.Clear();
-            }
-            scroll.Clear();
-        }
     }
 
     public class Gamepad : InputDevice
@@ -221,12 +190,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonEast { get; } = new ButtonControl { name = "buttonEast", displayName = "B" };
         public ButtonControl buttonWest { get; } = new ButtonControl { name = "buttonWest", displayName = "X" };
         public ButtonControl buttonNorth { get; } = new ButtonControl { name = "buttonNorth", displayName = "Y" };
-        public ButtonControl leftShoulder { get; } = new ButtonControl { name = "leftShoulder", displayName = "Left Shoulder" };
-        public ButtonControl rightShoulder { get; } = new ButtonControl { name = "rightShoulder", displayName = "Right Shoulder" };
-        public ButtonControl leftTrigger { get; } = new ButtonControl { name = "leftTrigger", displayName = "Left Trigger" };
-        public ButtonControl rightTrigger { get; } = new ButtonControl { name = "rightTrigger", displayName = "Right Trigger" };
         public ButtonControl startButton { get; } = new ButtonControl { name = "start", displayName = "Start" };
-        public ButtonControl selectButton { get; } = new ButtonControl { name = "select", displayName = "Select" };
 
         public Gamepad()
         {
@@ -239,21 +203,10 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        internal IEnumerable<InputControl> Controls() => new InputControl[]
+        internal InputControl[] Controls() => new InputControl[]
         {
-            leftStick, rightStick, buttonSouth, buttonEast, buttonWest, buttonNorth,
-            leftShoulder, rightShoulder, leftTrigger, rightTrigger, startButton, selectButton,
+            leftStick, rightStick, buttonSouth, buttonEast, buttonWest, buttonNorth, startButton,
         };
-
-        internal override void ResetState()
-        {
-            leftStick.Set(Vector2.zero);
-            rightStick.Set(Vector2.zero);
-            foreach (InputControl control in Controls())
-            {
-                (control as ButtonControl)?.Clear();
-            }
-        }
 
         public override object ReadValueAsObject() => null;
     }
@@ -265,14 +218,6 @@ namespace UnityEngine.InputSystem
             var device = new T();
             MakeCurrent(device);
             return device;
-        }
-
-        public static void RemoveDevice(InputDevice device)
-        {
-            device.added = false;
-            if (Keyboard.current == device) Keyboard.current = null;
-            if (Mouse.current == device) Mouse.current = null;
-            if (Gamepad.current == device) Gamepad.current = null;
         }
 
         // Host side (tests): a fresh keyboard and mouse with nothing pressed, and no gamepad.
@@ -325,11 +270,11 @@ namespace UnityEngine.InputSystem
             {
                 Mouse mouse = Mouse.current;
                 return Find(control, mouse.position, mouse.delta, mouse.press, mouse.leftButton, mouse.rightButton,
-                    mouse.middleButton, mouse.forwardButton, mouse.backButton, mouse.scroll);
+                    mouse.middleButton, mouse.scroll);
             }
             if (deviceName.Equals("Gamepad", StringComparison.OrdinalIgnoreCase) && Gamepad.current != null)
             {
-                return Find(control, new List<InputControl>(Gamepad.current.Controls()).ToArray());
+                return Find(control, Gamepad.current.Controls());
             }
             return null;
         }

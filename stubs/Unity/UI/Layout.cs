@@ -1,7 +1,7 @@
 // Stand-in for Unity's UI layout system (the engine cannot be had here): TextAnchor, RectOffset, UnityEngine.UI's
 // ILayoutElement and friends, LayoutElement, the layout groups, ContentSizeFitter, LayoutUtility and LayoutRebuilder.
-// Layout is computed as Unity does it (sizes bottom-up, then placement top-down, width before height); it runs for every
-// canvas at the end of each frame, or at once through LayoutRebuilder.ForceRebuildLayoutImmediate.
+// Layout is computed as Unity does it (sizes bottom-up, then placement top-down, width before height); it runs for a canvas
+// at the end of a frame in which its inputs changed (Canvas.cs), or at once through LayoutRebuilder.ForceRebuildLayoutImmediate.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -43,9 +43,6 @@ namespace UnityEngine
             this.top = top;
             this.bottom = bottom;
         }
-
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - bottom, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + bottom, rect.width - horizontal, rect.height - vertical);
 
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
     }
@@ -203,9 +200,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
-        public bool reverseArrangement { get; set; }
 
         internal override void AddSignature(ref HashCode hash)
         {
@@ -215,7 +209,6 @@ namespace UnityEngine.UI
             hash.Add(childForceExpandHeight);
             hash.Add(childControlWidth);
             hash.Add(childControlHeight);
-            hash.Add(reverseArrangement);
         }
 
         protected void CalcAlongAxis(int axis, bool isVertical)
@@ -265,7 +258,7 @@ namespace UnityEngine.UI
                 float innerSize = size - (axis == 0 ? padding.horizontal : padding.vertical);
                 for (int i = 0; i < count; i++)
                 {
-                    RectTransform child = rectChildren[reverseArrangement ? count - 1 - i : i];
+                    RectTransform child = rectChildren[i];
                     GetChildSizes(child, axis, controlSize, forceExpand, out float min, out float preferred, out float flexible);
                     float requiredSpace = Mathf.Clamp(innerSize, min, flexible > 0f ? size : preferred);
                     float startOffset = GetStartOffset(axis, requiredSpace);
@@ -303,7 +296,7 @@ namespace UnityEngine.UI
             }
             for (int i = 0; i < count; i++)
             {
-                RectTransform child = rectChildren[reverseArrangement ? count - 1 - i : i];
+                RectTransform child = rectChildren[i];
                 GetChildSizes(child, axis, controlSize, forceExpand, out float min, out float preferred, out float flexible);
                 float childSize = Mathf.Lerp(min, preferred, minMaxLerp) + flexible * itemFlexibleMultiplier;
                 if (controlSize)
@@ -369,14 +362,10 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
 
         private int _constraintCount = 2;
 
-        public Corner startCorner { get; set; } = Corner.UpperLeft;
-        public Axis startAxis { get; set; } = Axis.Horizontal;
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
         public Vector2 spacing { get; set; } = Vector2.zero;
         public Constraint constraint { get; set; } = Constraint.Flexible;
@@ -429,8 +418,6 @@ namespace UnityEngine.UI
         internal override void AddSignature(ref HashCode hash)
         {
             base.AddSignature(ref hash);
-            hash.Add(startCorner);
-            hash.Add(startAxis);
             hash.Add(cellSize);
             hash.Add(spacing);
             hash.Add(constraint);
@@ -475,40 +462,18 @@ namespace UnityEngine.UI
                 cellCountY = cellSize.y + spacing.y <= 0f ? int.MaxValue
                     : Mathf.Max(1, Mathf.FloorToInt((height - padding.vertical + spacing.y + 0.001f) / (cellSize.y + spacing.y)));
             }
-            int cornerX = (int)startCorner % 2;
-            int cornerY = (int)startCorner / 2;
-            int cellsPerMainAxis, actualCellCountX, actualCellCountY;
-            if (startAxis == Axis.Horizontal)
-            {
-                cellsPerMainAxis = cellCountX;
-                actualCellCountX = Mathf.Clamp(cellCountX, 1, Mathf.Max(1, count));
-                actualCellCountY = Mathf.Clamp(cellCountY, 1, Mathf.Max(1, Mathf.CeilToInt(count / (float)cellsPerMainAxis)));
-            }
-            else
-            {
-                cellsPerMainAxis = cellCountY;
-                actualCellCountY = Mathf.Clamp(cellCountY, 1, Mathf.Max(1, count));
-                actualCellCountX = Mathf.Clamp(cellCountX, 1, Mathf.Max(1, Mathf.CeilToInt(count / (float)cellsPerMainAxis)));
-            }
+            // Filled row by row from the upper left corner.
+            int cellsPerMainAxis = cellCountX;
+            int actualCellCountX = Mathf.Clamp(cellCountX, 1, Mathf.Max(1, count));
+            int actualCellCountY = Mathf.Clamp(cellCountY, 1, Mathf.Max(1, Mathf.CeilToInt(count / (float)cellsPerMainAxis)));
             Vector2 requiredSpace = new Vector2(
                 actualCellCountX * cellSize.x + (actualCellCountX - 1) * spacing.x,
                 actualCellCountY * cellSize.y + (actualCellCountY - 1) * spacing.y);
             Vector2 startOffset = new Vector2(GetStartOffset(0, requiredSpace.x), GetStartOffset(1, requiredSpace.y));
             for (int i = 0; i < count; i++)
             {
-                int positionX, positionY;
-                if (startAxis == Axis.Horizontal)
-                {
-                    positionX = i % cellsPerMainAxis;
-                    positionY = i / cellsPerMainAxis;
-                }
-                else
-                {
-                    positionX = i / cellsPerMainAxis;
-                    positionY = i % cellsPerMainAxis;
-                }
-                if (cornerX == 1) positionX = actualCellCountX - 1 - positionX;
-                if (cornerY == 1) positionY = actualCellCountY - 1 - positionY;
+                int positionX = i % cellsPerMainAxis;
+                int positionY = i / cellsPerMainAxis;
                 SetChildAlongAxis(rectChildren[i], 0, startOffset.x + (cellSize.x + spacing.x) * positionX, cellSize.x);
                 SetChildAlongAxis(rectChildren[i], 1, startOffset.y + (cellSize.y + spacing.y) * positionY, cellSize.y);
             }
@@ -606,11 +571,6 @@ namespace UnityEngine.UI
 
     public static class LayoutRebuilder
     {
-        // Layout runs for every canvas at the end of each frame, so marking needs nothing more.
-        public static void MarkLayoutForRebuild(RectTransform rect)
-        {
-        }
-
         // A hash of everything the layout of a canvas reads and writes: when it is unchanged, a rebuild would change nothing.
         internal static int Signature(RectTransform root)
         {

@@ -29,7 +29,6 @@ namespace UnityEngine
         private Vector2 _pivot = new Vector2(0.5f, 0.5f);
         private float _z;
         // A new RectTransform is at rest in no parent; its first parent keeps its anchored position (SetParent(p, false)).
-        private bool _synced = true;
         private Vector3 _syncedLocal;
         private Transform _syncedParent;
 
@@ -49,22 +48,6 @@ namespace UnityEngine
             {
                 Refresh();
                 _anchoredPosition = value;
-                WriteLocal();
-            }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get
-            {
-                Refresh();
-                return new Vector3(_anchoredPosition.x, _anchoredPosition.y, _z);
-            }
-            set
-            {
-                Refresh();
-                _anchoredPosition = new Vector2(value.x, value.y);
-                _z = value.z;
                 WriteLocal();
             }
         }
@@ -137,12 +120,6 @@ namespace UnityEngine
         // Takes up a change made through the Transform since the last access.
         private void Refresh()
         {
-            if (!_synced)
-            {
-                _synced = true;
-                TakeLocal();
-                return;
-            }
             if (m_LocalPosition != _syncedLocal)
             {
                 TakeLocal();
@@ -276,10 +253,6 @@ namespace UnityEngine
             }
         }
 
-        public void ForceUpdateRectTransforms()
-        {
-        }
-
         internal Rect ParentRect() => parent is RectTransform p ? p.rect : default;
 
         private Vector2 AnchorReference()
@@ -356,12 +329,6 @@ namespace UnityEngine
         }
 
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
-            RectangleContainsScreenPoint(rect, screenPoint, null);
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
-            cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
+            ScreenPointToLocalPointInRectangle(rect, screenPoint, null, out Vector2 local) && rect.rect.Contains(local);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.UI controls: Selectable, ColorBlock, Navigation, Button, Scrollbar, ScrollRect
+// Stand-in for Unity's UnityEngine.UI controls: Selectable, ColorBlock, Button, Scrollbar, ScrollRect
 // (the engine cannot be had here). Their events fire when invoked or when pointer events reach them.
 using System;
 using UnityEngine.Events;
@@ -39,56 +39,10 @@ namespace UnityEngine.UI
         public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
     }
 
-    [Serializable]
-    public struct Navigation
+    public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler
     {
-        [Flags]
-        public enum Mode
-        {
-            None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4,
-        }
-
-        public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
-
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-    }
-
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler,
-        ISelectHandler, IDeselectHandler
-    {
-        public enum Transition
-        {
-            None,
-            ColorTint,
-            SpriteSwap,
-            Animation,
-        }
-
-        protected enum SelectionState
-        {
-            Normal,
-            Highlighted,
-            Pressed,
-            Selected,
-            Disabled,
-        }
-
         private bool _interactable = true;
-        private bool _pointerInside;
-        private bool _pointerDown;
-        private bool _hasSelection;
 
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
 
@@ -103,24 +57,6 @@ namespace UnityEngine.UI
                 {
                     EventSystem.current.SetSelectedGameObject(null);
                 }
-            }
-        }
-
-        public Image image
-        {
-            get => targetGraphic as Image;
-            set => targetGraphic = value;
-        }
-
-        protected SelectionState currentSelectionState
-        {
-            get
-            {
-                if (!IsInteractable()) return SelectionState.Disabled;
-                if (_pointerDown) return SelectionState.Pressed;
-                if (_hasSelection) return SelectionState.Selected;
-                if (_pointerInside) return SelectionState.Highlighted;
-                return SelectionState.Normal;
             }
         }
 
@@ -158,39 +94,17 @@ namespace UnityEngine.UI
             EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
+        // A press selects the control, as in Unity.
         public virtual void OnPointerDown(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left)
-            {
-                return;
-            }
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable() && EventSystem.current != null)
             {
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
             }
-            _pointerDown = true;
         }
 
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left)
-            {
-                _pointerDown = false;
-            }
-        }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) => _pointerInside = true;
-        public virtual void OnPointerExit(PointerEventData eventData) => _pointerInside = false;
-        public virtual void OnSelect(BaseEventData eventData) => _hasSelection = true;
-        public virtual void OnDeselect(BaseEventData eventData) => _hasSelection = false;
-
-        protected override void OnDisable()
-        {
-            _pointerDown = false;
-            _pointerInside = false;
-            _hasSelection = false;
-            base.OnDisable();
-        }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -241,22 +155,13 @@ namespace UnityEngine.UI
 
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; } = Direction.LeftToRight;
-        public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
 
         public float size { get => _size; set => _size = Mathf.Clamp01(value); }
 
         public float value
         {
-            get
-            {
-                float v = Mathf.Clamp01(_value);
-                if (numberOfSteps > 1)
-                {
-                    v = Mathf.Round(v * (numberOfSteps - 1)) / (numberOfSteps - 1);
-                }
-                return v;
-            }
+            get => _value;
             set => Set(value, true);
         }
 
@@ -325,11 +230,7 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public Vector2 velocity { get; set; }
         public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public float horizontalScrollbarSpacing { get; set; }
@@ -373,8 +274,6 @@ namespace UnityEngine.UI
         public float horizontalNormalizedPosition { get => GetNormalizedPosition(0); set => SetNormalizedPosition(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalizedPosition(1); set => SetNormalizedPosition(value, 1); }
 
-        public void StopMovement() => velocity = Vector2.zero;
-
         private void SetHorizontalNormalizedPosition(float value) => SetNormalizedPosition(value, 0);
         private void SetVerticalNormalizedPosition(float value) => SetNormalizedPosition(value, 1);
 
@@ -407,7 +306,6 @@ namespace UnityEngine.UI
                 Vector2 position = content.anchoredPosition;
                 position[axis] += move;
                 content.anchoredPosition = position;
-                velocity = Vector2.zero;
                 onValueChanged.Invoke(normalizedPosition);
             }
             UpdateScrollbars();

@@ -3,7 +3,6 @@
 // em per CJK or Hangul character, 1.2 em per line).
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Events;
@@ -102,7 +101,7 @@ namespace TMPro
             }
         }
 
-        public static float defaultFontSize => 36f;
+        internal static float defaultFontSize => 36f;
     }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -125,15 +124,7 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
         public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
-        public bool isRightToLeftText { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
-        public bool enableKerning { get; set; } = true;
-        public bool extraPadding { get; set; }
-        public bool parseCtrlCharacters { get; set; } = true;
 
         public float fontSize
         {
@@ -187,13 +178,8 @@ namespace TMPro
 
         public virtual float preferredWidth => GetPreferredValues().x;
         public virtual float preferredHeight => GetPreferredValues().y;
-        public float renderedWidth => Mathf.Min(preferredWidth, rectTransform != null ? rectTransform.rect.width : preferredWidth);
-        public float renderedHeight => Mathf.Min(preferredHeight, rectTransform != null ? rectTransform.rect.height : preferredHeight);
-        public bool isTextOverflowing => rectTransform != null && (preferredWidth > rectTransform.rect.width + 0.01f
-            || preferredHeight > rectTransform.rect.height + 0.01f);
 
         public void SetText(string sourceText) => text = sourceText;
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
         public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => UpdateAutoSize();
 
         // The text as shown: rich-text tags removed, <br> as a line break, case styles applied.
@@ -202,18 +188,14 @@ namespace TMPro
         public Vector2 GetPreferredValues() =>
             GetPreferredValues(_text, rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity);
 
-        public Vector2 GetPreferredValues(string sourceText) => GetPreferredValues(sourceText, float.PositiveInfinity);
-
         public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(_text, width);
-
-        public Vector2 GetPreferredValues(string sourceText, float width, float height) => GetPreferredValues(sourceText, width);
 
         // Width without wrapping; height with wrapping at the given width (less the margins) when wrapping is on.
         private Vector2 GetPreferredValues(string sourceText, float width)
         {
             float size = enableAutoSizing ? fontSizeMax : _fontSize;
             var key = new MeasureKey(sourceText, enableWordWrapping ? width : 0f, size, margin, enableWordWrapping, richText, fontStyle,
-                characterSpacing, wordSpacing, lineSpacing);
+                characterSpacing, lineSpacing);
             if (_measured.HasValue && _measured.Value.key.Equals(key))
             {
                 return _measured.Value.size;
@@ -224,7 +206,7 @@ namespace TMPro
         }
 
         private readonly record struct MeasureKey(string Text, float Width, float Size, Vector4 Margin, bool Wrap, bool Rich,
-            FontStyles Style, float CharacterSpacing, float WordSpacing, float LineSpacing);
+            FontStyles Style, float CharacterSpacing, float LineSpacing);
 
         [NonSerialized] private (MeasureKey key, Vector2 size)? _measured;
 
@@ -253,8 +235,9 @@ namespace TMPro
             {
                 return;
             }
+            // The same key, with the rect's height for the size and the size range for the margin.
             var key = new MeasureKey(_text, width, height, new Vector4(fontSizeMin, fontSizeMax), enableWordWrapping, richText,
-                fontStyle, characterSpacing, wordSpacing, lineSpacing);
+                fontStyle, characterSpacing, lineSpacing);
             if (_autoSized.HasValue && _autoSized.Value.key.Equals(key))
             {
                 _fontSize = _autoSized.Value.size;
@@ -292,7 +275,6 @@ namespace TMPro
             hash.Add(fontStyle);
             hash.Add(richText);
             hash.Add(characterSpacing);
-            hash.Add(wordSpacing);
             hash.Add(lineSpacing);
         }
 
@@ -316,10 +298,7 @@ namespace TMPro
                 result = Regex.Replace(result, @"<br\s*/?>", "\n", RegexOptions.IgnoreCase);
                 result = s_tag.Replace(result, "");
             }
-            if (parseCtrlCharacters)
-            {
-                result = result.Replace("\\n", "\n");
-            }
+            result = result.Replace("\\n", "\n");
             if ((fontStyle & FontStyles.UpperCase) != 0 || (fontStyle & FontStyles.SmallCaps) != 0)
             {
                 result = result.ToUpperInvariant();
@@ -418,7 +397,7 @@ namespace TMPro
             {
                 em *= 1.07f;
             }
-            return (em + characterSpacing * 0.01f) * size + (c == ' ' ? wordSpacing * 0.01f * size : 0f);
+            return (em + characterSpacing * 0.01f) * size;
         }
     }
 
@@ -443,14 +422,8 @@ namespace TMPro
             MultiLineNewline,
         }
 
-        public enum ContentType
-        {
-            Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom,
-        }
-
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class SelectionEvent : UnityEvent<string> { }
 
         private string _text = "";
         private TMP_Text _textComponent;
@@ -461,18 +434,11 @@ namespace TMPro
 
         public RectTransform textViewport { get; set; }
         public LineType lineType { get; set; } = LineType.SingleLine;
-        public ContentType contentType { get; set; } = ContentType.Standard;
-        public bool readOnly { get; set; }
-        public bool richText { get; set; } = true;
         public bool isFocused { get; private set; }
-        public int caretPosition { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
 
         public string text
         {
@@ -555,7 +521,6 @@ namespace TMPro
                 return;
             }
             _text = value;
-            caretPosition = Mathf.Min(caretPosition, _text.Length);
             UpdateLabel();
             if (sendCallback)
             {
@@ -567,9 +532,7 @@ namespace TMPro
         {
             if (_textComponent != null)
             {
-                _textComponent.text = contentType == ContentType.Password || contentType == ContentType.Pin
-                    ? new string('*', _text.Length)
-                    : _text;
+                _textComponent.text = _text;
             }
             if (_placeholder != null)
             {
@@ -584,7 +547,6 @@ namespace TMPro
                 return;
             }
             isFocused = true;
-            caretPosition = _text.Length;
         }
 
         public void DeactivateInputField(bool clearSelection = false)
@@ -597,19 +559,9 @@ namespace TMPro
             onEndEdit.Invoke(_text);
         }
 
-        public override void OnSelect(BaseEventData eventData)
-        {
-            base.OnSelect(eventData);
-            onSelect.Invoke(_text);
-            ActivateInputField();
-        }
+        public override void OnSelect(BaseEventData eventData) => ActivateInputField();
 
-        public override void OnDeselect(BaseEventData eventData)
-        {
-            DeactivateInputField();
-            base.OnDeselect(eventData);
-            onDeselect.Invoke(_text);
-        }
+        public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
@@ -640,7 +592,7 @@ namespace TMPro
         // Host side: types the characters into the focused field as a user would ('\b' deletes, '\n' submits).
         public void ProcessTyping(string characters)
         {
-            if (!isFocused || readOnly || characters == null)
+            if (!isFocused || characters == null)
             {
                 return;
             }
