@@ -133,10 +133,7 @@ public class ModelTests : IDisposable
         w.Write(22050 * channels * bits / 8); w.Write((short)(channels * bits / 8)); w.Write(bits);
         w.Write("LIST"u8); w.Write(3); w.Write(new byte[4]);
         w.Write("data"u8); w.Write(size);
-        foreach (short s in samples)
-        {
-            if (bits == 16) w.Write(s); else w.Write(s / 32768f);
-        }
+        foreach (short s in samples) if (bits == 16) w.Write(s); else w.Write(s / 32768f);
         return stream.ToArray();
     }
 
