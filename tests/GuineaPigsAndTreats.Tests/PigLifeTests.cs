@@ -1,0 +1,160 @@
+using System;
+using System.Reflection;
+using GuineaPigsAndTreats.Pigs;
+using GuineaPigsAndTreats.UI;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace GuineaPigsAndTreats.Tests;
+
+[Collection("Host")]
+public class PigLifeTests
+{
+    public PigLifeTests() => Host.Clean();
+
+    private static Character Me => Host.Me;
+
+    private static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+
+    private static bool Until(Func<bool> condition, float seconds, float dt = 0.05f)
+    {
+        for (float t = 0f; t < seconds && !condition(); t += dt) Engine.Frame(dt);
+        return condition();
+    }
+
+    // Walks the character in a straight line, facing where it goes.
+    private static void Walk(Vector3 to, float speed, Action eachFrame = null)
+    {
+        Me.transform.rotation = Quaternion.LookRotation(to - Me.transform.position);
+        while (Flat(Me.transform.position, to) > 0.01f)
+        {
+            Me.transform.position = Vector3.MoveTowards(Me.transform.position, to, speed / 60f);
+            Engine.Frame();
+            eachFrame?.Invoke();
+        }
+    }
+
+    [Fact]
+    public void ACalledPigFollowsRunsWhenFarAndCatchesUpFromBehindOutOfSight()
+    {
+        UnityEngine.Random.InitState(11);
+        GuineaPig pig = Host.Call(Host.Gerda);
+        Walk(new Vector3(0f, 0f, -10f), 1.5f);
+        Assert.True(Until(() => Flat(pig.transform.position, Me.transform.position) < 3.2f, 10f));
+
+        bool ran = false;
+        Walk(new Vector3(0f, 0f, -30f), 6f, () => ran |= pig.State == PigState.Run);
+        Assert.True(ran);
+        Assert.True(Until(() => Flat(pig.transform.position, Me.transform.position) < 3.2f, 15f));
+
+        Vector3 before = pig.transform.position;
+        Me.transform.position = new Vector3(0f, 0f, -70f);
+        Host.Frames(3);
+        Vector3 offset = pig.transform.position - Me.transform.position;
+        Assert.InRange(Flat(pig.transform.position, Me.transform.position), 1.5f, 7f);
+        Assert.True(Vector3.Dot(offset, Me.transform.forward) < -1f, "behind the owner");
+        Assert.True(Flat(before, pig.transform.position) > 30f);
+    }
+
+    [Fact]
+    public void APigLiesDownAndSleepsWhileItsOwnerRestsAndRestsByALitCampfire()
+    {
+        UnityEngine.Random.InitState(5);
+        GuineaPig pig = Host.Call(Host.Frida);
+        Assert.True(Until(() => pig.IsLying, 40f));
+        Assert.True(Until(() => pig.IsAsleep, 60f));
+
+        Campfire fire = Campfire.Create(Me.transform.position + new Vector3(2.5f, 0f, 1f));
+        try
+        {
+            Assert.True(Until(() => Flat(pig.transform.position, fire.transform.position) < 1.5f && pig.IsLying, 30f));
+            fire.Extinguish();
+            Me.transform.position = new Vector3(0f, 0f, 8f);
+            Assert.True(Until(() => Flat(pig.transform.position, fire.transform.position) > 3f, 20f));
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(fire.gameObject);
+        }
+    }
+
+    // Opens the wheel on the command key, points at a wedge (0 at the top, clockwise) and releases the key.
+    private static void Order(int wedge)
+    {
+        Keyboard.current.Hold(Key.H, true);
+        Host.Frames(1);
+        Assert.True(CommandWheel.IsActive);
+        float angle = wedge * 360f / 7f * Mathf.Deg2Rad;
+        Mouse.current.SetPosition(Mouse.current.position.ReadValue() + new Vector2(Mathf.Sin(angle), Mathf.Cos(angle)) * 250f);
+        Host.Frames(1);
+        Keyboard.current.Hold(Key.H, false);
+        Host.Frames(1);
+        Assert.False(CommandWheel.IsActive);
+    }
+
+    [Fact]
+    public void TheCommandWheelOpensOnTheCommandKeyAndItsOrdersReachThePig()
+    {
+        GuineaPig pig = Host.Call(Host.Gerda);
+        Host.Seconds(1f);
+        Order(1); // Lie
+        Assert.Equal(PigState.Lying, pig.State);
+
+        Vector3 away = Me.transform.position - pig.transform.position;
+        Me.transform.rotation = Quaternion.LookRotation(new Vector3(away.x, 0f, away.z));
+        Order(0); // Come: to the spot in front of the owner
+        Assert.True(Until(() => Vector3.Dot(pig.transform.position - Me.transform.position, Me.transform.forward) > 0.8f
+                               && Flat(pig.transform.position, Me.transform.position) < 1.5f, 10f));
+
+        Order(3); // Into the basket
+        Assert.True(Until(() => pig.State == PigState.InBackpack, 5f));
+        Assert.True(Host.Said(Lang.ForPig(Host.Gerda, "msg.basket_held")));
+        Host.Seconds(5f);
+        Assert.Equal(PigState.InBackpack, pig.State);
+        Order(3); // Out of the basket
+        Assert.True(Until(() => pig.State != PigState.InBackpack, 1f));
+    }
+
+    // Starts a scene as PigSocial.Tick does: s_scene = new Argument(a, b) / new Snuggle(a, b).
+    private static void StartScene(string scene, params object[] args)
+    {
+        Type type = typeof(PigSocial).GetNestedType(scene, BindingFlags.NonPublic);
+        object instance = Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.Instance, null, args, null);
+        typeof(PigSocial).GetField("s_scene", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, instance);
+    }
+
+    [Fact]
+    public void ASnuggleAndAQuarrelBetweenTwoFreePigsRunToTheirEnd()
+    {
+        UnityEngine.Random.InitState(7);
+        GuineaPig frida = Host.Call(Host.Frida), gerda = Host.Call(Host.Gerda);
+        Assert.True(Until(() => frida.IsFreeForSocial && gerda.IsFreeForSocial, 10f));
+        frida.Command(PigCommand.Sleep);
+        StartScene("Snuggle", frida, gerda);
+        Assert.True(gerda.InSocial);
+        Assert.True(Until(() => !gerda.InSocial, 15f));
+        Assert.True(gerda.IsLying);
+        Assert.True(Host.Said("Gerda snuggled up to a sleeping Frida."));
+
+        frida.Command(PigCommand.Come);
+        gerda.Command(PigCommand.Come);
+        Assert.True(Until(() => frida.IsFreeForSocial && gerda.IsFreeForSocial, 15f));
+        StartScene("Argument", frida, gerda, false);
+        Assert.True(frida.InSocial && gerda.InSocial);
+        Assert.True(Until(() => !frida.InSocial && !gerda.InSocial, 30f));
+        Assert.True(Host.Said("Frida showed Gerda who is still the boss.") || Host.Said("Gerda stood up to Frida and is the new boss!"));
+    }
+
+    [Fact]
+    public void WhenOnePigOfAQuarrelIsSentHomeTheOtherLeavesTheScene()
+    {
+        GuineaPig frida = Host.Call(Host.Frida), gerda = Host.Call(Host.Gerda);
+        StartScene("Argument", frida, gerda, true);
+        Host.Frames(10);
+        PigSummoner.Instance.SetWanted(Host.Gerda, false);
+        Host.Frames(3);
+        Assert.False(frida.InSocial);
+        Assert.True(Until(() => frida.IsFreeForSocial, 5f));
+    }
+}
