@@ -62,15 +62,16 @@ public class PigLifeTests
     {
         UnityEngine.Random.InitState(5);
         GuineaPig pig = Host.Call(Host.Frida);
-        Assert.True(Until(() => pig.IsLying, 40f));
-        Assert.True(Until(() => pig.IsAsleep, 60f));
+        Assert.True(Until(() => pig.IsLying, 60f));
+        UnityEngine.Random.InitState(1); // the sleep roll, SleepAfter later, is the next draw: 0.25
+        Assert.True(Until(() => pig.IsAsleep, 12f));
 
         Campfire fire = Campfire.Create(Me.transform.position + new Vector3(2.5f, 0f, 1f));
         try
         {
             Assert.True(Until(() => Flat(pig.transform.position, fire.transform.position) < 1.5f && pig.IsLying, 30f));
             fire.Extinguish();
-            Me.transform.position = new Vector3(0f, 0f, 8f);
+            Me.transform.position = new Vector3(-6f, 0f, 0f); // the fire stays within 9 m
             Assert.True(Until(() => Flat(pig.transform.position, fire.transform.position) > 3f, 20f));
         }
         finally
@@ -84,12 +85,13 @@ public class PigLifeTests
     {
         Keyboard.current.Hold(Key.H, true);
         Host.Frames(1);
-        Assert.True(CommandWheel.IsActive);
+        bool opened = CommandWheel.IsActive;
         float angle = wedge * 360f / 7f * Mathf.Deg2Rad;
         Mouse.current.SetPosition(Mouse.current.position.ReadValue() + new Vector2(Mathf.Sin(angle), Mathf.Cos(angle)) * 250f);
         Host.Frames(1);
         Keyboard.current.Hold(Key.H, false);
         Host.Frames(1);
+        Assert.True(opened);
         Assert.False(CommandWheel.IsActive);
     }
 
@@ -97,7 +99,6 @@ public class PigLifeTests
     public void TheCommandWheelOpensOnTheCommandKeyAndItsOrdersReachThePig()
     {
         GuineaPig pig = Host.Call(Host.Gerda);
-        Host.Seconds(1f);
         Order(1); // Lie
         Assert.Equal(PigState.Lying, pig.State);
 

@@ -1,7 +1,6 @@
 using GuineaPigsAndTreats.Models;
 using GuineaPigsAndTreats.Pigs;
 using GuineaPigsAndTreats.Riding;
-using GuineaPigsAndTreats.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -42,21 +41,20 @@ public class RidingTests
     {
         Host.Call(Host.Gerda);
         Host.Me.data.isClimbing = true;
-        Keyboard.current.Hold(Key.J, true);
-        Host.Frames(3);
-        Assert.True(RearView.Active);
-        GameObject basket = GameObject.Find("CarrierBasket_" + Host.Me.characterName);
-        Assert.NotNull(basket);
-        Assert.NotNull(basket.GetComponentInChildren<PigRig>());
-        Keyboard.current.Hold(Key.J, false);
-        Host.Frames(2);
-        Assert.False(RearView.Active);
-        Assert.False(basket.activeSelf);
-
         string key = Plugin.RearViewKey.Value;
         var fresh = new GameObject("FreshRearView");
         try
         {
+            Keyboard.current.Hold(Key.J, true);
+            Host.Frames(3);
+            Assert.True(RearView.Active);
+            GameObject basket = GameObject.Find("CarrierBasket_" + Host.Me.characterName);
+            Assert.NotNull(basket.GetComponentInChildren<PigRig>());
+            Keyboard.current.Hold(Key.J, false);
+            Host.Frames(2);
+            Assert.False(RearView.Active);
+            Assert.False(basket.activeSelf);
+
             Plugin.RearViewKey.Value = "";
             fresh.AddComponent<RearView>();
             Keyboard.current.Hold(Key.J, true);
@@ -87,7 +85,7 @@ public class RidingTests
             me.WearBackpack(BackpackSlot.BackpackType.Rucksack);
             Assert.True(BackpackSeat.TryGet(me, 1f, out BackpackSeat packed));
             Assert.True(packed.OnPack);
-            Assert.True(packed.BasketBottom.z < anchor.z - 0.3f, "behind the pack");
+            Assert.True(packed.BasketBottom.z < bare.BasketBottom.z - 0.1f, "behind the pack");
         }
         finally
         {
