@@ -65,27 +65,7 @@ namespace UnityEngine
         public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        public bool isIdentity => this == identity;
-
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
 
         public Vector3 MultiplyPoint(Vector3 point)
         {
@@ -106,24 +86,6 @@ namespace UnityEngine
             m00 * vector.x + m01 * vector.y + m02 * vector.z,
             m10 * vector.x + m11 * vector.y + m12 * vector.z,
             m20 * vector.x + m21 * vector.y + m22 * vector.z);
-
-        public static Matrix4x4 Translate(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = vector.x;
-            m.m13 = vector.y;
-            m.m23 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = vector.x;
-            m.m11 = vector.y;
-            m.m22 = vector.z;
-            return m;
-        }
 
         public static Matrix4x4 Rotate(Quaternion q)
         {
@@ -150,10 +112,8 @@ namespace UnityEngine
             return m;
         }
 
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
         public Vector3 lossyScale => new Vector3(
-            new Vector3(m00, m10, m20).magnitude * (determinant < 0f ? -1f : 1f),
+            new Vector3(m00, m10, m20).magnitude * (Vector3.Dot(Vector3.Cross(new Vector3(m00, m10, m20), new Vector3(m01, m11, m21)), new Vector3(m02, m12, m22)) < 0f ? -1f : 1f),
             new Vector3(m01, m11, m21).magnitude,
             new Vector3(m02, m12, m22).magnitude);
 
@@ -166,55 +126,6 @@ namespace UnityEngine
                 if (f.sqrMagnitude < 1e-12f || u.sqrMagnitude < 1e-12f) return Quaternion.identity;
                 return Quaternion.LookRotation(f, u);
             }
-        }
-
-        public bool ValidTRS() => Math.Abs(determinant) > 1e-12f && m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f;
-
-        // Camera matrices (OpenGL-style clip space, view space looks down -z as in Unity).
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            Matrix4x4 m = zero;
-            m.m00 = f / aspect;
-            m.m11 = f;
-            m.m22 = (zFar + zNear) / (zNear - zFar);
-            m.m23 = 2f * zFar * zNear / (zNear - zFar);
-            m.m32 = -1f;
-            return m;
-        }
-
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = 2f / (right - left);
-            m.m11 = 2f / (top - bottom);
-            m.m22 = -2f / (zFar - zNear);
-            m.m03 = -(right + left) / (right - left);
-            m.m13 = -(top + bottom) / (top - bottom);
-            m.m23 = -(zFar + zNear) / (zFar - zNear);
-            return m;
-        }
-
-        // Object-to-world matrix at "from" whose +z points at "to".
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
-
-        public float determinant => Determinant(this);
-
-        public static float Determinant(Matrix4x4 m)
-        {
-            float s0 = m.m00 * m.m11 - m.m10 * m.m01;
-            float s1 = m.m00 * m.m12 - m.m10 * m.m02;
-            float s2 = m.m00 * m.m13 - m.m10 * m.m03;
-            float s3 = m.m01 * m.m12 - m.m11 * m.m02;
-            float s4 = m.m01 * m.m13 - m.m11 * m.m03;
-            float s5 = m.m02 * m.m13 - m.m12 * m.m03;
-            float c5 = m.m22 * m.m33 - m.m32 * m.m23;
-            float c4 = m.m21 * m.m33 - m.m31 * m.m23;
-            float c3 = m.m21 * m.m32 - m.m31 * m.m22;
-            float c2 = m.m20 * m.m33 - m.m30 * m.m23;
-            float c1 = m.m20 * m.m32 - m.m30 * m.m22;
-            float c0 = m.m20 * m.m31 - m.m30 * m.m21;
-            return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
         }
 
         public Matrix4x4 inverse => Inverse(this);
@@ -253,21 +164,6 @@ namespace UnityEngine
             r.m31 = (m.m00 * c3 - m.m01 * c1 + m.m02 * c0) * inv;
             r.m32 = (-m.m30 * s3 + m.m31 * s1 - m.m32 * s0) * inv;
             r.m33 = (m.m20 * s3 - m.m21 * s1 + m.m22 * s0) * inv;
-            return r;
-        }
-
-        public Matrix4x4 transpose => Transpose(this);
-
-        public static Matrix4x4 Transpose(Matrix4x4 m)
-        {
-            Matrix4x4 r = m;
-            for (int row = 0; row < 4; row++)
-            {
-                for (int col = 0; col < 4; col++)
-                {
-                    r[row, col] = m[col, row];
-                }
-            }
             return r;
         }
 
