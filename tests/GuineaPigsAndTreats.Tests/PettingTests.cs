@@ -50,13 +50,8 @@ public class PettingTests
     [Fact]
     public void StrokingABiterHardAgainstTheFurWarnsThenNipsAndEndsThePetting()
     {
-        var heard = Listen(out var stop);
-        float trust = PigSummoner.TrustOf(Host.Gerda);
-        try
+        PetShyGerda((pig, heard) =>
         {
-            PigSummoner.RememberTrust(Host.Gerda, 0f);
-            var pig = Host.Call(Host.Gerda);
-            Interaction.instance.InteractWith(pig.gameObject);
             string warning = Lang.ForPig(Host.Gerda, "petting.warning");
             Stroke(pig, 180f, 1f, 3f, 1f / 60f, () => Host.Said(warning));
             // The warning gives 1.8 s to stop before the nip.
@@ -67,24 +62,14 @@ public class PettingTests
             Assert.False(pig.IsBeingPetted);
             Assert.Equal(PigHappening.Nipped, heard[^1]);
             Assert.DoesNotContain(PigHappening.HadEnough, heard);
-        }
-        finally
-        {
-            stop();
-            PigSummoner.RememberTrust(Host.Gerda, trust);
-        }
+        });
     }
 
     [Fact]
     public void PettingPastItsPatienceEndsWithHadEnough()
     {
-        var heard = Listen(out var stop);
-        float trust = PigSummoner.TrustOf(Host.Gerda);
-        try
+        PetShyGerda((pig, heard) =>
         {
-            PigSummoner.RememberTrust(Host.Gerda, 0f);
-            var pig = Host.Call(Host.Gerda);
-            Interaction.instance.InteractWith(pig.gameObject);
             // Sideways rubbing is neither good nor bad; only the patience (30 s) runs out.
             Stroke(pig, 90f, 0.2f, 30f, 0.25f);
             Assert.True(PettingWindow.IsActive);
@@ -94,12 +79,7 @@ public class PettingTests
             Assert.False(pig.IsBeingPetted);
             Assert.Equal(PigHappening.HadEnough, heard[^1]);
             Assert.DoesNotContain(PigHappening.Nipped, heard);
-        }
-        finally
-        {
-            stop();
-            PigSummoner.RememberTrust(Host.Gerda, trust);
-        }
+        });
     }
 
     [Fact]
@@ -163,12 +143,8 @@ public class PettingTests
     [Fact]
     public void ASlowReturnAgainstTheFurIsForgivenButStrokingTooFastIrritatesABiter()
     {
-        float trust = PigSummoner.TrustOf(Host.Gerda);
-        try
+        PetShyGerda((pig, _) =>
         {
-            PigSummoner.RememberTrust(Host.Gerda, 0f);
-            var pig = Host.Call(Host.Gerda);
-            Interaction.instance.InteractWith(pig.gameObject);
             for (int i = 0; i < 4; i++)
             {
                 Stroke(pig, 0f, 0.35f, 1f);
@@ -181,11 +157,7 @@ public class PettingTests
             Stroke(pig, 0f, 2f, 3f, 1f / 60f, () => Host.Said(warning));
             Assert.True(Host.Said(warning));
             Assert.True(PettingWindow.IsActive);
-        }
-        finally
-        {
-            PigSummoner.RememberTrust(Host.Gerda, trust);
-        }
+        });
     }
 
     // Holds the left button and moves the mouse at `speed` screen heights per second, `angle` degrees off head-to-tail.
@@ -207,6 +179,25 @@ public class PettingTests
         finally
         {
             mouse.Hold(0, false);
+        }
+    }
+
+    // Gerda at trust 0 (a biter), called and being petted, with PigsApi's happenings heard; trust is restored after.
+    private static void PetShyGerda(Action<GuineaPig, List<PigHappening>> body)
+    {
+        var heard = Listen(out var stop);
+        float trust = PigSummoner.TrustOf(Host.Gerda);
+        try
+        {
+            PigSummoner.RememberTrust(Host.Gerda, 0f);
+            var pig = Host.Call(Host.Gerda);
+            Interaction.instance.InteractWith(pig.gameObject);
+            body(pig, heard);
+        }
+        finally
+        {
+            stop();
+            PigSummoner.RememberTrust(Host.Gerda, trust);
         }
     }
 
