@@ -57,6 +57,8 @@ internal static class PigNetwork
         if (!PhotonNetwork.InRoom || PhotonNetwork.LocalPlayer == null) return;
         // Set once per room. The check stops Update from resending the property every frame.
         if (PhotonNetwork.LocalPlayer.CustomProperties.ContainsKey(ModPropertyKey)) return;
+        // A new room numbers its players afresh, so the earlier room's sightings don't count.
+        s_firstSeen.Clear();
 
         PhotonNetwork.LocalPlayer.SetCustomProperties(
             new ExitGames.Client.Photon.Hashtable { { ModPropertyKey, Plugin.Version } });

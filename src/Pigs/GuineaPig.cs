@@ -861,6 +861,8 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 		}
 
 		_ownerLastSeen = owner.Center;
+		// The owner lives again, so the infinite rest of WaitForOwner ends.
+		if (float.IsPositiveInfinity(_activityUntil)) _activityUntil = Time.time;
 
 		if (State == PigState.InBackpack)
 		{
@@ -1030,7 +1032,8 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 			return;
 		}
 
-		// An infinite Rest keeps ChooseActivity from ever timing it out while the owner is dead.
+		// An infinite Rest keeps ChooseActivity from ever timing it out while the owner is dead;
+		// SimulateAsOwner ends it once the owner lives.
 		if (_activity != PigActivity.Rest) StartActivity(PigActivity.Rest, float.PositiveInfinity);
 		if (State is PigState.Walk or PigState.Run) State = PigState.Idle;
 
@@ -1632,11 +1635,13 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 	{
 		if (_campfire != null)
 		{
-			// The pig drops the fire once it goes out or the owner moves more than 9 m from it.
+			// The pig drops the fire once it goes out or the owner moves more than 9 m from it,
+			// and the fire's rest ends with it.
 			bool near = (owner.Center - _campfire.transform.position).sqrMagnitude < 81f;
 			if (!_campfire.Lit || !near)
 			{
 				_campfire = null;
+				if (_activity == PigActivity.Rest) _activityUntil = Time.time;
 				return false;
 			}
 		}
@@ -1665,7 +1670,7 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 		}
 		else if (_activity != PigActivity.Rest)
 		{
-			// At the spot it rests indefinitely, leaving only through the checks above.
+			// At the spot it rests indefinitely, until the checks above drop the fire.
 			StartActivity(PigActivity.Rest, 9999f);
 		}
 		return true;
@@ -2210,6 +2215,7 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 		if (eats)
 		{
 			bool favourite = verdict == FoodVerdict.Favourite;
+			float trust = _trust;
 			bool isJar = item.TryGetComponent(out PeaJarParts itemJar);
 			// The jar scene plays only for a favourite food from a jar with more than one use left
 			// before this use is consumed. Otherwise the pig just eats.
@@ -2228,11 +2234,11 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 
 			if (Def.LearnsTrust)
 			{
-				// Predicts the new trust level with the same increment GainTrust will add.
-				// Example: 0.55 plus 0.08 gives 0.63, moving from level 1 to 2 and showing the
-				// trust.2 message.
-				int before = TrustLevel(_trust);
-				int after = TrustLevel(Mathf.Min(1f, _trust + (favourite ? TrustPerTreat : TrustPerFood)));
+				// Compares the level before this feed with the level after its one gain, which on
+				// the owner's machine React has already added to _trust. Example: 0.55 plus 0.08
+				// gives 0.63, moving from level 1 to 2 and showing the trust.2 message.
+				int before = TrustLevel(trust);
+				int after = TrustLevel(Mathf.Min(1f, trust + (favourite ? TrustPerTreat : TrustPerFood)));
 				if (after > before) PigSummoner.ShowMessage(Lang.ForPig(Def, $"trust.{after}"));
 			}
 		}

@@ -77,6 +77,23 @@ public class FoodTests : System.IDisposable
     }
 
     [Fact]
+    public void TheTrustMessageComesWithTheFeedThatReachesItsLevel()
+    {
+        float kept = PigSummoner.TrustOf(Host.Gerda);
+        PigSummoner.RememberTrust(Host.Gerda, 0.5f);
+        try
+        {
+            GuineaPig pig = Host.Call(Host.Gerda);
+            string trusted = Lang.ForPig(Host.Gerda, "trust.2");
+            Feed(pig, Hold("Apple Berry Red")); // 0.58: still level 1
+            Assert.False(Host.Said(trusted));
+            Feed(pig, Hold("Apple Berry Red")); // 0.66: level 2
+            Assert.True(Host.Said(trusted));
+        }
+        finally { PigSummoner.RememberTrust(Host.Gerda, kept); }
+    }
+
+    [Fact]
     public void APigBegsWhileSomeoneNearbyHoldsFood()
     {
         GuineaPig pig = Host.Call(Host.Gerda);
@@ -121,8 +138,9 @@ public class FoodTests : System.IDisposable
     }
 
     [Fact]
-    public void APlayerWithoutTheModSendsThePigsHomeUntilTheyLeave()
+    public void APlayerWithoutTheModSendsThePigsHomeUntilTheyLeaveAndANewRoomGivesItsPlayersTheGraceAgain()
     {
+        PhotonNetwork.ResetRoom();
         Host.Call(Host.Gerda);
         var bob = PhotonNetwork.AddPlayer("Bob");
         Host.Frames(120, 0.1f);
@@ -132,6 +150,15 @@ public class FoodTests : System.IDisposable
         Assert.False(PigSummoner.IsWanted(Host.Frida));
         PhotonNetwork.RemovePlayer(bob);
         Assert.True(Host.Until(() => PigSummoner.MyPigs().Any(p => p.Def.Key == "gerda")));
+
+        // The next room numbers its players afresh: Carol gets Bob's number, and her version arrives a few seconds late.
+        PhotonNetwork.ResetRoom();
+        var carol = PhotonNetwork.AddPlayer("Carol");
+        Host.Frames(40, 0.1f);
+        carol.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "GuineaPigsAndTreats", Plugin.Version } });
+        Host.Frames(80, 0.1f);
+        Assert.NotEmpty(PigSummoner.MyPigs());
+        Assert.False(Host.Said(Lang.Get("menu.missing_mod", ("names", "Carol"))));
     }
 
     [Fact]

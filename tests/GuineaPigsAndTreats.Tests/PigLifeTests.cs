@@ -70,7 +70,10 @@ public class PigLifeTests
         try
         {
             Assert.True(Until(() => Flat(pig.transform.position, fire.transform.position) < 1.5f && pig.IsLying, 30f));
+            Assert.True(ActivityUntil(pig) > Time.time + 1000f);
             fire.Extinguish();
+            Host.Frames(2); // the owner stays near: the fire's rest ends, the nap (at most 240 s) goes on
+            Assert.True(ActivityUntil(pig) < Time.time + 240f);
             Me.transform.position = new Vector3(-6f, 0f, 0f); // the fire stays within 9 m
             Assert.True(Until(() => Flat(pig.transform.position, fire.transform.position) > 3f, 20f));
         }
@@ -78,6 +81,26 @@ public class PigLifeTests
         {
             UnityEngine.Object.Destroy(fire.gameObject);
         }
+    }
+
+    private static float ActivityUntil(GuineaPig pig) =>
+        (float)typeof(GuineaPig).GetField("_activityUntil", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pig);
+
+    [Fact]
+    public void APigWaitingByItsDeadOwnerTakesUpItsDayOnceTheOwnerLives()
+    {
+        GuineaPig pig = Host.Call(Host.Gerda);
+        Walk(new Vector3(0f, 0f, -8f), 3f); // the pig follows
+        Me.Die();
+        try
+        {
+            Assert.True(Until(() => float.IsPositiveInfinity(ActivityUntil(pig)), 2f));
+            Me.transform.position = pig.transform.position + new Vector3(3f, 0f, 0f); // revived near the pig
+            Me.data.dead = false;
+            Host.Frames(2);
+            Assert.True(ActivityUntil(pig) < Time.time + 60f);
+        }
+        finally { Me.data.dead = false; }
     }
 
     // Opens the wheel on the command key, points at a wedge (0 at the top, clockwise) and releases the key.
