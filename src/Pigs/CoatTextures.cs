@@ -9,30 +9,34 @@ using Object = UnityEngine.Object;
 
 namespace GuineaPigsAndTreats.Pigs;
 
-// The painted coat of a custom pig, and the only way into CoatPainter. Dress walks the UV
-// triangles of the rig's fur slots texel by texel, finds the model point under each texel and
-// paints the coat there. The work is queued and Pump does a slice of it each frame; a finished
-// coat is kept per look and put on every rig that wears that look.
+/// <summary>
+/// The painted coat of a custom pig, and the only way into CoatPainter. Dress walks the UV
+/// triangles of the rig's fur slots texel by texel, finds the model point under each texel and
+/// paints the coat there. The work is queued and Pump does a slice of it each frame; a finished
+/// coat is kept per look and put on every rig that wears that look.
+/// </summary>
 internal static class CoatTextures
 {
     private const int FullSize = 512;
-    // The creator's preview is repainted on every change, so it is painted smaller.
+    /// <summary>The creator's preview is repainted on every change, so it is painted smaller.</summary>
     private const int PreviewSize = 256;
-    // Texels up to this far outside a triangle are painted too when nothing else covers them, so
-    // filtering across a UV seam reads coat rather than background.
+    /// <summary>
+    /// Texels up to this far outside a triangle are painted too when nothing else covers them, so
+    /// filtering across a UV seam reads coat rather than background.
+    /// </summary>
     private const float Pad = 2f;
-    // What Pump may spend on painting per frame.
+    /// <summary>What Pump may spend on painting per frame.</summary>
     private const double SliceSeconds = 0.003;
 
-    // Fur is every slot but the eyes, the parts with a colour of their own and these.
+    /// <summary>Fur is every slot but the eyes, the parts with a colour of their own and these.</summary>
     private static readonly string[] s_kept = { "teeth", "tongue", "claw" };
 
     private static readonly Dictionary<string, Texture2D> s_coats = new();
     private static readonly Dictionary<(Texture2D, float), Material> s_materials = new();
-    // The materials around the latest preview coat; the studio shows one preview at a time.
+    /// <summary>The materials around the latest preview coat; the studio shows one preview at a time.</summary>
     private static readonly List<Material> s_previewMaterials = new();
     private static readonly List<Job> s_jobs = new();
-    // Coats that were ready at once, handed to their callers on the next Pump.
+    /// <summary>Coats that were ready at once, handed to their callers on the next Pump.</summary>
     private static readonly List<(Action<Texture2D> onCoat, Texture2D coat)> s_ready = new();
 
     private enum Slot { Coat, Eyes, Kept, Muzzle, Legs, NosePaws, Ears, Whiskers }
@@ -44,12 +48,12 @@ internal static class CoatTextures
         public bool Preview;
         public int Size;
         public Vector2[] Uvs = null!;
-        // Each vertex in the painter's unit space.
+        /// <summary>Each vertex in the painter's unit space.</summary>
         public Vector3[] Points = null!;
-        // Vertex indices of the fur triangles, three a triangle.
+        /// <summary>Vertex indices of the fur triangles, three a triangle.</summary>
         public int[] Triangles = null!;
         public Color32[] Pixels = null!;
-        // Per texel: 2 inside a triangle, 1 padding, 0 background.
+        /// <summary>Per texel: 2 inside a triangle, 1 padding, 0 background.</summary>
         public byte[] Cover = null!;
         public int Triangle, Row = -1;
         public double[] A = null!, B = null!, W = null!;
@@ -57,16 +61,18 @@ internal static class CoatTextures
         public readonly List<(PigRig rig, Action<Texture2D>? onCoat)> Waiting = new();
     }
 
-    // "<plugin>/Bodies": one folder per body that no stock pig has, e.g. "<plugin>/Bodies/Teddy".
+    /// <summary>"&lt;plugin&gt;/Bodies": one folder per body that no stock pig has, e.g. "&lt;plugin&gt;/Bodies/Teddy".</summary>
     public static string BodiesFolder =>
         Path.Combine(Path.GetDirectoryName(typeof(CoatTextures).Assembly.Location) ?? "", "Bodies");
 
     public static Material EyeMaterial(EyeColor eyes, float smoothness) =>
         PeakMaterials.Solid(ToColor(CoatPainter.ExtrasFor(new PigLook { Eyes = eyes }).Eyes), smoothness, true);
 
-    // Puts the look on the rig: eyes and the solid parts at once, the fur in the first colour until
-    // its coat is painted. onCoat gets the coat on a later Pump, never during this call. A preview
-    // coat is not cached and belongs to the caller.
+    /// <summary>
+    /// Puts the look on the rig: eyes and the solid parts at once, the fur in the first colour until
+    /// its coat is painted. onCoat gets the coat on a later Pump, never during this call. A preview
+    /// coat is not cached and belongs to the caller.
+    /// </summary>
     public static void Dress(PigRig rig, PigLook look, bool preview = false, Action<Texture2D>? onCoat = null)
     {
         PigModelData data = rig.Data;
@@ -104,7 +110,7 @@ internal static class CoatTextures
         job.Waiting.Add((rig, onCoat));
     }
 
-    // Paints for a few milliseconds, finishing coats as they are done.
+    /// <summary>Paints for a few milliseconds, finishing coats as they are done.</summary>
     public static void Pump()
     {
         if (s_ready.Count > 0)
@@ -167,7 +173,7 @@ internal static class CoatTextures
         return job;
     }
 
-    // Paints the next texel row of the current triangle; false once every triangle is done.
+    /// <summary>Paints the next texel row of the current triangle; false once every triangle is done.</summary>
     private static bool PaintRow(Job job)
     {
         for (; job.Triangle + 2 < job.Triangles.Length; job.Triangle += 3, job.Row = -1)
@@ -234,7 +240,7 @@ internal static class CoatTextures
         }
     }
 
-    // The coat goes on every fur slot, at that slot's smoothness.
+    /// <summary>The coat goes on every fur slot, at that slot's smoothness.</summary>
     private static void PutOn(PigRig rig, Texture2D coat, bool preview)
     {
         PigModelData data = rig.Data;
@@ -253,7 +259,7 @@ internal static class CoatTextures
         rig.Renderer.sharedMaterials = materials;
     }
 
-    // What a material slot is, by its name. The eyes test is PigRig's.
+    /// <summary>What a material slot is, by its name. The eyes test is PigRig's.</summary>
     private static Slot SlotOf(string name)
     {
         string n = name.ToLowerInvariant();

@@ -6,7 +6,8 @@ using Zorro.Core;
 public static class GameHost
 {
     // Ground (a 200 m "Terrain" box whose top is y = 0), the item database with the two items the plug-in
-    // copies, the main camera, the HUD (with the message log and the interaction) and the local character.
+    // copies, the main camera, the HUD (with the message log and the interaction), the EventSystem that brings
+    // the pointer to the UI, and the local character.
     public static Character BuildWorld(Vector3 spawn = default)
     {
         GameObject ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -17,6 +18,7 @@ public static class GameHost
         ItemDatabase.CreateDefault();
         MainCamera.Create();
         GUIManager.Create();
+        new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         return Character.Spawn(spawn);
     }
 

@@ -182,7 +182,8 @@ public class Item : MonoBehaviourPun
         RunActions(a => a.OnCancelled);
     }
 
-    // Eats the item up: its consume actions run (unless told not to) and it leaves the world.
+    // Eats the item up: its consume actions run (unless told not to) and it leaves the world at the end of the frame,
+    // keeping its holder until then for the actions that run after this one.
     public void Consume(bool runActions = true)
     {
         if (runActions) RunActions(a => a.OnConsumed);
@@ -190,7 +191,6 @@ public class Item : MonoBehaviourPun
         {
             holderCharacter.data.currentItem = null;
         }
-        holderCharacter = null;
         if (photonView != null && photonView.ViewID != 0)
         {
             PhotonNetwork.Destroy(gameObject);

@@ -116,6 +116,15 @@ public class TreatTests : System.IDisposable
             Assert.False(PeaGas.Active);
         }
         Assert.Equal(3, PeaJarParts.UsesLeft(jar));
+        for (int left = 3; left > 0; left--) // down to the last bite, which eats the jar up
+        {
+            jar.StartUsePrimary();
+            jar.FinishCastPrimary();
+            Assert.True(PeaGas.Active);
+            Host.Me.refs.afflictions.ClearAllStatus();
+        }
+        Host.Frames(1);
+        Assert.True(jar == null);
     }
 
     [Fact]
