@@ -6,6 +6,7 @@ using System.Text;
 using GuineaPigsAndTreats.Audio;
 using GuineaPigsAndTreats.Models;
 using GuineaPigsAndTreats.Pigs;
+using GuineaPigsAndTreats.Visuals;
 using UnityEngine;
 using Xunit;
 
@@ -64,32 +65,60 @@ public class ModelTests : IDisposable
     }
 
     [Fact]
-    public void CoatIsPaintedOnARigWithUvsAndHandedOnAfterDress()
+    public void ACustomPigsRigWearsACoatPaintedInItsPatternAndColours()
     {
-        File.WriteAllBytes(Path.Combine(_folder, "model.gpig"), Gpig());
-        PigRig rig = PigRig.Create(_holder.transform, "coattest-" + Guid.NewGuid(), _folder);
-        var look = new PigLook { Pattern = CoatPattern.Dutch, Color1 = CoatColor.Black, Color3 = CoatColor.White, Seed = 90210 };
-        Texture2D coat = null;
-        CoatTextures.Dress(rig, look, onCoat: c => coat = c);
-        Assert.Null(coat);
-        Assert.True(Host.Until(() => coat != null, 20f));
-        Assert.Same(coat, rig.Renderer.sharedMaterials[0].mainTexture);
-        Assert.True(coat.GetPixels32().Distinct().Count() > 1);
+        var pigs = new[] { CoatPattern.Dutch, CoatPattern.Belted }.Select(pattern => new CustomPig
+        {
+            Name = pattern.ToString(),
+            Look = new PigLook { Pattern = pattern, Color1 = CoatColor.Golden, Color3 = CoatColor.White, Seed = 90210 },
+        }).ToList();
+        try
+        {
+            var coats = pigs.Select(pig =>
+            {
+                CustomPigs.Save(pig);
+                PigRig rig = Host.Call(CustomPigs.Definition(pig)).Visual.GetComponentInChildren<PigRig>();
+                Assert.True(Host.Until(() => rig.Renderer.sharedMaterials[0].mainTexture.name.StartsWith("GuineaPig coat"), 20f));
+                return ((Texture2D)rig.Renderer.sharedMaterials[0].mainTexture).GetPixels32();
+            }).ToList();
+            foreach (float[] rgb in new[] { PigLook.Rgb(CoatColor.Golden), PigLook.Rgb(CoatColor.White) })
+                Assert.Contains(new Color32((byte)Math.Round(rgb[0] * 255.0), (byte)Math.Round(rgb[1] * 255.0), (byte)Math.Round(rgb[2] * 255.0), 255), coats[0]);
+            Assert.NotEqual(coats[0], coats[1]);
+        }
+        finally
+        {
+            foreach (CustomPig pig in pigs)
+            {
+                PigSummoner.Forget(CustomPigs.Definition(pig));
+                CustomPigs.Delete(pig);
+            }
+        }
+    }
+
+    [Fact]
+    public void ACalledPigIsRiggedAndItsAnimatorPlaysIdleWhenStillAndWalksWhenMoving()
+    {
+        PigVisual visual = Host.Call(Host.Gerda).Visual;
+        Assert.True(visual.HasModel);
+        var animator = (PigAnimator)typeof(PigVisual).GetField("_animator", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(visual);
+        Assert.True(Host.Until(() => animator.CurrentName == "Idle"));
+        Host.Me.transform.position = new Vector3(8f, 0f, 0f);
+        Assert.True(Host.Until(() => animator.CurrentName == "Walk_InPlace"));
     }
 
     [Fact]
     public void SoundsLoad16BitPcmSkipOtherFormatsAndSynthesiseChatterAndRumble()
     {
-        string sounds = Path.Combine(Path.GetDirectoryName(typeof(PigSounds).Assembly.Location), "Sounds");
-        string greet = Path.Combine(sounds, "greet");
-        bool existed = Directory.Exists(sounds);
-        Directory.CreateDirectory(greet);
+        string greet = Path.Combine(Path.GetDirectoryName(typeof(PigSounds).Assembly.Location), "Sounds", "greet");
+        string[] written = { Path.Combine(greet, "hello.wav"), Path.Combine(greet, "float.wav") };
         try
         {
-            File.WriteAllBytes(Path.Combine(greet, "hello.wav"), Wav(1, 16, 2, new short[] { 1000, -1000, 2000, -2000, 4000, -4000, 8000, -8000 }));
-            File.WriteAllBytes(Path.Combine(greet, "float.wav"), Wav(3, 32, 1, new short[] { 1000, 2000 }));
+            File.WriteAllBytes(written[0], Wav(1, 16, 2, new short[] { 1000, -1000, 2000, -2000, 4000, -4000, 8000, -8000 }));
+            File.WriteAllBytes(written[1], Wav(3, 32, 1, new short[] { 1000, 2000 }));
             ForgetSounds();
-            AudioClip clip = Assert.Single(PigSounds.Get(PigSound.Greet));
+            AudioClip[] clips = PigSounds.Get(PigSound.Greet);
+            Assert.Equal(new[] { "greet", "hello" }, clips.Select(c => c.name)); // the shipped blank and hello; float is skipped
+            AudioClip clip = clips[1];
             Assert.Equal(("hello", 2, 4, 22050), (clip.name, clip.channels, clip.samples, clip.frequency));
             var samples = new float[8];
             clip.GetData(samples, 0);
@@ -108,7 +137,7 @@ public class ModelTests : IDisposable
         }
         finally
         {
-            Directory.Delete(existed ? greet : sounds, true);
+            foreach (string file in written) File.Delete(file);
             ForgetSounds();
         }
     }

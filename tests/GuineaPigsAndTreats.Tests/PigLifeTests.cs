@@ -63,8 +63,8 @@ public class PigLifeTests
         UnityEngine.Random.InitState(5);
         GuineaPig pig = Host.Call(Host.Frida);
         Assert.True(Until(() => pig.IsLying, 60f));
-        UnityEngine.Random.InitState(1); // the sleep roll, SleepAfter later, is the next draw: 0.25
-        Assert.True(Until(() => pig.IsAsleep, 12f));
+        // Seeded every frame: the sleep roll, SleepAfter later, is its frame's first draw (0.25); the animator draws after it.
+        Assert.True(Until(() => { UnityEngine.Random.InitState(1); return pig.IsAsleep; }, 12f));
 
         Campfire fire = Campfire.Create(Me.transform.position + new Vector3(2.5f, 0f, 1f));
         try
