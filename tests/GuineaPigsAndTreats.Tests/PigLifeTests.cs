@@ -140,12 +140,15 @@ public class PigLifeTests
         Assert.True(Until(() => pig.State != PigState.InBackpack, 1f));
     }
 
-    // Starts a scene as PigSocial.Tick does: s_scene = new Argument(a, b) / new Snuggle(a, b).
-    private static void StartScene(string scene, params object[] args)
+    // Lets PigSocial.Tick look for a scene on the next frame with its timers due, and seeds the rolls it draws:
+    // 0.008 first (under both chances), then the next check's time and the pigs' look directions, then 0.87 (the
+    // other pig does not give in).
+    private static void DueSocialCheck()
     {
-        Type type = typeof(PigSocial).GetNestedType(scene, BindingFlags.NonPublic);
-        object instance = Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.Instance, null, args, null);
-        typeof(PigSocial).GetField("s_scene", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, instance);
+        foreach (string timer in new[] { "s_nextCheck", "s_nextSnuggle", "s_nextArgument" })
+            typeof(PigSocial).GetField(timer, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+        UnityEngine.Random.InitState(347);
+        Host.Frames(1);
     }
 
     [Fact]
@@ -155,7 +158,7 @@ public class PigLifeTests
         GuineaPig frida = Host.Call(Host.Frida), gerda = Host.Call(Host.Gerda);
         Assert.True(Until(() => frida.IsFreeForSocial && gerda.IsFreeForSocial, 10f));
         frida.Command(PigCommand.Sleep);
-        StartScene("Snuggle", frida, gerda);
+        DueSocialCheck();
         Assert.True(gerda.InSocial);
         Assert.True(Until(() => !gerda.InSocial, 15f));
         Assert.True(gerda.IsLying);
@@ -163,18 +166,20 @@ public class PigLifeTests
 
         frida.Command(PigCommand.Come);
         gerda.Command(PigCommand.Come);
-        Assert.True(Until(() => frida.IsFreeForSocial && gerda.IsFreeForSocial, 15f));
-        StartScene("Argument", frida, gerda, false);
+        Assert.True(Until(() => frida.IsFreeForSocial && gerda.IsFreeForSocial && !frida.IsLying && !gerda.IsLying, 15f));
+        DueSocialCheck();
         Assert.True(frida.InSocial && gerda.InSocial);
         Assert.True(Until(() => !frida.InSocial && !gerda.InSocial, 30f));
-        Assert.True(Host.Said("Frida showed Gerda who is still the boss.") || Host.Said("Gerda stood up to Frida and is the new boss!"));
+        Assert.True(Host.Said("Gerda stood up to Frida and is the new boss!")); // the seeded roll goes against Frida's 80 %
     }
 
     [Fact]
     public void WhenOnePigOfAQuarrelIsSentHomeTheOtherLeavesTheScene()
     {
         GuineaPig frida = Host.Call(Host.Frida), gerda = Host.Call(Host.Gerda);
-        StartScene("Argument", frida, gerda, true);
+        Assert.True(Until(() => frida.IsFreeForSocial && gerda.IsFreeForSocial && !frida.IsLying && !gerda.IsLying, 10f));
+        DueSocialCheck();
+        Assert.True(frida.InSocial);
         Host.Frames(10);
         PigSummoner.Instance.SetWanted(Host.Gerda, false);
         Host.Frames(3);
