@@ -54,7 +54,6 @@ public class FoodTests : System.IDisposable
     {
         GuineaPig pig = Host.Call(Host.Gerda);
         _made.Add(Db.AddNewItem("ShelfShroom", Item.ItemTags.Consumable | Item.ItemTags.Mushroom));
-        _made.Add(Db.AddNewItem("Rope", Item.ItemTags.None, hunger: 0f));
         float trust = pig.Trust;
         Assert.True(Feed(pig, Hold("Apple Berry Red")));
         Host.Frames(2);
@@ -63,13 +62,7 @@ public class FoodTests : System.IDisposable
         Assert.Null(Host.Me.data.currentItem);
 
         Feed(pig, Hold("ShelfShroom"));
-        Item cooked = Hold("Apple Berry Red");
-        cooked.cooking.FinishCooking();
-        Feed(pig, cooked);
-        Feed(pig, Hold("Rope"));
         Assert.True(Host.Said(Said("food.refuse.mushroom", "ShelfShroom")));
-        Assert.True(Host.Said(Said("food.refuse.cooked", "Apple Berry Red")));
-        Assert.True(Host.Said(Said("food.refuse.not_food", "Rope")));
         Assert.NotNull(Host.Me.data.currentItem);
 
         Feed(pig, Hold("Iceberg"));

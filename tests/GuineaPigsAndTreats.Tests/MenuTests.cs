@@ -78,17 +78,21 @@ public class MenuTests
     }
 
     [Fact]
-    public void ViewOpensTheViewerAndTheLayoutButtonWritesMenuLayout()
+    public void ViewOpensTheViewerAndTheLayoutButtonWritesMenuLayoutAndShowsIt()
     {
+        bool CardsInCarousel() => Menu.GetComponentsInChildren<Transform>().Any(t => t.name == "Card_frida" && t.parent.name == "Slides");
         try
         {
             Host.Press(Key.G);
+            Assert.False(CardsInCarousel());
             Labelled(Menu, "Carousel").onClick.Invoke();
             Assert.Equal("carousel", Plugin.MenuLayout.Value);
             Host.Frames(1);
+            Assert.True(CardsInCarousel());
             Labelled(Menu, "List view").onClick.Invoke();
             Assert.Equal("list", Plugin.MenuLayout.Value);
             Host.Frames(1);
+            Assert.False(CardsInCarousel());
             OnCard(Host.Gerda, "View").onClick.Invoke();
             Assert.False(Menu.isOpen);
             Assert.True(PigViewerWindow.Instance!.isOpen);

@@ -20,7 +20,7 @@ public class PettingTests
     }
 
     [Fact]
-    public void InteractingOpensThePettingWindowAndStrokingAlongTheFurMakesThePigPurr()
+    public void InteractingOpensThePettingWindowAndLongSmoothStrokingAlongTheFurBringsPurrThenBliss()
     {
         var pig = Host.Call(Host.Frida);
         Interaction.instance.InteractWith(pig.gameObject);
@@ -30,18 +30,9 @@ public class PettingTests
 
         Stroke(pig, 0f, 0.35f, 1f);
         float early = pig.Visual.Purr;
-        Stroke(pig, 0f, 0.35f, 1f);
-        Assert.True(early > 0f && pig.Visual.Purr > early, $"purr {early} -> {pig.Visual.Purr}");
-        Assert.True(PettingWindow.IsActive);
-    }
-
-    [Fact]
-    public void LongSmoothStrokingBringsBlissAndThePettingGoesOn()
-    {
-        var pig = Host.Call(Host.Frida);
-        Interaction.instance.InteractWith(pig.gameObject);
         string bliss = Lang.ForPig(Host.Frida, "petting.blissful");
         Stroke(pig, 0f, 0.35f, 10f, 1f / 20f, () => Host.Said(bliss));
+        Assert.True(early > 0f && early < 0.9f, $"purr after a second: {early}");
         Assert.True(Host.Said(bliss));
         Assert.True(PettingWindow.IsActive);
         Assert.True(pig.Visual.Purr > 0.9f);

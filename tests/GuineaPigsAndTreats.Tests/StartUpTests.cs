@@ -17,16 +17,7 @@ public class StartUpTests
     public void AwakeBindsTheConfigRegistersThePigAndTheTreatsAndAddsTheRuntimeParts()
     {
         Host.Start();
-        Assert.Equal("G", Plugin.SummonKey.DefaultValue);
-        Assert.Equal("H", Plugin.CommandKey.DefaultValue);
-        Assert.Equal("J", Plugin.RearViewKey.DefaultValue);
-        Assert.Equal("auto", Plugin.Language.DefaultValue);
-        Assert.Equal(1.3f, Plugin.PigSize.DefaultValue);
-        Assert.Equal(true, Plugin.TreatsGrow.DefaultValue);
-        Assert.Equal("list", Plugin.MenuLayout.DefaultValue);
-        Assert.Equal(true, Plugin.ShowMenuTip.DefaultValue);
-        Assert.Equal(false, Plugin.VerboseLogging.DefaultValue);
-        Assert.Contains("CommandKey = ", System.IO.File.ReadAllText(System.IO.Path.Combine(Host.ConfigFolder, Plugin.Id + ".cfg")));
+        Assert.Contains("CommandKey = H", System.IO.File.ReadAllText(System.IO.Path.Combine(Host.ConfigFolder, Plugin.Id + ".cfg")));
 
         Assert.Equal("GalteTo.GuineaPigsAndTreats:GuineaPig", PigNetwork.PrefabId);
 

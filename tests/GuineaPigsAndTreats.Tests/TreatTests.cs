@@ -44,19 +44,31 @@ public class TreatTests : System.IDisposable
     private static Action_ModifyStatus Status(Item item, STATUSTYPE type) => item.GetComponents<Action_ModifyStatus>().Single(a => a.statusType == type);
 
     [Fact]
-    public void TheFourTreatsAreRegisteredWithTheirStats()
+    public void EatingTreatsLandsTheirStatsOnTheCharacter()
     {
-        Item cucumber = Prefab("Cucumber"), zucchini = Prefab("Zucchini"), jar = Prefab("PeaJar");
-        Assert.Equal(0.1f, Hunger(Prefab("Iceberg")));
-        Assert.Equal(0.1f, cucumber.GetComponent<Action_GiveExtraStamina>().amount);
-        Assert.Equal(-0.3f, Status(cucumber, STATUSTYPE.Hot).changeAmount);
-        Assert.True(Status(cucumber, STATUSTYPE.Hot).enabled);
-        Assert.Equal(6f, zucchini.GetComponent<Action_InflictPoison>().inflictionTime, 3);
-        Assert.True(zucchini.GetComponent<Action_InflictPoison>().enabled);
-        Assert.Equal(0.05f, Hunger(jar));
-        Assert.Equal(5, jar.totalUses);
-        Assert.NotNull(jar.GetComponent<Action_PeaGas>());
-        Assert.Equal("Jar of Pea Flakes", jar.GetItemName());
+        CharacterAfflictions me = Host.Me.refs.afflictions;
+        me.ClearAllStatus();
+        me.AddStatus(STATUSTYPE.Hunger, 0.5f);
+        me.AddStatus(STATUSTYPE.Hot, 0.5f);
+        try
+        {
+            foreach (string name in new[] { "Cucumber", "Zucchini" })
+            {
+                Item treat = Spawn(name);
+                Host.Me.Hold(treat);
+                treat.StartUsePrimary();
+                treat.FinishCastPrimary();
+            }
+            Assert.Equal(0.34f, me.GetCurrentStatus(STATUSTYPE.Hunger), 3);
+            Assert.Equal(0.2f, me.GetCurrentStatus(STATUSTYPE.Hot), 3);
+            Assert.Equal(0.15f, Host.Me.data.extraStamina, 3);
+            Assert.True(me.HasAffliction(Peak.Afflictions.Affliction.AfflictionType.Poison));
+        }
+        finally
+        {
+            me.ClearAllStatus();
+            Host.Me.data.extraStamina = 0f;
+        }
     }
 
     [Fact]
