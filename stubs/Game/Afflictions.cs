@@ -32,16 +32,6 @@ public class CharacterAfflictions : MonoBehaviour
 
     public float GetCurrentStatus(STATUSTYPE statusType) => currentStatuses[(int)statusType];
 
-    public float statusSum
-    {
-        get
-        {
-            float sum = 0f;
-            foreach (float value in currentStatuses) sum += value;
-            return sum;
-        }
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddStatus(STATUSTYPE statusType, float amount, bool fromRPC = false)
     {
@@ -120,7 +110,6 @@ namespace Peak.Afflictions
             Steam_Damage,
             CurseOfLoneliness,
             CurseOfIce,
-            InfiniteStamina,
         }
 
         public float totalTime;
@@ -168,10 +157,6 @@ namespace Peak.Afflictions
         public float delayBeforeEffect;
         public float statusPerSecond;
 
-        public Affliction_PoisonOverTime()
-        {
-        }
-
         public Affliction_PoisonOverTime(float duration, float delay, float perSecond)
         {
             totalTime = delay + duration;
@@ -188,23 +173,5 @@ namespace Peak.Afflictions
                 Afflictions?.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, statusPerSecond * deltaTime);
             }
         }
-    }
-
-    // Any other kind of effect, known by its type only (drowsiness, curses ...).
-    public class Affliction_Simple : Affliction
-    {
-        public AfflictionType type;
-
-        public Affliction_Simple()
-        {
-        }
-
-        public Affliction_Simple(AfflictionType type, float totalTime)
-        {
-            this.type = type;
-            this.totalTime = totalTime;
-        }
-
-        public override AfflictionType GetAfflictionType() => type;
     }
 }

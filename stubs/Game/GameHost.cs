@@ -1,5 +1,5 @@
 // Stand-in-only host helpers for the game stand-ins (not part of the game): the smallest world in one call,
-// a reset of the game's static registries between tests, and the plain box mesh the stand-ins use.
+// and the plain box mesh the stand-ins use.
 using UnityEngine;
 using Zorro.Core;
 
@@ -20,28 +20,6 @@ public static class GameHost
         GUIManager.Create();
         new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
         return Character.Spawn(spawn);
-    }
-
-    // Forgets every game singleton and list (use with Engine.Reset between tests).
-    public static void Reset()
-    {
-        Character.localCharacter = null;
-        Character.AllCharacters.Clear();
-        Item.ALL_ITEMS.Clear();
-        Campfire.ALL_CAMPFIRES.Clear();
-        Luggage.ALL_LUGGAGE.Clear();
-        MenuWindow.AllActiveWindows.Clear();
-        GUIManager.instance = null;
-        MainCamera.instance = null;
-        Interaction.instance = null;
-        MapHandler.Instance = null;
-        SFX_Player.instance = null;
-        MainCameraMovement.IsSpectating = false;
-        SingletonAsset<ItemDatabase>.Instance = null;
-        LootData.AllSpawnWeightData = null;
-        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
-        LocalizedText.mainTable.Clear();
-        UIInputHandler.selectedObject = null;
     }
 }
 

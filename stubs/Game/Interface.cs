@@ -182,10 +182,7 @@ public interface IInteractible
     void Interact(Character interactor);
     void HoverEnter();
     void HoverExit();
-    Vector3 Center();
-    Transform GetTransform();
     string GetInteractionText();
-    string GetName();
 }
 
 // What the local player is pointing at, and interacting with it (the interact key, E).
@@ -313,8 +310,6 @@ public class LocalizedText : MonoBehaviour
         else if (texts.Count > 0 && !string.IsNullOrEmpty(texts[0])) text = texts[0];
         return text != null;
     }
-
-    public static string GetText(string index) => TryGetText(index, out string text) ? text : index;
 }
 
 public static class UIInputHandler

@@ -41,7 +41,6 @@ public abstract class ItemAction : MonoBehaviour
 
 public class Action_PlayAnimation : ItemAction
 {
-    public string animationName = "Eat";
 }
 
 public class Action_Consume : ItemAction

@@ -9,15 +9,6 @@ public class ItemDatabase : ObjectDatabaseAsset<ItemDatabase, Item>
 {
     public Dictionary<ushort, Item> itemLookup = new Dictionary<ushort, Item>();
 
-    public override void OnLoaded()
-    {
-        itemLookup.Clear();
-        foreach (Item item in Objects)
-        {
-            if (item != null) itemLookup[item.itemID] = item;
-        }
-    }
-
     public static bool TryGetItem(ushort itemID, out Item item)
     {
         item = null;

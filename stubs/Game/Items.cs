@@ -9,13 +9,11 @@ public enum ItemState
 {
     Ground,
     Held,
-    InBackpack,
 }
 
 public enum DataEntryKey
 {
     ItemUses,
-    CookedAmount,
 }
 
 public abstract class DataEntryValue
@@ -53,7 +51,6 @@ public class Item : MonoBehaviourPun
     [Flags]
     public enum ItemTags
     {
-        None = 0,
         Consumable = 1 << 0,
         Mushroom = 1 << 1,
         Contestant = 1 << 2,

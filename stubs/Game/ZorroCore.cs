@@ -22,9 +22,5 @@ namespace Zorro.Core
         where TObject : Object
     {
         public List<TObject> Objects = new List<TObject>();
-
-        public virtual void OnLoaded()
-        {
-        }
     }
 }

@@ -62,8 +62,6 @@ namespace BepInEx.Configuration
 
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         public abstract string ToDescriptionString();
     }
 
@@ -89,33 +87,9 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) +
             " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-            {
-                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            }
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        // A value outside the list becomes the list's first value.
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
     }
 
     public abstract class ConfigEntryBase
@@ -223,8 +197,6 @@ namespace BepInEx.Configuration
                 OnSettingChanged();
             }
         }
-
-        public new T DefaultValue => (T)base.DefaultValue;
 
         public override object BoxedValue
         {

@@ -26,8 +26,6 @@ namespace PEAKLib.Core
 
         public Version Version { get; }
 
-        public static ModDefinition GetOrCreate(string id) => GetOrCreate(id, id, new Version(0, 0, 0));
-
         public static ModDefinition GetOrCreate(BepInPlugin metadata) => GetOrCreate(metadata.GUID, metadata.Name, metadata.Version);
 
         private static ModDefinition GetOrCreate(string id, string name, Version version)
@@ -112,8 +110,6 @@ namespace PEAKLib.Items.ItemAcceptor
     public interface IItemAcceptor
     {
         bool AllowInteraction();
-
-        string GetPrompt();
 
         void AcceptItem(Item item, Character interactor);
 

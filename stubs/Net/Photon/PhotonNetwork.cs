@@ -71,8 +71,6 @@ namespace Photon.Pun
 
         public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
 
-        public static bool IsConnected => true;
-
         public static bool InRoom => CurrentRoom != null;
 
         // False by default: the room acts as an online room that happens to have nobody else in it.
@@ -84,15 +82,7 @@ namespace Photon.Pun
 
         public static Room CurrentRoom => NetworkingClient.CurrentRoom;
 
-        public static string NickName
-        {
-            get => LocalPlayer.NickName;
-            set => LocalPlayer.NickName = value;
-        }
-
         public static bool IsMasterClient => LocalPlayer.IsMasterClient;
-
-        public static Player MasterClient => CurrentRoom.GetPlayer(CurrentRoom.MasterClientId);
 
         public static Player[] PlayerList => CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
 
@@ -124,14 +114,6 @@ namespace Photon.Pun
             return InstantiateRoomObject("0_Items/" + itemName, position, rotation);
         }
 
-        public static void Destroy(PhotonView targetView)
-        {
-            if (targetView != null)
-            {
-                Destroy(targetView.gameObject);
-            }
-        }
-
         public static void Destroy(GameObject targetGo)
         {
             if (targetGo == null)
@@ -161,23 +143,6 @@ namespace Photon.Pun
                 NetworkingClient.DeliverEvent(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber });
             }
             return true;
-        }
-
-        public static void AddCallbackTarget(object target) => NetworkingClient.AddCallbackTarget(target);
-
-        public static void RemoveCallbackTarget(object target) => NetworkingClient.RemoveCallbackTarget(target);
-
-        public static bool SetPlayerCustomProperties(Hashtable customProperties)
-        {
-            if (customProperties == null)
-            {
-                customProperties = new Hashtable();
-                foreach (object key in LocalPlayer.CustomProperties.Keys)
-                {
-                    customProperties[key] = null;
-                }
-            }
-            return LocalPlayer.SetCustomProperties(customProperties);
         }
 
         // --- host API: other players in the room ---

@@ -14,7 +14,6 @@ namespace Photon.Pun
         public enum ObservableSearch
         {
             Manual,
-            AutoFindActive,
             AutoFindAll,
         }
 
@@ -48,8 +47,6 @@ namespace Photon.Pun
         public int OwnerActorNr { get; private set; }
 
         public Player Owner => PhotonNetwork.CurrentRoom.GetPlayer(OwnerActorNr);
-
-        public Player Controller => Owner ?? PhotonNetwork.MasterClient;
 
         public bool IsRoomView => OwnerActorNr == 0;
 

@@ -14,22 +14,15 @@ namespace Photon.Pun
         MasterClient,
         AllBuffered,
         OthersBuffered,
-        AllViaServer,
-        AllBufferedViaServer,
     }
 
     public enum OwnershipOption
     {
         Fixed,
-        Takeover,
-        Request,
     }
 
     public enum ViewSynchronization
     {
-        Off,
-        ReliableDeltaCompressed,
-        Unreliable,
         UnreliableOnChange,
     }
 
@@ -53,8 +46,6 @@ namespace Photon.Pun
 
         public readonly PhotonView photonView;
 
-        public int SentServerTimestamp => _timeInt;
-
         public double SentServerTime => (uint)_timeInt / 1000d;
 
         public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}' Senttime={SentServerTime}]";
@@ -72,10 +63,6 @@ namespace Photon.Pun
         }
 
         public bool IsWriting { get; }
-
-        public bool IsReading => !IsWriting;
-
-        public int Count => _data.Count;
 
         public void SendNext(object obj)
         {
@@ -100,7 +87,6 @@ namespace Photon.Pun
 
     public interface IPunObservable
     {
-        void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info);
     }
 
     public interface IPunInstantiateMagicCallback
@@ -129,52 +115,6 @@ namespace Photon.Pun
                 }
                 return _pvCache;
             }
-        }
-    }
-
-    // Registers itself for the room callbacks while enabled.
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun, IInRoomCallbacks, IMatchmakingCallbacks
-    {
-        public virtual void OnEnable()
-        {
-            PhotonNetwork.AddCallbackTarget(this);
-        }
-
-        public virtual void OnDisable()
-        {
-            PhotonNetwork.RemoveCallbackTarget(this);
-        }
-
-        public virtual void OnPlayerEnteredRoom(Player newPlayer)
-        {
-        }
-
-        public virtual void OnPlayerLeftRoom(Player otherPlayer)
-        {
-        }
-
-        public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged)
-        {
-        }
-
-        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps)
-        {
-        }
-
-        public virtual void OnMasterClientSwitched(Player newMasterClient)
-        {
-        }
-
-        public virtual void OnCreatedRoom()
-        {
-        }
-
-        public virtual void OnJoinedRoom()
-        {
-        }
-
-        public virtual void OnLeftRoom()
-        {
         }
     }
 }

@@ -33,20 +33,7 @@ namespace Photon.Realtime
 
         void OnPlayerLeftRoom(Player otherPlayer);
 
-        void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
-
         void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
-
-        void OnMasterClientSwitched(Player newMasterClient);
-    }
-
-    public interface IMatchmakingCallbacks
-    {
-        void OnCreatedRoom();
-
-        void OnJoinedRoom();
-
-        void OnLeftRoom();
     }
 
     public class Player
@@ -155,19 +142,6 @@ namespace Photon.Realtime
         public Room CurrentRoom { get; }
 
         public event Action<EventData> EventReceived;
-
-        public void AddCallbackTarget(object target)
-        {
-            if (target != null && !_callbackTargets.Contains(target))
-            {
-                _callbackTargets.Add(target);
-            }
-        }
-
-        public void RemoveCallbackTarget(object target)
-        {
-            _callbackTargets.Remove(target);
-        }
 
         internal void DeliverEvent(EventData data)
         {

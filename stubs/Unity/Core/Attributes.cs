@@ -26,11 +26,6 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -42,55 +37,10 @@ namespace UnityEngine
         {
             m_Type0 = requiredComponent;
         }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
-        {
-            m_Type1 = requiredComponent2;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2)
-        {
-            m_Type2 = requiredComponent3;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DisallowMultipleComponent : Attribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : Attribute
-    {
-        public readonly string header;
-
-        public HeaderAttribute(string header)
-        {
-            this.header = header;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-
-        public TooltipAttribute(string tooltip)
-        {
-            this.tooltip = tooltip;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public readonly float min;
-        public readonly float max;
-
-        public RangeAttribute(float min, float max)
-        {
-            this.min = min;
-            this.max = max;
-        }
     }
 }

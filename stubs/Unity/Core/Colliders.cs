@@ -1,23 +1,18 @@
 // Stand-in for Unity's colliders, Rigidbody and PhysicsMaterial (UnityEngine.Collider, BoxCollider, SphereCollider, CapsuleCollider,
 // MeshCollider, Rigidbody, PhysicsMaterial; the engine cannot be had here). Colliders know their world shape for Physics queries;
-// a Rigidbody holds plain state (AddForce changes its velocity, nothing moves it).
+// a Rigidbody holds plain state, nothing moves it.
 using System;
 
 namespace UnityEngine
 {
     public enum PhysicsMaterialCombine
     {
-        Average = 0,
         Minimum = 2,
-        Multiply = 1,
         Maximum = 3,
     }
 
     public class PhysicsMaterial : Object
     {
-        public PhysicsMaterial()
-        {
-        }
 
         public PhysicsMaterial(string name)
         {
@@ -59,24 +54,8 @@ namespace UnityEngine
             set => m_Material = value;
         }
 
-        public PhysicsMaterial material
-        {
-            get => m_Material ??= new PhysicsMaterial("Default (Instance)");
-            set => m_Material = value;
-        }
-
-        public float contactOffset { get; set; } = 0.01f;
-
-        public Rigidbody attachedRigidbody => m_gameObject?.GetComponentInParent<Rigidbody>(true);
-
         // World-space axis-aligned bounds.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-
-        public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => CastShape(ray.origin, ray.direction, 0f, maxDistance, out hitInfo);
 
         // The first entry of a ray (or a sphere of the given radius) into this shape; a ray starting inside does not hit, as in Unity.
         internal virtual bool CastShape(Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
@@ -205,13 +184,6 @@ namespace UnityEngine
 
         public override Bounds bounds => WorldBounds(transform, center, size);
 
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformPoint(position), e = size * 0.5f;
-            Vector3 clamped = Vector3.Min(Vector3.Max(local, center - e), center + e);
-            return transform.TransformPoint(clamped);
-        }
-
         internal override bool CastShape(Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
@@ -257,13 +229,6 @@ namespace UnityEngine
         }
 
         public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = WorldCenter, offset = position - c;
-            float r = WorldRadius;
-            return offset.sqrMagnitude <= r * r ? position : c + offset.normalized * r;
-        }
 
         internal override bool CastShape(Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
         {
@@ -323,13 +288,6 @@ namespace UnityEngine
             }
         }
 
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            Vector3 axisPoint = ClosestOnSegment(position, a, b), offset = position - axisPoint;
-            return offset.sqrMagnitude <= r * r ? position : axisPoint + offset.normalized * r;
-        }
-
         internal override bool CastShape(Vector3 origin, Vector3 d, float radius, float maxDistance, out RaycastHit hit)
         {
             hit = default;
@@ -382,14 +340,6 @@ namespace UnityEngine
         public bool convex { get; set; }
 
         public override Bounds bounds => sharedMesh is null ? base.bounds : WorldBounds(transform, sharedMesh.bounds.center, sharedMesh.bounds.size);
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            if (sharedMesh is null) return base.ClosestPoint(position);
-            Vector3 local = transform.InverseTransformPoint(position);
-            Bounds b = sharedMesh.bounds;
-            return transform.TransformPoint(Vector3.Min(Vector3.Max(local, b.min), b.max));
-        }
 
         // Triangles in local space: a concave mesh is hit on front faces only, a convex one is a solid (a ray from inside misses).
         internal override bool CastShape(Vector3 origin, Vector3 direction, float radius, float maxDistance, out RaycastHit hit)
@@ -458,139 +408,15 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezePosition = 14,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezeRotation = 112,
-        FreezeAll = 126,
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2,
-    }
-
-    public enum CollisionDetectionMode
-    {
-        Discrete = 0,
-        Continuous = 1,
-        ContinuousDynamic = 2,
-        ContinuousSpeculative = 3,
-    }
-
     public class Rigidbody : Component
     {
-        bool m_Sleeping;
-
-        public Vector3 linearVelocity { get; set; }
-
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-
-        public Vector3 angularVelocity { get; set; }
 
         public float mass { get; set; } = 1f;
 
         public float linearDamping { get; set; }
 
-        public float drag
-        {
-            get => linearDamping;
-            set => linearDamping = value;
-        }
-
         public float angularDamping { get; set; } = 0.05f;
 
-        public float angularDrag
-        {
-            get => angularDamping;
-            set => angularDamping = value;
-        }
-
-        public bool useGravity { get; set; } = true;
-
         public bool isKinematic { get; set; }
-
-        public bool detectCollisions { get; set; } = true;
-
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
-
-        public RigidbodyConstraints constraints { get; set; }
-
-        public RigidbodyInterpolation interpolation { get; set; }
-
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-
-        public Vector3 centerOfMass { get; set; }
-
-        public float maxAngularVelocity { get; set; } = 7f;
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
-        // The velocity change one physics step of this force would give.
-        Vector3 Change(Vector3 force, ForceMode mode) => mode switch
-        {
-            ForceMode.Force => force / Math.Max(mass, 1e-7f) * Time.fixedDeltaTime,
-            ForceMode.Acceleration => force * Time.fixedDeltaTime,
-            ForceMode.Impulse => force / Math.Max(mass, 1e-7f),
-            _ => force,
-        };
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            linearVelocity += Change(force, mode);
-            m_Sleeping = false;
-        }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            angularVelocity += Change(torque, mode);
-            m_Sleeping = false;
-        }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void Sleep() => m_Sleeping = true;
-
-        public void WakeUp() => m_Sleeping = false;
-
-        public bool IsSleeping() => m_Sleeping;
     }
 }

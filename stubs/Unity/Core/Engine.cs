@@ -1,5 +1,5 @@
-// Stand-in for the Unity player loop (the engine cannot be had here). Stand-in-only host API: Engine.Frame, Engine.Reset and
-// Engine.EndOfFrame run and reset the world; the rest is the bookkeeping behind GameObject, MonoBehaviour and coroutines.
+// Stand-in for the Unity player loop (the engine cannot be had here). Stand-in-only host API: Engine.Frame runs the world
+// for one frame; the rest is the bookkeeping behind GameObject, MonoBehaviour and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -57,23 +57,6 @@ namespace UnityEngine
             RunCoroutines(true);
             RunDestroys();
             EndOfFrame?.Invoke();
-        }
-
-        // Destroys every object at once (OnDisable/OnDestroy still run), forgets coroutines, Invokes and scenes, and resets Time.
-        public static void Reset()
-        {
-            foreach (GameObject go in s_objects.ToArray())
-                if (!go.m_destroyed && go.RawTransform.m_parent is null) DestroyNow(go);
-            s_objects.Clear();
-            s_scripts.Clear();
-            s_coroutines.Clear();
-            s_invokes.Clear();
-            s_pendingDestroy.Clear();
-            s_fixedAccumulator = 0f;
-            s_endOfFramePassed = true;
-            Time.ResetClock();
-            Physics.ResetSettings();
-            SceneManager.ResetScenes();
         }
 
         internal static IEnumerable<GameObject> AllGameObjects() => s_objects.Where(g => !g.m_destroyed).ToArray();
@@ -434,17 +417,6 @@ namespace UnityEngine
                 if (ready) Step(co);
             }
         }
-
-        // ----- Invoke -----
-
-        internal static void AddInvoke(MonoBehaviour owner, string name, float time, float repeat) =>
-            s_invokes.Add(new InvokeCall { Owner = owner, Name = name, Due = Time.time + Math.Max(0f, time), Repeat = repeat });
-
-        internal static void CancelInvokes(MonoBehaviour owner, string name) =>
-            s_invokes.RemoveAll(i => ReferenceEquals(i.Owner, owner) && (name == null || i.Name == name));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string name) =>
-            s_invokes.Any(i => ReferenceEquals(i.Owner, owner) && (name == null || i.Name == name));
 
         static void RunInvokes()
         {

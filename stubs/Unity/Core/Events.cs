@@ -11,18 +11,10 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-
-    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
-
     [Serializable]
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> m_Calls = new List<Delegate>();
-
-        public void RemoveAllListeners() => m_Calls.Clear();
-
-        public int GetPersistentEventCount() => 0;
 
         internal void Add(Delegate call)
         {
@@ -44,8 +36,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
 
-        public void RemoveListener(UnityAction call) => Remove(call);
-
         public void Invoke()
         {
             foreach (Delegate call in Snapshot()) ((UnityAction)call)();
@@ -62,32 +52,6 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0)
         {
             foreach (Delegate call in Snapshot()) ((UnityAction<T0>)call)(arg0);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => Add(call);
-
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (Delegate call in Snapshot()) ((UnityAction<T0, T1>)call)(arg0, arg1);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
-
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (Delegate call in Snapshot()) ((UnityAction<T0, T1, T2>)call)(arg0, arg1, arg2);
         }
     }
 }

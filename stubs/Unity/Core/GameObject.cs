@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.GameObject (the engine cannot be had here): components, activity, layer, tag, scene, Find,
-// SendMessage and CreatePrimitive.
+// Stand-in for Unity's UnityEngine.GameObject (the engine cannot be had here): components, activity, layer, tag, scene, Find
+// and CreatePrimitive.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,11 +8,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1,
-    }
 
     public sealed class GameObject : Object
     {
@@ -23,10 +18,6 @@ namespace UnityEngine
         [NonSerialized] internal int m_sceneHandle;
         [NonSerialized] int m_layer;
         [NonSerialized] string m_tag = "Untagged";
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, true)
         {
@@ -63,8 +54,6 @@ namespace UnityEngine
         }
 
         internal Transform RawTransform => (Transform)m_components[0];
-
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -173,28 +162,13 @@ namespace UnityEngine
             return FindComponent(type);
         }
 
-        public Component GetComponent(string type) =>
-            m_components.FirstOrDefault(c => !c.m_destroyed && (c.GetType().Name == type || c.GetType().FullName == type));
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component is not null;
-        }
-
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
 
         public Component[] GetComponents(Type type)
         {
@@ -227,17 +201,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
         {
@@ -266,63 +230,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInParent<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            CheckAlive();
-            return Ancestry(includeInactive).SelectMany(go => go.m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c))).ToArray();
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            if (!Deliver(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool any = false;
-            foreach (GameObject go in Walk(false).ToArray()) any |= Deliver(go, methodName, parameter);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool any = false;
-            foreach (GameObject go in Ancestry(false).ToArray()) any |= Deliver(go, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessageUpwards " + methodName + " has no receiver!");
-        }
-
-        static bool Deliver(GameObject go, string methodName, object value)
-        {
-            bool any = false;
-            foreach (Component c in go.m_components.ToArray())
-            {
-                if (c.m_destroyed || c is not MonoBehaviour) continue;
-                for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    MethodInfo m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(x => x.Name == methodName && x.GetParameters().Length <= 1);
-                    if (m == null) continue;
-                    any = true;
-                    Engine.Call(c, m, m.GetParameters().Length == 0 ? null : new[] { value });
-                    break;
-                }
-            }
-            return any;
-        }
-
         // Active objects only, by name or by path from a root ("Root/Child").
         public static GameObject Find(string name)
         {
@@ -339,14 +246,6 @@ namespace UnityEngine
             }
             return Engine.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag) =>
-            Engine.AllGameObjects().FirstOrDefault(g => g.m_tag == tag && g.activeInHierarchy);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Engine.AllGameObjects().Where(g => g.m_tag == tag && g.activeInHierarchy).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
     }

@@ -10,13 +10,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
     }
@@ -75,8 +68,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_id;
 
-        internal bool IsAlive => !m_destroyed;
-
         public override int GetHashCode() => m_id;
 
         public override bool Equals(object other)
@@ -97,8 +88,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-
-        public static implicit operator bool(Object exists) => !IsNull(exists);
 
         // Destruction happens at the end of the current (or next) frame, after t seconds of game time.
         public static void Destroy(Object obj, float t = 0f)
@@ -125,29 +114,11 @@ namespace UnityEngine
             go.m_sceneHandle = SceneManager.DontDestroyOnLoadHandle;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object =>
             (T)Cloner.Instantiate(original, parent, false, null, null);
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Instantiate(original, null, true, position, rotation);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Cloner.Instantiate(original, parent, true, position, rotation);
-
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Cloner.Instantiate(original, null, true, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Cloner.Instantiate(original, parent, true, position, rotation);
 
         // Objects in a loaded scene (or DontDestroyOnLoad); hidden DontSave objects are left out, as in Unity.
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
@@ -181,38 +152,10 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Find<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode);
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) =>
-            FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-        {
-            var found = FindAll(type, findObjectsInactive == FindObjectsInactive.Include);
-            if (sortMode == FindObjectsSortMode.InstanceID) found = found.OrderBy(o => o.m_id);
-            return found.ToArray();
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
-
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
-            Find<T>(findObjectsInactive == FindObjectsInactive.Include, FindObjectsSortMode.InstanceID).FirstOrDefault();
-
         public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
 
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             (T)FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
-            (T)FindAll(typeof(T), includeInactive).FirstOrDefault();
-
-        public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false, FindObjectsSortMode.None);
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find<T>(includeInactive, FindObjectsSortMode.None);
-
-        public static Object FindObjectOfType(Type type) => FindAll(type, false).FirstOrDefault();
-
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
 
         // Fresh id and life for a memberwise copy (used by Instantiate for assets).
         internal Object ShallowCopy()

@@ -1,5 +1,5 @@
-// Stand-in for Unity's physics queries (UnityEngine.Physics, RaycastHit, Ray, LayerMask, QueryTriggerInteraction, ForceMode; the engine
-// cannot be had here): ray, line, sphere casts and overlaps are worked out against the enabled colliders of active objects in the
+// Stand-in for Unity's physics queries (UnityEngine.Physics, RaycastHit, LayerMask, QueryTriggerInteraction, ForceMode; the engine
+// cannot be had here): ray and line casts are worked out against the enabled colliders of active objects in the
 // scene, honouring layer masks and triggers. Nothing is simulated.
 using System;
 using System.Collections.Generic;
@@ -18,41 +18,7 @@ namespace UnityEngine
     {
         Force = 0,
         Impulse = 1,
-        VelocityChange = 2,
         Acceleration = 5,
-    }
-
-    public struct Ray : IFormattable
-    {
-        Vector3 m_Origin;
-        Vector3 m_Direction;
-
-        public Ray(Vector3 origin, Vector3 direction)
-        {
-            m_Origin = origin;
-            m_Direction = direction.normalized;
-        }
-
-        public Vector3 origin
-        {
-            get => m_Origin;
-            set => m_Origin = value;
-        }
-
-        public Vector3 direction
-        {
-            get => m_Direction;
-            set => m_Direction = value.normalized;
-        }
-
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
-
-        public override string ToString() => ToString(null, null);
-
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider) =>
-            "Origin: " + m_Origin.ToString(format, formatProvider) + ", Dir: " + m_Direction.ToString(format, formatProvider);
     }
 
     public struct RaycastHit
@@ -82,14 +48,6 @@ namespace UnityEngine
         }
 
         public Collider collider => m_Collider;
-
-        public int colliderInstanceID => m_Collider is null ? 0 : m_Collider.GetInstanceID();
-
-        public Transform transform => m_Collider is null ? null : m_Collider.transform;
-
-        public Rigidbody rigidbody => m_Collider is null ? null : m_Collider.attachedRigidbody;
-
-        public int triangleIndex => m_FaceID;
     }
 
     public struct LayerMask
@@ -112,20 +70,6 @@ namespace UnityEngine
             for (int i = 0; i < names.Length; i++) names[i] ??= "";
             return names;
         }
-
-        int m_Mask;
-
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
 
         public static int NameToLayer(string layerName)
         {
@@ -150,28 +94,12 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = -1;
 
         static readonly Vector3 s_defaultGravity = new Vector3(0f, -9.81f, 0f);
 
         public static Vector3 gravity { get; set; } = s_defaultGravity;
 
         public static bool queriesHitTriggers { get; set; } = true;
-
-        public static bool queriesHitBackfaces { get; set; }
-
-        public static bool autoSyncTransforms { get; set; }
-
-        public static void SyncTransforms()
-        {
-        }
-
-        internal static void ResetSettings()
-        {
-            gravity = s_defaultGravity;
-            queriesHitTriggers = true;
-            queriesHitBackfaces = false;
-        }
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
@@ -205,44 +133,9 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             First(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        static int Fill<T>(T[] found, T[] results)
-        {
-            int count = Math.Min(found.Length, results.Length);
-            Array.Copy(found, results, count);
-            return count;
-        }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -254,37 +147,5 @@ namespace UnityEngine
             Vector3 delta = end - start;
             return Raycast(start, delta, out hitInfo, delta.magnitude, layerMask, queryTriggerInteraction);
         }
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            First(Cast(origin, direction, Math.Max(radius, 0f), maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, direction, Math.Max(radius, 0f), maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
     }
 }

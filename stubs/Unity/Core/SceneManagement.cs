@@ -31,24 +31,10 @@ namespace UnityEngine.SceneManagement
 
         public string name => Data?.Name;
 
-        public string path => Data == null ? null : Data.Handle == SceneManager.DontDestroyOnLoadHandle ? "" : "Assets/Scenes/" + Data.Name + ".unity";
-
-        public int buildIndex => Data?.BuildIndex ?? -1;
-
-        public bool isLoaded => Data?.Loaded ?? false;
-
-        public int rootCount => GetRootGameObjects().Length;
-
         public GameObject[] GetRootGameObjects()
         {
             int h = m_Handle;
             return Engine.AllGameObjects().Where(g => g.RawTransform.m_parent is null && g.m_sceneHandle == h).ToArray();
-        }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
         }
 
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
@@ -101,7 +87,7 @@ namespace UnityEngine.SceneManagement
             return data;
         }
 
-        // Engine.Reset: only the first (empty) scene and the DontDestroyOnLoad scene remain; scene event listeners are dropped.
+        // At the start: only the first (empty) scene and the DontDestroyOnLoad scene.
         internal static void ResetScenes()
         {
             s_scenes.Clear();
@@ -111,8 +97,6 @@ namespace UnityEngine.SceneManagement
             sceneUnloaded = null;
             activeSceneChanged = null;
         }
-
-        public static int sceneCount => s_scenes.Count(s => s.Loaded && s.Handle != DontDestroyOnLoadHandle);
 
         public static Scene GetActiveScene() => new Scene(s_active);
 
@@ -124,9 +108,6 @@ namespace UnityEngine.SceneManagement
             if (previous != scene) activeSceneChanged?.Invoke(previous, scene);
             return true;
         }
-
-        public static Scene GetSceneAt(int index) =>
-            new Scene(s_scenes.Where(s => s.Loaded && s.Handle != DontDestroyOnLoadHandle).ElementAt(index).Handle);
 
         public static Scene GetSceneByName(string name) =>
             new Scene(s_scenes.FirstOrDefault(s => s.Loaded && s.Handle != DontDestroyOnLoadHandle && s.Name == name)?.Handle ?? 0);

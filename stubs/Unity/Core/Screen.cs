@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Screen (the engine cannot be had here): a 1920 x 1080 window unless the host calls SetResolution.
+// Stand-in for Unity's UnityEngine.Screen (the engine cannot be had here): a 1920 x 1080 window.
 namespace UnityEngine
 {
     public static class Screen
@@ -8,14 +8,5 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
 
         public static float dpi => 96f;
-
-        public static bool fullScreen { get; set; } = true;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
     }
 }

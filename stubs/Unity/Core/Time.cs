@@ -11,23 +11,13 @@ namespace UnityEngine
 
         public static float time => s_inFixedStep ? s_fixedTime : s_time;
 
-        public static double timeAsDouble => time;
-
         public static float deltaTime => s_inFixedStep ? fixedDeltaTime : s_deltaTime;
 
         public static float unscaledTime => s_unscaledTime;
 
-        public static double unscaledTimeAsDouble => s_unscaledTime;
-
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
 
-        public static float smoothDeltaTime => s_deltaTime;
-
         public static float realtimeSinceStartup => (float)s_realtime;
-
-        public static double realtimeSinceStartupAsDouble => s_realtime;
-
-        public static float timeSinceLevelLoad => s_time - s_levelLoadTime;
 
         public static int frameCount => s_frameCount;
 
@@ -35,13 +25,7 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-
-        public static float fixedTime => s_fixedTime;
-
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-
-        public static bool inFixedTimeStep => s_inFixedStep;
 
         internal static void Advance(float unscaledDelta)
         {
@@ -62,16 +46,5 @@ namespace UnityEngine
         internal static void EndFixedStep() => s_inFixedStep = false;
 
         internal static void MarkLevelLoad() => s_levelLoadTime = s_time;
-
-        internal static void ResetClock()
-        {
-            s_time = s_deltaTime = s_unscaledTime = s_unscaledDeltaTime = s_fixedTime = s_levelLoadTime = 0f;
-            s_realtime = 0d;
-            s_frameCount = 0;
-            s_inFixedStep = false;
-            timeScale = 1f;
-            fixedDeltaTime = 0.02f;
-            maximumDeltaTime = 1f / 3f;
-        }
     }
 }

@@ -6,11 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World = 0,
-        Self = 1,
-    }
 
     public class Transform : Component, IEnumerable
     {
@@ -28,12 +23,6 @@ namespace UnityEngine
         void Changed()
         {
             m_hasChanged = true;
-        }
-
-        public bool hasChanged
-        {
-            get => m_hasChanged;
-            set => m_hasChanged = value;
         }
 
         public Vector3 localPosition
@@ -120,30 +109,10 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation)
-        {
-            localPosition = m_LocalPosition;
-            localRotation = m_LocalRotation;
         }
 
         static float SafeDivide(float a, float b) => b == 0f ? 0f : a / b;
@@ -156,78 +125,20 @@ namespace UnityEngine
             return m_parent is null ? p : m_parent.TransformPoint(p);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 p = m_parent is null ? position : m_parent.InverseTransformPoint(position);
             return Divide(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale);
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = m_LocalRotation * Vector3.Scale(m_LocalScale, vector);
-            return m_parent is null ? v : m_parent.TransformVector(v);
-        }
-
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
 
         public Vector3 InverseTransformVector(Vector3 vector)
         {
             Vector3 v = m_parent is null ? vector : m_parent.InverseTransformVector(vector);
             return Divide(Quaternion.Inverse(m_LocalRotation) * v, m_LocalScale);
-        }
-
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-
-        public void Translate(Vector3 translation, Transform relativeTo) =>
-            position += relativeTo is null ? translation : relativeTo.TransformDirection(translation);
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Turn(Quaternion.Euler(eulers), relativeTo);
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) =>
-            Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Turn(Quaternion.AngleAxis(angle, axis), relativeTo);
-
-        void Turn(Quaternion turn, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * turn;
-            else rotation = turn * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion turn = Quaternion.AngleAxis(angle, axis);
-            position = point + turn * (position - point);
-            rotation = turn * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, worldUp);
         }
 
         public Transform parent
@@ -247,8 +158,6 @@ namespace UnityEngine
         }
 
         public int childCount => m_children.Count;
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -335,25 +244,6 @@ namespace UnityEngine
             for (Transform t = this; t is not null; t = t.m_parent)
                 if (ReferenceEquals(t, parent)) return true;
             return false;
-        }
-
-        public int GetSiblingIndex() => m_parent is null ? 0 : m_parent.m_children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent is null) return;
-            List<Transform> siblings = m_parent.m_children;
-            siblings.Remove(this);
-            siblings.Insert(Math.Clamp(index, 0, siblings.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_children.ToArray()) child.SetParent(null, true);
         }
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();

@@ -60,52 +60,6 @@ namespace UnityEngine
         }
 
         public void Expand(float amount) => m_Extents += new Vector3(amount, amount, amount) * 0.5f;
-        public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-        }
-
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 aMin = min, aMax = max, bMin = bounds.min, bMax = bounds.max;
-            return aMin.x <= bMax.x && aMax.x >= bMin.x && aMin.y <= bMax.y && aMax.y >= bMin.y && aMin.z <= bMax.z && aMax.z >= bMin.z;
-        }
-
-        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
-
-        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
-        // Slab test; distance is 0 when the ray starts inside.
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            distance = 0f;
-            Vector3 o = ray.origin, d = ray.direction, lo = min, hi = max;
-            float tMin = 0f, tMax = float.PositiveInfinity;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(d[i]) < 1e-12f)
-                {
-                    if (o[i] < lo[i] || o[i] > hi[i]) return false;
-                    continue;
-                }
-                float inv = 1f / d[i];
-                float t1 = (lo[i] - o[i]) * inv, t2 = (hi[i] - o[i]) * inv;
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                tMin = Math.Max(tMin, t1);
-                tMax = Math.Min(tMax, t2);
-                if (tMin > tMax) return false;
-            }
-            distance = tMin;
-            return true;
-        }
-
-        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
 
         public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
         public override bool Equals(object other) => other is Bounds b && Equals(b);

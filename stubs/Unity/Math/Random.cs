@@ -47,33 +47,5 @@ namespace UnityEngine
                 return new Vector2(r * Mathf.Cos(a), r * Mathf.Sin(a));
             }
         }
-
-        public static Quaternion rotation
-        {
-            get
-            {
-                // Uniform random rotation.
-                float u1 = value, u2 = value * Mathf.PI * 2f, u3 = value * Mathf.PI * 2f;
-                float s1 = Mathf.Sqrt(1f - u1), s2 = Mathf.Sqrt(u1);
-                return new Quaternion(s1 * Mathf.Sin(u2), s1 * Mathf.Cos(u2), s2 * Mathf.Sin(u3), s2 * Mathf.Cos(u3));
-            }
-        }
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) =>
-            ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) =>
-            ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            Color c = Color.HSVToRGB(
-                Mathf.Lerp(hueMin, hueMax, value),
-                Mathf.Lerp(saturationMin, saturationMax, value),
-                Mathf.Lerp(valueMin, valueMax, value),
-                true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
-        }
     }
 }

@@ -7,10 +7,6 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        public AudioMixerGroup()
-        {
-            name = "";
-        }
     }
 }
 
@@ -20,7 +16,6 @@ namespace UnityEngine
     {
         Logarithmic = 0,
         Linear = 1,
-        Custom = 2,
     }
 
     public sealed class AudioClip : Object
@@ -103,7 +98,6 @@ namespace UnityEngine
 
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
@@ -206,8 +200,6 @@ namespace UnityEngine
             _hasMain = true;
             _pendingTime = 0f;
         }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

@@ -10,10 +10,7 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        Color = 2,
         SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
     }
 
     public sealed class Camera : Behaviour
@@ -52,8 +49,6 @@ namespace UnityEngine
         public static Camera[] allCameras =>
             Array.FindAll(FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID), c => c.isActiveAndEnabled);
 
-        public static int allCamerasCount => allCameras.Length;
-
         public static Camera main => Array.Find(allCameras, c => c.CompareTag("MainCamera"));
 
         public float fieldOfView
@@ -84,12 +79,6 @@ namespace UnityEngine
         {
             get => _depth;
             set => _depth = value;
-        }
-
-        public int cullingMask
-        {
-            get => _cullingMask;
-            set => _cullingMask = value;
         }
 
         public CameraClearFlags clearFlags
@@ -138,8 +127,6 @@ namespace UnityEngine
             }
         }
 
-        public void ResetAspect() => _aspectSet = false;
-
         // A point in the camera's own frame (x right, y up, z forward), scale ignored.
         Vector3 ToCamera(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
 
@@ -159,23 +146,6 @@ namespace UnityEngine
             var v = WorldToViewportPoint(position);
             var r = pixelRect;
             return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
-        }
-
-        // z is the distance in front of the camera.
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float tanHalf = Mathf.Tan(_fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float halfH = position.z * tanHalf, halfW = halfH * aspect;
-            var local = new Vector3((position.x * 2f - 1f) * halfW, (position.y * 2f - 1f) * halfH, position.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            var r = pixelRect;
-            var viewport = new Vector3((pos.x - r.x) / r.width, (pos.y - r.y) / r.height, _near);
-            var onNear = ViewportToWorldPoint(viewport);
-            return new Ray(onNear, (onNear - transform.position).normalized);
         }
 
         // Settings, transform and layer follow the other camera, as Unity's CopyFrom does.
@@ -234,22 +204,9 @@ namespace UnityEngine.Rendering
             this.width = width;
             this.height = height;
         }
-
-        public bool done => true;
         public bool hasError => _data == null;
         public int width { get; }
         public int height { get; }
-        public int depth => 1;
-        public int layerCount => 1;
-        public int layerDataSize => _data?.Length ?? 0;
-
-        public void Update()
-        {
-        }
-
-        public void WaitForCompletion()
-        {
-        }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -305,7 +262,6 @@ namespace UnityEngine.Rendering.Universal
     public sealed class UniversalAdditionalCameraData : MonoBehaviour
     {
         public bool renderPostProcessing { get; set; }
-        public bool renderShadows { get; set; } = true;
     }
 
     public static class CameraExtensions

@@ -55,7 +55,6 @@ namespace UnityEngine
         public int GetPropertyCount() => _properties.Count;
         public string GetPropertyName(int propertyIndex) => _properties[propertyIndex].name;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => _properties[propertyIndex].type;
-        public int FindPropertyIndex(string propertyName) => _properties.FindIndex(p => p.name == propertyName);
         public Vector4 GetPropertyDefaultVectorValue(int propertyIndex) => Vector4.zero;
         public float GetPropertyDefaultFloatValue(int propertyIndex) => 0f;
     }
@@ -63,7 +62,6 @@ namespace UnityEngine
     public class Material : Object
     {
         static readonly int MainTexId = Shader.PropertyToID("_MainTex");
-        static readonly int ColorId = Shader.PropertyToID("_Color");
 
         // Plain dictionaries keyed by Shader.PropertyToID, so Instantiate gives a copy its own.
         internal Dictionary<int, float> Floats = new Dictionary<int, float>();
@@ -78,16 +76,6 @@ namespace UnityEngine
         {
             this.shader = shader ?? throw new ArgumentNullException(nameof(shader));
             name = "";
-        }
-
-        public Material(Material source)
-        {
-            if (source == null) throw new ArgumentNullException(nameof(source));
-            _shader = source._shader;
-            name = source.name;
-            CopyPropertiesFromMaterial(source);
-            _tags = new Dictionary<string, string>(source._tags);
-            _renderQueue = source._renderQueue;
         }
 
         public Shader shader
@@ -116,26 +104,11 @@ namespace UnityEngine
             set => SetTexture(MainTexId, value);
         }
 
-        public Color color
-        {
-            get => GetColor(ColorId);
-            set => SetColor(ColorId, value);
-        }
-
-        public string[] shaderKeywords
-        {
-            get => new List<string>(_keywords).ToArray();
-            set => _keywords = value != null ? new HashSet<string>(value) : new HashSet<string>();
-        }
-
         void Declare(int id, ShaderPropertyType type)
         {
             var n = Shader.IdToName(id);
             if (n != null && _shader != null) _shader.Declare(n, type);
         }
-
-        // A shader found by name here has no fixed property list, so it takes every property.
-        public bool HasProperty(string name) => _shader != null && name != null;
         public bool HasProperty(int nameID) => _shader != null;
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
@@ -144,13 +117,6 @@ namespace UnityEngine
             Floats[nameID] = value;
             Declare(nameID, ShaderPropertyType.Float);
         }
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Floats.TryGetValue(nameID, out var f) ? f : 0f;
-
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value)
@@ -158,47 +124,20 @@ namespace UnityEngine
             Vectors[nameID] = value;
             Declare(nameID, ShaderPropertyType.Color);
         }
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => Vectors.TryGetValue(nameID, out var v) ? (Color)v : default;
-
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value)
-        {
-            Vectors[nameID] = value;
-            Declare(nameID, ShaderPropertyType.Vector);
-        }
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Vectors.TryGetValue(nameID, out var v) ? v : Vector4.zero;
-
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value)
         {
             Textures[nameID] = value;
             Declare(nameID, ShaderPropertyType.Texture);
         }
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Textures.TryGetValue(nameID, out var t) ? t : null;
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val)) _tags.Remove(tag);
             else _tags[tag] = val;
-        }
-
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) =>
-            _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            Floats = new Dictionary<int, float>(mat.Floats);
-            Vectors = new Dictionary<int, Vector4>(mat.Vectors);
-            Textures = new Dictionary<int, Texture>(mat.Textures);
-            _keywords = new HashSet<string>(mat._keywords);
         }
     }
 
@@ -223,29 +162,8 @@ namespace UnityEngine
             Vectors = new Dictionary<int, Vector4>(other.Vectors);
             Textures = new Dictionary<int, Texture>(other.Textures);
         }
-
-        public void SetFloat(string name, float value) => Floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Floats.TryGetValue(nameID, out var f) ? f : 0f;
-
-        public void SetVector(string name, Vector4 value) => Vectors[Shader.PropertyToID(name)] = value;
         public void SetVector(int nameID, Vector4 value) => Vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Vectors.TryGetValue(nameID, out var v) ? v : Vector4.zero;
-
-        public void SetColor(string name, Color value) => Vectors[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => Vectors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => Vectors.TryGetValue(nameID, out var v) ? (Color)v : default;
-
-        public void SetTexture(string name, Texture value) => Textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => Textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => Textures.TryGetValue(nameID, out var t) ? t : null;
-
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => Floats.ContainsKey(nameID) || Vectors.ContainsKey(nameID) || Textures.ContainsKey(nameID);
     }
 }
 
@@ -258,21 +176,12 @@ namespace UnityEngine.Rendering
         Float = 2,
         Range = 3,
         Texture = 4,
-        Int = 5,
     }
 
     public enum BlendMode
     {
-        Zero = 0,
         One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10,
     }
 }

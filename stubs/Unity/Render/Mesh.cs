@@ -21,8 +21,6 @@ namespace UnityEngine
             && weight0 == o.weight0 && weight1 == o.weight1 && weight2 == o.weight2 && weight3 == o.weight3;
         public override bool Equals(object other) => other is BoneWeight w && Equals(w);
         public override int GetHashCode() => HashCode.Combine(boneIndex0, boneIndex1, boneIndex2, boneIndex3, weight0, weight1, weight2, weight3);
-        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
-        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
     }
 
     public sealed class Mesh : Object
@@ -30,7 +28,6 @@ namespace UnityEngine
         Vector3[] _vertices = Array.Empty<Vector3>();
         Vector3[] _normals = Array.Empty<Vector3>();
         Vector4[] _tangents = Array.Empty<Vector4>();
-        Color[] _colors = Array.Empty<Color>();
         readonly Vector2[][] _uvs = new Vector2[8][];
         BoneWeight[] _boneWeights = Array.Empty<BoneWeight>();
         Matrix4x4[] _bindposes = Array.Empty<Matrix4x4>();
@@ -44,7 +41,6 @@ namespace UnityEngine
         }
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => _readable;
         public bool isDynamic { get; private set; }
         public int vertexCount => _vertices.Length;
 
@@ -63,28 +59,10 @@ namespace UnityEngine
             set => _normals = value != null ? (Vector3[])value.Clone() : Array.Empty<Vector3>();
         }
 
-        public Vector4[] tangents
-        {
-            get => Read(_tangents);
-            set => _tangents = value != null ? (Vector4[])value.Clone() : Array.Empty<Vector4>();
-        }
-
-        public Color[] colors
-        {
-            get => Read(_colors);
-            set => _colors = value != null ? (Color[])value.Clone() : Array.Empty<Color>();
-        }
-
         public Vector2[] uv
         {
             get => Read(_uvs[0] ?? Array.Empty<Vector2>());
             set => _uvs[0] = value != null ? (Vector2[])value.Clone() : null;
-        }
-
-        public Vector2[] uv2
-        {
-            get => Read(_uvs[1] ?? Array.Empty<Vector2>());
-            set => _uvs[1] = value != null ? (Vector2[])value.Clone() : null;
         }
 
         public BoneWeight[] boneWeights
@@ -139,24 +117,14 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetUVs(int channel, Vector2[] uvs) => _uvs[Channel(channel)] = uvs != null ? (Vector2[])uvs.Clone() : null;
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[Channel(channel)] = uvs?.ToArray();
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            if (_readable && _uvs[Channel(channel)] != null) uvs.AddRange(_uvs[Channel(channel)]);
-        }
 
         static int Channel(int channel) =>
             channel >= 0 && channel < 8 ? channel : throw new ArgumentOutOfRangeException(nameof(channel));
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
 
         // Bad input is refused with an error, leaving the mesh as it was, as in Unity.
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
@@ -171,18 +139,6 @@ namespace UnityEngine
             _subMeshes[submesh] = checkedIndices;
             if (calculateBounds) RecalculateBounds();
         }
-
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= _subMeshes.Count)
-            {
-                Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
-                return Array.Empty<int>();
-            }
-            return _readable ? (int[])_subMeshes[submesh].Clone() : Array.Empty<int>();
-        }
-
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
 
         int[] Checked(int[] indices)
         {
@@ -274,19 +230,6 @@ namespace UnityEngine
         public void UploadMeshData(bool markNoLongerReadable)
         {
             if (markNoLongerReadable) _readable = false;
-        }
-
-        public void Clear()
-        {
-            _vertices = Array.Empty<Vector3>();
-            _normals = Array.Empty<Vector3>();
-            _tangents = Array.Empty<Vector4>();
-            _colors = Array.Empty<Color>();
-            Array.Clear(_uvs);
-            _boneWeights = Array.Empty<BoneWeight>();
-            _subMeshes.Clear();
-            _subMeshes.Add(Array.Empty<int>());
-            _bounds = default;
         }
     }
 }

@@ -7,32 +7,22 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior
     {
         StopEmittingAndClear = 0,
-        StopEmitting = 1,
     }
 
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2,
     }
 
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
-        HorizontalBillboard = 2,
-        VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5,
     }
 
     public enum ParticleSystemCurveMode
     {
         Constant = 0,
         Curve = 1,
-        TwoCurves = 2,
-        TwoConstants = 3,
     }
 
     public enum ParticleSystemGradientMode
@@ -80,19 +70,8 @@ namespace UnityEngine
             }
         }
 
-        public int length => _keys.Length;
-
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            Linear(timeStart, value, timeEnd, value);
 
         // Cubic Hermite between neighbouring keys; clamped outside them.
         public float Evaluate(float time)
@@ -140,18 +119,6 @@ namespace UnityEngine
     {
         GradientColorKey[] _colors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         GradientAlphaKey[] _alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])_colors.Clone();
-            set => SetKeys(value, _alphas);
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])_alphas.Clone();
-            set => SetKeys(_colors, value);
-        }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
@@ -249,9 +216,6 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
         public bool isPlaying => _playing && !_paused;
-        public bool isPaused => _paused;
-        public bool isStopped => !_playing && !_paused && particleCount == 0;
-        public bool isEmitting => _playing && !_paused;
 
         // Particles whose lifetime has not run out by the current game time.
         public int particleCount
@@ -272,25 +236,12 @@ namespace UnityEngine
             _paused = false;
         }
 
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren) => _paused = true;
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             _playing = false;
             _paused = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) _particles.Clear();
         }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren) => _particles.Clear();
-
-        public void Emit(int count) => Emit(new EmitParams(), count);
 
         public void Emit(EmitParams emitParams, int count)
         {
@@ -408,9 +359,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace { get => _ps._simulationSpace; set => _ps._simulationSpace = value; }
             public int maxParticles { get => _ps._maxParticles; set => _ps._maxParticles = Math.Max(0, value); }
             public MinMaxCurve gravityModifier { get => _ps._gravityModifier; set => _ps._gravityModifier = value; }
-            public MinMaxCurve startLifetime { get => _ps._startLifetime; set => _ps._startLifetime = value; }
-            public MinMaxCurve startSize { get => _ps._startSize; set => _ps._startSize = value; }
-            public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
         }
 
         public struct EmissionModule

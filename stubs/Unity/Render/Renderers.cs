@@ -11,31 +11,23 @@ namespace UnityEngine
         Cylinder = 2,
         Cube = 3,
         Plane = 4,
-        Quad = 5,
     }
 
     public enum SkinQuality
     {
         Auto = 0,
-        Bone1 = 1,
-        Bone2 = 2,
         Bone4 = 4,
     }
 
     public enum LightType
     {
-        Spot = 0,
         Directional = 1,
         Point = 2,
-        Area = 3,
-        Disc = 4,
     }
 
     public enum LightShadows
     {
         None = 0,
-        Hard = 1,
-        Soft = 2,
     }
 
     public class Renderer : Component
@@ -46,7 +38,6 @@ namespace UnityEngine
         MaterialPropertyBlock _block;
         bool _enabled = true;
         ShadowCastingMode _shadowCastingMode = ShadowCastingMode.On;
-        bool _receiveShadows = true;
 
         public bool enabled
         {
@@ -59,14 +50,6 @@ namespace UnityEngine
             get => _shadowCastingMode;
             set => _shadowCastingMode = value;
         }
-
-        public bool receiveShadows
-        {
-            get => _receiveShadows;
-            set => _receiveShadows = value;
-        }
-
-        public bool isVisible => false; // nothing is drawn
 
         public Material sharedMaterial
         {
@@ -93,39 +76,6 @@ namespace UnityEngine
             }
         }
 
-        // As in Unity, reading material(s) gives this renderer its own copies of the shared ones.
-        public Material material
-        {
-            get
-            {
-                if (_materials.Length == 0) return null;
-                Instance(0);
-                return _materials[0];
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++) Instance(i);
-                return (Material[])_materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        void Instance(int i)
-        {
-            if (_instanced[i] || _materials[i] == null) return;
-            var copy = (Material[])_materials.Clone();
-            var flags = (bool[])_instanced.Clone();
-            copy[i] = new Material(_materials[i]) { name = _materials[i].name + " (Instance)" };
-            flags[i] = true;
-            _materials = copy;
-            _instanced = flags;
-        }
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null || properties.isEmpty)
@@ -145,37 +95,11 @@ namespace UnityEngine
             else properties.Clear();
         }
 
-        public bool HasPropertyBlock() => _block != null;
-
         // The box the renderer's geometry spans in its own space; an empty box without any.
         public virtual Bounds localBounds
         {
             get => new Bounds(Vector3.zero, Vector3.zero);
             set { }
-        }
-
-        protected virtual Transform BoundsSpace => transform;
-
-        // World-space box around the local box's eight corners.
-        public Bounds bounds
-        {
-            get
-            {
-                var local = localBounds;
-                var space = BoundsSpace;
-                Vector3 c = local.center, e = local.extents;
-                Vector3 min = Vector3.positiveInfinity, max = Vector3.negativeInfinity;
-                for (int i = 0; i < 8; i++)
-                {
-                    var p = space.TransformPoint(new Vector3(
-                        c.x + ((i & 1) != 0 ? e.x : -e.x),
-                        c.y + ((i & 2) != 0 ? e.y : -e.y),
-                        c.z + ((i & 4) != 0 ? e.z : -e.z)));
-                    min = Vector3.Min(min, p);
-                    max = Vector3.Max(max, p);
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
-            }
         }
     }
 
@@ -197,12 +121,6 @@ namespace UnityEngine
         Mesh _mesh;
 
         public Mesh sharedMesh
-        {
-            get => _mesh;
-            set => _mesh = value;
-        }
-
-        public Mesh mesh
         {
             get => _mesh;
             set => _mesh = value;
@@ -259,30 +177,18 @@ namespace UnityEngine
                 _boundsSet = true;
             }
         }
-
-        protected override Transform BoundsSpace => _rootBone != null ? _rootBone : transform;
     }
 
     public sealed class LODGroup : Component
     {
-        bool _enabled = true;
-
-        public bool enabled
-        {
-            get => _enabled;
-            set => _enabled = value;
-        }
     }
 
     public sealed class Light : Behaviour
     {
         LightType _type = LightType.Point;
         float _intensity = 1f;
-        float _range = 10f;
-        float _spotAngle = 30f;
         Color _color = Color.white;
         LightShadows _shadows = LightShadows.None;
-        float _shadowStrength = 1f;
 
         public LightType type
         {
@@ -296,18 +202,6 @@ namespace UnityEngine
             set => _intensity = value;
         }
 
-        public float range
-        {
-            get => _range;
-            set => _range = value;
-        }
-
-        public float spotAngle
-        {
-            get => _spotAngle;
-            set => _spotAngle = value;
-        }
-
         public Color color
         {
             get => _color;
@@ -319,18 +213,11 @@ namespace UnityEngine
             get => _shadows;
             set => _shadows = value;
         }
-
-        public float shadowStrength
-        {
-            get => _shadowStrength;
-            set => _shadowStrength = value;
-        }
     }
 
     public static class RenderSettings
     {
         public static Light sun { get; set; }
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
     }
 }
 
@@ -340,7 +227,5 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 }

@@ -7,16 +7,10 @@ namespace UnityEngine
     public enum TextureFormat
     {
         Alpha8 = 1,
-        ARGB4444 = 2,
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
         RGB565 = 7,
         R16 = 9,
-        DXT1 = 10,
-        DXT5 = 12,
-        RGBA4444 = 13,
-        BGRA32 = 14,
         RHalf = 15,
         RGHalf = 16,
         RGBAHalf = 17,
@@ -30,19 +24,14 @@ namespace UnityEngine
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
         ARGBHalf = 2,
-        Default = 7,
         ARGBFloat = 11,
         DefaultHDR = 9,
-        R8 = 16,
     }
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
-        Trilinear = 2,
     }
 
     public enum TextureWrapMode
@@ -50,7 +39,6 @@ namespace UnityEngine
         Repeat = 0,
         Clamp = 1,
         Mirror = 2,
-        MirrorOnce = 3,
     }
 
     public enum SpriteMeshType
@@ -80,8 +68,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public int anisoLevel { get; set; } = 1;
-        public virtual int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height));
 
         internal void Allocate(int w, int h)
         {
@@ -135,11 +121,7 @@ namespace UnityEngine
             name = "";
             Allocate(width, height);
         }
-
-        public TextureFormat format => _format;
-        public bool isReadable => _readable;
         public bool isLinear { get; }
-        public override int mipmapCount => _mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
         public override int width { get => base.width; set => throw new InvalidOperationException("Texture2D width is read-only; use Reinitialize"); }
         public override int height { get => base.height; set => throw new InvalidOperationException("Texture2D height is read-only; use Reinitialize"); }
 
@@ -169,36 +151,6 @@ namespace UnityEngine
             CheckReadable();
             if (width == 0 || height == 0) return default;
             return Pixels[Wrap(y, height) * width + Wrap(x, width)];
-        }
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            float x = u * width - 0.5f, y = v * height - 0.5f;
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            var bottom = Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
-            var top = Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
-            return Color.LerpUnclamped(bottom, top, fy);
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            Pixels[y * width + x] = Store(Convert(color));
-        }
-
-        public Color[] GetPixels() => GetPixels(0, 0, width, height);
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            CheckBlock(x, y, blockWidth, blockHeight);
-            var result = new Color[blockWidth * blockHeight];
-            for (int row = 0; row < blockHeight; row++)
-                Array.Copy(Pixels, (y + row) * width + x, result, row * blockWidth, blockWidth);
-            return result;
         }
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
@@ -245,19 +197,6 @@ namespace UnityEngine
             if (makeNoLongerReadable) _readable = false;
         }
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, _format, _mipChain);
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            _format = format;
-            _mipChain = hasMipMap;
-            Allocate(width, height);
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
-
         // Copies from the active RenderTexture's buffer; with none active (the screen) nothing is copied.
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
 
@@ -295,10 +234,6 @@ namespace UnityEngine
         static RenderTexture s_active;
         bool _created;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default)
-        {
-        }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             base.width = width;
@@ -321,19 +256,11 @@ namespace UnityEngine
         internal override bool EightBit => format != RenderTextureFormat.ARGBHalf && format != RenderTextureFormat.ARGBFloat
             && format != RenderTextureFormat.DefaultHDR;
 
-        public bool IsCreated() => _created;
-
         public bool Create()
         {
             if (!_created || Pixels.Length != width * height) Allocate(width, height);
             _created = true;
             return true;
-        }
-
-        public void Release()
-        {
-            Pixels = Array.Empty<Color>();
-            _created = false;
         }
 
         // A render target is made on first use, as Unity does.
@@ -348,23 +275,6 @@ namespace UnityEngine
             var buffer = Buffer();
             var stored = Store(c);
             for (int i = 0; i < buffer.Length; i++) buffer[i] = stored;
-        }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
-        {
-            var t = new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
-            t.Create();
-            return t;
-        }
-
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp == null) return;
-            temp.Release();
-            if (s_active == temp) s_active = null;
         }
     }
 
@@ -404,30 +314,13 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; } // in pixels, as in Unity
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
         public SpriteMeshType meshType { get; private set; }
 
-        public Bounds bounds
-        {
-            get
-            {
-                var size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f);
-                var centre = new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f);
-                return new Bounds(centre, size);
-            }
-        }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight, Vector4.zero);
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 
         // pivot is given as a fraction of the rect, as in Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)

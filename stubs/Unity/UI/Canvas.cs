@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
         WorldSpace = 2,
     }
 
@@ -28,7 +27,6 @@ namespace UnityEngine
         }
 
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public bool overrideSorting { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
 
         public int sortingOrder
@@ -70,9 +68,6 @@ namespace UnityEngine
             }
             set => _scaleFactor = value;
         }
-
-        // Rebuilds the layout of every active canvas.
-        public static void ForceUpdateCanvases() => UpdateCanvases(true);
 
         // At the end of a frame a canvas whose layout inputs did not change since its last rebuild is left as it is.
         private static void UpdateCanvases() => UpdateCanvases(false);
@@ -159,7 +154,6 @@ namespace UnityEngine.UI
         private float _matchWidthOrHeight;
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;

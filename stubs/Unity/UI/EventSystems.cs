@@ -15,7 +15,7 @@ namespace UnityEngine.EventSystems
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
+    public interface ISubmitHandler : IEventSystemHandler { }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
@@ -31,9 +31,6 @@ namespace UnityEngine.EventSystems
     public abstract class AbstractEventData
     {
         protected bool m_Used;
-
-        public virtual bool used => m_Used;
-        public virtual void Use() => m_Used = true;
         public virtual void Reset() => m_Used = false;
     }
 
@@ -49,8 +46,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton
         {
             Left = 0,
-            Right = 1,
-            Middle = 2,
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
@@ -92,7 +87,6 @@ namespace UnityEngine.EventSystems
         }
 
         public int pixelDragThreshold { get; set; } = 10;
-        public bool alreadySelecting => _selecting;
 
         // A destroyed selection reads as null, as in Unity.
         public GameObject currentSelectedGameObject => _selected != null ? _selected : null;
@@ -141,7 +135,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IScrollHandler> scrollHandler => (h, d) => h.OnScroll((PointerEventData)d);
         public static EventFunction<ISelectHandler> selectHandler => (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler => (h, d) => h.OnDeselect(d);
-        public static EventFunction<ISubmitHandler> submitHandler => (h, d) => h.OnSubmit(d);
 
         // Calls the handler on every active and enabled component of target that implements T; true if any did.
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor)

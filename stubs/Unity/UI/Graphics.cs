@@ -68,7 +68,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic, ILayoutElement
@@ -83,14 +82,10 @@ namespace UnityEngine.UI
 
         public enum FillMethod
         {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
             Radial360,
         }
 
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum Origin360 { Top }
 
         private float _fillAmount = 1f;
 
@@ -145,7 +140,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     // Clips its children to its rect: nothing is drawn, but pointer events outside it do not reach them.

@@ -8,9 +8,7 @@ namespace UnityEngine.InputSystem
 {
     public enum InputActionType
     {
-        Value,
         Button,
-        PassThrough,
     }
 
     public class InputAction
@@ -32,37 +30,11 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public void AddBinding(string path) => _bindings.Add(path);
-
         public void Enable() => enabled = true;
-
-        public void Disable() => enabled = false;
 
         public bool IsPressed() => Any(b => b.isPressed);
 
         public bool WasPressedThisFrame() => Any(b => b.wasPressedThisFrame);
-
-        public bool WasReleasedThisFrame() => Any(b => b.wasReleasedThisFrame);
-
-        public TValue ReadValue<TValue>() where TValue : struct
-        {
-            if (!enabled)
-            {
-                return default;
-            }
-            foreach (InputControl control in Controls())
-            {
-                if (control is InputControl<TValue> typed)
-                {
-                    TValue value = typed.ReadValue();
-                    if (!value.Equals(default(TValue)))
-                    {
-                        return value;
-                    }
-                }
-            }
-            return default;
-        }
 
         private bool Any(Func<ButtonControl, bool> test)
         {

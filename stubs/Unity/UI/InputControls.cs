@@ -11,16 +11,12 @@ namespace UnityEngine.InputSystem
         public InputDevice device { get; internal set; }
         public string path => device != null && device != this ? "/" + device.name + "/" + name : "/" + name;
 
-        public abstract object ReadValueAsObject();
-
         public override string ToString() => GetType().Name + ":" + path;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-
-        public override object ReadValueAsObject() => ReadValue();
     }
 }
 
@@ -31,9 +27,6 @@ namespace UnityEngine.InputSystem.Controls
         private float _value;
 
         public override float ReadValue() => _value;
-
-        // Host side: sets the axis value until changed again.
-        public void Set(float value) => _value = value;
     }
 
     public class ButtonControl : AxisControl
@@ -41,33 +34,19 @@ namespace UnityEngine.InputSystem.Controls
         // The control is down from frame _downFrom to frame _downUntil, both included.
         private int _downFrom = int.MinValue;
         private int _downUntil = int.MinValue;
-        // The frame the host last set this control in; a clock that went back (Engine.Reset) makes that state stale.
-        private int _stamp;
 
         public virtual bool isPressed => IsDownAt(Time.frameCount);
-        public virtual bool wasPressedThisFrame => !Stale() && _downFrom <= _downUntil && Time.frameCount == _downFrom;
-        public virtual bool wasReleasedThisFrame => !Stale() && _downFrom <= _downUntil && _downUntil != int.MaxValue
+        public virtual bool wasPressedThisFrame => _downFrom <= _downUntil && Time.frameCount == _downFrom;
+        public virtual bool wasReleasedThisFrame => _downFrom <= _downUntil && _downUntil != int.MaxValue
             && Time.frameCount == _downUntil + 1;
 
         public override float ReadValue() => isPressed ? 1f : 0f;
 
-        private bool IsDownAt(int frame) => !Stale() && frame >= _downFrom && frame <= _downUntil;
-
-        private bool Stale()
-        {
-            if (Time.frameCount >= _stamp)
-            {
-                return false;
-            }
-            Clear();
-            return true;
-        }
+        private bool IsDownAt(int frame) => frame >= _downFrom && frame <= _downUntil;
 
         // Host side: down during the next frame only.
         public void Press()
         {
-            Stale();
-            _stamp = Time.frameCount;
             int next = Time.frameCount + 1;
             if (IsDownAt(next))
             {
@@ -80,8 +59,6 @@ namespace UnityEngine.InputSystem.Controls
         // Host side: held down from the next frame on, or released from the next frame on.
         public void Hold(bool down)
         {
-            Stale();
-            _stamp = Time.frameCount;
             int next = Time.frameCount + 1;
             if (down)
             {
@@ -96,13 +73,6 @@ namespace UnityEngine.InputSystem.Controls
             {
                 _downUntil = next - 1;
             }
-        }
-
-        internal void Clear()
-        {
-            _downFrom = int.MinValue;
-            _downUntil = int.MinValue;
-            _stamp = 0;
         }
     }
 
@@ -142,11 +112,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public override Vector2 ReadValue()
         {
-            if (_perFrame && _frame != int.MinValue && Time.frameCount < _frame - 1)
-            {
-                // Set before the clock went back (Engine.Reset): stale.
-                Clear();
-            }
             return !_perFrame || Time.frameCount == _frame ? _value : Vector2.zero;
         }
 
@@ -160,17 +125,10 @@ namespace UnityEngine.InputSystem.Controls
         // Host side: the value during the next frame only; several calls before that frame add up.
         public void SetForNextFrame(Vector2 value)
         {
-            ReadValue();
             int next = Time.frameCount + 1;
             _value = _perFrame && _frame == next ? _value + value : value;
             _frame = next;
             _perFrame = true;
-        }
-
-        internal void Clear()
-        {
-            _value = Vector2.zero;
-            _frame = int.MinValue;
         }
     }
 

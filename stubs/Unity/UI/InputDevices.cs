@@ -74,8 +74,6 @@ namespace UnityEngine.InputSystem
         // Host side: the key stays down (or up) from the next frame on.
         public void Hold(Key key, bool down) => this[key].Hold(down);
 
-        public override object ReadValueAsObject() => null;
-
         // "LeftShift" -> "leftShift", "Digit1" -> "1", as the Input System names its key controls.
         internal static string ControlName(Key key)
         {
@@ -114,8 +112,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; } = new Vector2Control { name = "position", displayName = "Position" };
         public DeltaControl delta { get; } = new DeltaControl { name = "delta", displayName = "Delta" };
         public ButtonControl press { get; } = new ButtonControl { name = "press", displayName = "Press" };
-
-        public override object ReadValueAsObject() => null;
     }
 
     public class Mouse : Pointer
@@ -192,51 +188,14 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonNorth { get; } = new ButtonControl { name = "buttonNorth", displayName = "Y" };
         public ButtonControl startButton { get; } = new ButtonControl { name = "start", displayName = "Start" };
 
-        public Gamepad()
-        {
-            name = "Gamepad";
-            displayName = "Gamepad";
-            device = this;
-            foreach (InputControl control in Controls())
-            {
-                control.device = this;
-            }
-        }
-
         internal InputControl[] Controls() => new InputControl[]
         {
             leftStick, rightStick, buttonSouth, buttonEast, buttonWest, buttonNorth, startButton,
         };
-
-        public override object ReadValueAsObject() => null;
     }
 
     public static class InputSystem
     {
-        public static T AddDevice<T>() where T : InputDevice, new()
-        {
-            var device = new T();
-            MakeCurrent(device);
-            return device;
-        }
-
-        // Host side (tests): a fresh keyboard and mouse with nothing pressed, and no gamepad.
-        public static void ResetDevices()
-        {
-            Keyboard.current = new Keyboard();
-            Mouse.current = new Mouse();
-            Gamepad.current = null;
-        }
-
-        private static void MakeCurrent(InputDevice device)
-        {
-            switch (device)
-            {
-                case Keyboard keyboard: Keyboard.current = keyboard; break;
-                case Mouse mouse: Mouse.current = mouse; break;
-                case Gamepad gamepad: Gamepad.current = gamepad; break;
-            }
-        }
 
         // Resolves binding paths such as "<Keyboard>/e", "<Mouse>/leftButton", "<Gamepad>/buttonSouth".
         public static InputControl FindControl(string path)

@@ -16,8 +16,6 @@ namespace UnityEngine
 
         public enum Axis
         {
-            Horizontal = 0,
-            Vertical = 1,
         }
 
         // anchoredPosition is what a RectTransform keeps (as in Unity); the Transform's local position follows it. A change

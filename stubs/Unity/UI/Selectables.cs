@@ -35,8 +35,6 @@ namespace UnityEngine.UI
 
         public override bool Equals(object obj) => obj is ColorBlock other && Equals(other);
         public override int GetHashCode() => normalColor.GetHashCode() ^ pressedColor.GetHashCode();
-        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
-        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
     }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler
@@ -85,15 +83,6 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void Select()
-        {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting)
-            {
-                return;
-            }
-            EventSystem.current.SetSelectedGameObject(gameObject);
-        }
-
         // A press selects the control, as in Unity.
         public virtual void OnPointerDown(PointerEventData eventData)
         {
@@ -123,8 +112,6 @@ namespace UnityEngine.UI
                 Press();
             }
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
 
         private void Press()
         {
@@ -213,7 +200,6 @@ namespace UnityEngine.UI
         public enum ScrollbarVisibility
         {
             Permanent,
-            AutoHide,
             AutoHideAndExpandViewport,
         }
 
@@ -236,17 +222,6 @@ namespace UnityEngine.UI
         public float horizontalScrollbarSpacing { get; set; }
         public float verticalScrollbarSpacing { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => _horizontalScrollbar;
-            set
-            {
-                _horizontalScrollbar?.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                _horizontalScrollbar = value;
-                _horizontalScrollbar?.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
 
         public Scrollbar verticalScrollbar
         {
@@ -273,8 +248,6 @@ namespace UnityEngine.UI
 
         public float horizontalNormalizedPosition { get => GetNormalizedPosition(0); set => SetNormalizedPosition(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalizedPosition(1); set => SetNormalizedPosition(value, 1); }
-
-        private void SetHorizontalNormalizedPosition(float value) => SetNormalizedPosition(value, 0);
         private void SetVerticalNormalizedPosition(float value) => SetNormalizedPosition(value, 1);
 
         // 0 shows the content's start (left or bottom), 1 its end (right or top), as in Unity.

@@ -13,53 +13,27 @@ namespace TMPro
 {
     public enum HorizontalAlignmentOptions
     {
-        Left = 0x1, Center = 0x2, Right = 0x4, Justified = 0x8, Flush = 0x10, Geometry = 0x20,
+        Left = 0x1, Center = 0x2,
     }
 
     public enum VerticalAlignmentOptions
     {
-        Top = 0x100, Middle = 0x200, Bottom = 0x400, Baseline = 0x800, Geometry = 0x1000, Capline = 0x2000,
+        Top = 0x100, Middle = 0x200, Bottom = 0x400, Geometry = 0x1000,
     }
 
     public enum TextAlignmentOptions
     {
         TopLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Top,
         Top = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Top,
-        TopRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Top,
-        TopJustified = HorizontalAlignmentOptions.Justified | VerticalAlignmentOptions.Top,
-        TopFlush = HorizontalAlignmentOptions.Flush | VerticalAlignmentOptions.Top,
-        TopGeoAligned = HorizontalAlignmentOptions.Geometry | VerticalAlignmentOptions.Top,
-        Left = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Middle,
         Center = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Middle,
-        Right = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Middle,
-        Justified = HorizontalAlignmentOptions.Justified | VerticalAlignmentOptions.Middle,
-        Flush = HorizontalAlignmentOptions.Flush | VerticalAlignmentOptions.Middle,
-        CenterGeoAligned = HorizontalAlignmentOptions.Geometry | VerticalAlignmentOptions.Middle,
         BottomLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Bottom,
-        Bottom = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Bottom,
-        BottomRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Bottom,
-        BottomJustified = HorizontalAlignmentOptions.Justified | VerticalAlignmentOptions.Bottom,
-        BottomFlush = HorizontalAlignmentOptions.Flush | VerticalAlignmentOptions.Bottom,
-        BottomGeoAligned = HorizontalAlignmentOptions.Geometry | VerticalAlignmentOptions.Bottom,
-        BaselineLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Baseline,
-        Baseline = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Baseline,
-        BaselineRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Baseline,
-        BaselineJustified = HorizontalAlignmentOptions.Justified | VerticalAlignmentOptions.Baseline,
         MidlineLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Geometry,
-        Midline = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Geometry,
-        MidlineRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Geometry,
-        MidlineJustified = HorizontalAlignmentOptions.Justified | VerticalAlignmentOptions.Geometry,
-        CaplineLeft = HorizontalAlignmentOptions.Left | VerticalAlignmentOptions.Capline,
-        Capline = HorizontalAlignmentOptions.Center | VerticalAlignmentOptions.Capline,
-        CaplineRight = HorizontalAlignmentOptions.Right | VerticalAlignmentOptions.Capline,
-        Converted = 0xFFFF,
     }
 
     [Flags]
     public enum FontStyles
     {
-        Normal = 0x0, Bold = 0x1, Italic = 0x2, Underline = 0x4, LowerCase = 0x8, UpperCase = 0x10, SmallCaps = 0x20,
-        Strikethrough = 0x40, Superscript = 0x80, Subscript = 0x100, Highlight = 0x200,
+        Normal = 0x0, Bold = 0x1, LowerCase = 0x8, UpperCase = 0x10, SmallCaps = 0x20,
     }
 
     public enum TextWrappingModes
@@ -67,12 +41,6 @@ namespace TMPro
         NoWrap = 0,
         Normal = 1,
         PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3,
-    }
-
-    public enum TextOverflowModes
-    {
-        Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6,
     }
 
     public class TMP_Asset : ScriptableObject
@@ -120,7 +88,6 @@ namespace TMPro
         public bool enableAutoSizing { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public FontStyles fontStyle { get; set; } = FontStyles.Normal;
-        public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
         public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
         public float characterSpacing { get; set; }
@@ -164,31 +131,11 @@ namespace TMPro
             }
         }
 
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get => (HorizontalAlignmentOptions)((int)alignment & 0xFF);
-            set => alignment = (TextAlignmentOptions)((int)value | ((int)alignment & 0xFF00));
-        }
-
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get => (VerticalAlignmentOptions)((int)alignment & 0xFF00);
-            set => alignment = (TextAlignmentOptions)((int)value | ((int)alignment & 0xFF));
-        }
-
         public virtual float preferredWidth => GetPreferredValues().x;
         public virtual float preferredHeight => GetPreferredValues().y;
 
-        public void SetText(string sourceText) => text = sourceText;
-        public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => UpdateAutoSize();
-
-        // The text as shown: rich-text tags removed, <br> as a line break, case styles applied.
-        public string GetParsedText() => Parse(_text);
-
         public Vector2 GetPreferredValues() =>
             GetPreferredValues(_text, rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity);
-
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(_text, width);
 
         // Width without wrapping; height with wrapping at the given width (less the margins) when wrapping is on.
         private Vector2 GetPreferredValues(string sourceText, float width)
@@ -418,7 +365,6 @@ namespace TMPro
         public enum LineType
         {
             SingleLine,
-            MultiLineSubmit,
             MultiLineNewline,
         }
 
@@ -501,8 +447,6 @@ namespace TMPro
                 if (_placeholder is TMP_Text placeholderText) placeholderText.fontSize = _pointSize;
             }
         }
-
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
 
         private void SetText(string value, bool sendCallback)
         {
