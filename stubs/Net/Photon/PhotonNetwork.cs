@@ -158,7 +158,6 @@ namespace Photon.Pun
                 }
             }
             CurrentRoom.Add(player);
-            NetworkingClient.RaiseInRoom(c => c.OnPlayerEnteredRoom(player));
             return player;
         }
 
@@ -173,7 +172,6 @@ namespace Photon.Pun
                 return;
             }
             CurrentRoom.Players.Remove(player.ActorNumber);
-            NetworkingClient.RaiseInRoom(c => c.OnPlayerLeftRoom(player));
         }
 
         // Back to only the local player with empty properties (for tests); views of destroyed objects are forgotten.

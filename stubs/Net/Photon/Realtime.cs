@@ -1,4 +1,4 @@
-// Stand-in for Photon's Photon.Realtime (Player, Room, LoadBalancingClient, event options, callback interfaces); the networking library cannot be had here.
+// Stand-in for Photon's Photon.Realtime (Player, Room, LoadBalancingClient, event options); the networking library cannot be had here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,20 +20,6 @@ namespace Photon.Realtime
         public ReceiverGroup Receivers;
 
         public int[] TargetActors;
-    }
-
-    public interface IOnEventCallback
-    {
-        void OnEvent(EventData photonEvent);
-    }
-
-    public interface IInRoomCallbacks
-    {
-        void OnPlayerEnteredRoom(Player newPlayer);
-
-        void OnPlayerLeftRoom(Player otherPlayer);
-
-        void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
     }
 
     public class Player
@@ -73,7 +59,6 @@ namespace Photon.Realtime
             {
                 return false;
             }
-            var changed = new Hashtable();
             foreach (KeyValuePair<object, object> kv in propertiesToSet)
             {
                 if (kv.Value == null)
@@ -84,11 +69,6 @@ namespace Photon.Realtime
                 {
                     CustomProperties[kv.Key] = kv.Value;
                 }
-                changed[kv.Key] = kv.Value;
-            }
-            if (RoomReference != null && RoomReference.Players.TryGetValue(ActorNumber, out Player inRoom) && inRoom == this)
-            {
-                RoomReference.Client?.RaiseInRoom(c => c.OnPlayerPropertiesUpdate(this, changed));
             }
             return true;
         }
@@ -98,13 +78,10 @@ namespace Photon.Realtime
 
     public class Room
     {
-        internal Room(string name, LoadBalancingClient client)
+        internal Room(string name)
         {
             Name = name;
-            Client = client;
         }
-
-        internal LoadBalancingClient Client { get; }
 
         public string Name { get; }
 
@@ -125,15 +102,13 @@ namespace Photon.Realtime
         public override string ToString() => $"Room: '{Name}' {PlayerCount} players";
     }
 
-    // The one client on this machine: its player, its room, its event and callback targets.
+    // The one client on this machine: its player, its room and its event.
     public class LoadBalancingClient
     {
-        private readonly List<object> _callbackTargets = new List<object>();
-
         public LoadBalancingClient()
         {
             LocalPlayer = new Player("Player", 1, true);
-            CurrentRoom = new Room("OfflineRoom", this) { MasterClientId = 1 };
+            CurrentRoom = new Room("OfflineRoom") { MasterClientId = 1 };
             CurrentRoom.Add(LocalPlayer);
         }
 
@@ -143,29 +118,6 @@ namespace Photon.Realtime
 
         public event Action<EventData> EventReceived;
 
-        internal void DeliverEvent(EventData data)
-        {
-            EventReceived?.Invoke(data);
-            ForEachTarget<IOnEventCallback>(c => c.OnEvent(data));
-        }
-
-        internal void RaiseInRoom(Action<IInRoomCallbacks> call) => ForEachTarget(call);
-
-        // Snapshot, so callbacks may add or remove targets; destroyed Unity objects are skipped.
-        private void ForEachTarget<T>(Action<T> call)
-        {
-            foreach (object target in _callbackTargets.ToArray())
-            {
-                if (target is UnityEngine.Object unityObject && unityObject == null)
-                {
-                    _callbackTargets.Remove(target);
-                    continue;
-                }
-                if (target is T typed)
-                {
-                    call(typed);
-                }
-            }
-        }
+        internal void DeliverEvent(EventData data) => EventReceived?.Invoke(data);
     }
 }

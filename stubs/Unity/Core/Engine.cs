@@ -11,13 +11,12 @@ namespace UnityEngine
 {
     public static class Engine
     {
-        // Raised last in every frame (input resets its per-frame state here).
+        // Raised last in every frame (cameras render and canvases lay out here).
         public static event Action EndOfFrame;
 
         static readonly List<GameObject> s_objects = new List<GameObject>();
         static readonly List<MonoBehaviour> s_scripts = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        static readonly List<InvokeCall> s_invokes = new List<InvokeCall>();
         static readonly List<(Object target, float due)> s_pendingDestroy = new List<(Object, float)>();
         static readonly Dictionary<Type, Messages> s_messages = new Dictionary<Type, Messages>();
         static GameObject s_constructing;
@@ -31,15 +30,7 @@ namespace UnityEngine
             public int Order;
         }
 
-        sealed class InvokeCall
-        {
-            public MonoBehaviour Owner;
-            public string Name;
-            public float Due;
-            public float Repeat;
-        }
-
-        // Runs one frame: time advances, Start for new behaviours, FixedUpdate steps, Update, coroutines and Invokes,
+        // Runs one frame: time advances, Start for new behaviours, FixedUpdate steps, Update, coroutines,
         // LateUpdate, end-of-frame coroutines, the destruction of objects Destroyed this frame, then the EndOfFrame event.
         public static void Frame(float deltaTime = 1f / 60f)
         {
@@ -50,7 +41,6 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in s_scripts.ToArray())
                 if (mb.m_started && mb.m_enabledCalled && !mb.m_destroyed) Call(mb, MessagesOf(mb.GetType()).Update);
             RunCoroutines(false);
-            RunInvokes();
             foreach (MonoBehaviour mb in s_scripts.ToArray())
                 if (mb.m_started && mb.m_enabledCalled && !mb.m_destroyed) Call(mb, MessagesOf(mb.GetType()).LateUpdate);
             s_endOfFramePassed = true;
@@ -315,7 +305,6 @@ namespace UnityEngine
             mb.m_enabledCalled = false;
             s_scripts.Remove(mb);
             StopCoroutines(mb, co => true);
-            s_invokes.RemoveAll(i => ReferenceEquals(i.Owner, mb));
         }
 
         // ----- coroutines -----
@@ -415,20 +404,6 @@ namespace UnityEngine
                     _ => !endOfFrame && co.m_other.m_done,
                 };
                 if (ready) Step(co);
-            }
-        }
-
-        static void RunInvokes()
-        {
-            foreach (InvokeCall call in s_invokes.ToArray())
-            {
-                if (call.Due > Time.time || !s_invokes.Contains(call)) continue;
-                if (call.Repeat > 0f) call.Due += call.Repeat;
-                else s_invokes.Remove(call);
-                if (call.Owner.m_destroyed) continue;
-                MethodInfo method = FindMethod(call.Owner.GetType(), call.Name, false);
-                if (method == null) Debug.LogError("Trying to Invoke method: " + call.Owner.GetType().Name + "." + call.Name + " couldn't be called.");
-                else Call(call.Owner, method);
             }
         }
     }

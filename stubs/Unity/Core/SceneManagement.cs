@@ -71,9 +71,11 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
+        // At the start: only the first (empty) scene and the DontDestroyOnLoad scene.
         static SceneManager()
         {
-            ResetScenes();
+            s_scenes.Add(new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", BuildIndex = -1, Loaded = true });
+            s_active = Create(FirstSceneName, 0).Handle;
         }
 
         internal static int ActiveHandle => s_active;
@@ -85,17 +87,6 @@ namespace UnityEngine.SceneManagement
             var data = new SceneData { Handle = ++s_nextHandle, Name = name, BuildIndex = buildIndex, Loaded = true };
             s_scenes.Add(data);
             return data;
-        }
-
-        // At the start: only the first (empty) scene and the DontDestroyOnLoad scene.
-        internal static void ResetScenes()
-        {
-            s_scenes.Clear();
-            s_scenes.Add(new SceneData { Handle = DontDestroyOnLoadHandle, Name = "DontDestroyOnLoad", BuildIndex = -1, Loaded = true });
-            s_active = Create(FirstSceneName, 0).Handle;
-            sceneLoaded = null;
-            sceneUnloaded = null;
-            activeSceneChanged = null;
         }
 
         public static Scene GetActiveScene() => new Scene(s_active);
