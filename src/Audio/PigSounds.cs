@@ -102,7 +102,7 @@ internal static class PigSounds
             var beatEnv = beat < 0.15f ? beat / 0.15f : Mathf.Exp(-(beat - 0.15f) * 4f);
 
             // One swell over the whole clip.
-            var swell = Mathf.Pow(Mathf.Sin(Mathf.PI * t / 1.2f), 2f);
+            var swell = Mathf.Pow(Mathf.Sin(Mathf.PI * t / length), 2f);
 
             // This is a one-pole low-pass filter: each sample moves 5% of the way toward fresh
             // white noise.

@@ -255,8 +255,8 @@ internal sealed class PigAnimator
         if (Awake && now >= _nextSniff)
         {
             // No new sniffs start while not Awake, but Sniff() calls and chewing still move the
-            // nose.
-            _sniffUntil = now + Random.Range(0.6f, 1.6f);
+            // nose. A longer sniff already asked for keeps its end.
+            _sniffUntil = Mathf.Max(_sniffUntil, now + Random.Range(0.6f, 1.6f));
             _nextSniff = now + Random.Range(2f, 6f);
         }
         if (_nose >= 0)

@@ -44,7 +44,7 @@ internal sealed class CarrierBaskets : MonoBehaviour
                 Destroy(root);
                 return;
             }
-            basket = new Basket() { Root = root };
+            basket = new Basket() { Root = root, Owner = owner };
             s_baskets[id] = basket;
         }
         basket.RequestedFrame = Time.frameCount;
@@ -59,9 +59,10 @@ internal sealed class CarrierBaskets : MonoBehaviour
         {
             Basket basket = entry.Value;
             // Collected and removed after the loop, since the dictionary can't change while it is
-            // being enumerated.
-            if (basket.Root == null)
+            // being enumerated. A departed owner's basket goes with it.
+            if (basket.Root == null || basket.Owner == null)
             {
+                if (basket.Root != null) Destroy(basket.Root);
                 dead ??= new List<int>();
                 dead.Add(entry.Key);
                 continue;
@@ -87,6 +88,7 @@ internal sealed class CarrierBaskets : MonoBehaviour
     private sealed class Basket
     {
         public GameObject Root;
+        public Character Owner;
         public BackpackSeat Seat;
         public int RequestedFrame = -1;
         public float Size = 1f;

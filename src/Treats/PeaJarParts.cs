@@ -199,6 +199,12 @@ internal sealed class PeaJarParts : MonoBehaviour
         }
     }
 
+    /// <summary>The flakes' mesh is this jar's own, so it goes with the jar.</summary>
+    private void OnDestroy()
+    {
+        if (_mesh != null) Destroy(_mesh);
+    }
+
     private static void OnEvent(EventData data)
     {
         // Events with the wrong shape or types are dropped without touching any jar.
