@@ -63,7 +63,7 @@ internal static class FoodRules
         if (AnimalFood.Contains(name)) return FoodVerdict.Animal;
 
         // Packaged food keys off the tag, so anything new in a bag is edible too.
-        if (item.itemTags.HasFlag(Item.ItemTags.Contestant)) return FoodVerdict.Packaged;
+        if (item.itemTags.HasFlag(Item.ItemTags.Packaged)) return FoodVerdict.Packaged;
 
         // And anything else that fills you up. No item ID list: "filling" is defined by what it
         // does when eaten, not by what it is called.

@@ -105,8 +105,10 @@ namespace GuineaPigsAndTreats.Pigs
             }
             catch (Exception e)
             {
-                // On any read error the error is logged and play continues with an empty list.
+                // On any read error the error is logged, the file is kept beside it as .bad so the
+                // next save cannot write over the pigs in it, and play continues with an empty list.
                 Plugin.Log.LogError($"Could not read {FilePath}: {e.Message}");
+                try { File.Copy(FilePath, FilePath + ".bad", true); } catch (Exception) { }
             }
             return new List<CustomPig>();
         }

@@ -46,7 +46,8 @@ internal sealed class PigLook : IEquatable<PigLook> {
   /// <summary>Whether a pattern is a skin one.</summary>
   public static bool IsSkinPattern(CoatPattern pattern) => pattern >= CoatPattern.Skin;
 
-  /// <summary>How many colours a pattern draws: the rest receive no paint.</summary>
+  /// <summary>How many colours, from the first, a pattern draws: the rest receive no paint, except the light colour
+  /// (Color3) that Dutch, Roan and Belted draw beside Color1.</summary>
   public static int ColorsUsed(CoatPattern pattern) => pattern switch {
     CoatPattern.Self or CoatPattern.Agouti or CoatPattern.Skin => 1,
     CoatPattern.Dutch or CoatPattern.Roan or CoatPattern.Belted => 1,

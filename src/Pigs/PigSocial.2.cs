@@ -137,8 +137,9 @@ internal static class PigSocial
 
         public override bool Tick(float dt)
         {
-            // Unity's == treats destroyed pigs as null, so a despawn mid-scene ends it here.
-            if (_boss == null || _other == null) return false;
+            // Unity's == treats destroyed pigs as null, so a despawn mid-scene ends it here, and
+            // frees the one left.
+            if (_boss == null || _other == null) { End(2f, 2f); return false; }
             if (!_boss.InSocial || !_other.InSocial ||
                 _boss.State == PigState.InBackpack || _other.State == PigState.InBackpack ||
                 _boss.OwnerDistance > 9f || _other.OwnerDistance > 9f)

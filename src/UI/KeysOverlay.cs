@@ -216,7 +216,16 @@ namespace GuineaPigsAndTreats.UI
                 // the menu row gets G.
                 foreach (var other in _rows)
                     if (other != row && string.Equals(other.Entry.Value.Trim(), code.ToString(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The menu key may never be off, so a row that is off cannot take it.
+                        if (!other.MayBeOff && previous.Trim().Length == 0)
+                        {
+                            ShowNote(Lang.Get("keys.menu_taken", ("key", code.ToString())));
+                            Refresh();
+                            return;
+                        }
                         other.Entry.Value = previous;
+                    }
 
                 // Stored as the Key enum name, such as F1 or G; Refresh upper-cases it for
                 // display.

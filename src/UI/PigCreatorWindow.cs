@@ -155,7 +155,8 @@ namespace GuineaPigsAndTreats.UI
             _firstButton = UiKit.Button(buttons, Lang.Get("creator.save"), 260f, OnSave, out _);
             UiKit.Button(buttons, Lang.Get("creator.cancel"), 220f, OnCancel, out _);
             // A new pig has nothing to delete, so _deleteLabel stays null for it, and OnDelete
-            // checks for that.
+            // checks for that. The rebuilt button asks anew, so a delete armed before is disarmed.
+            _confirmDelete = false;
             if (!_isNew)
             {
                 var del = UiKit.Button(buttons, Lang.Get("creator.delete"), 260f, OnDelete, out _deleteLabel);
@@ -253,14 +254,15 @@ namespace GuineaPigsAndTreats.UI
             }
 
             // Colour 1 always gets a row, and further rows appear only if the pattern uses them. A
-            // total of 1 shows one row, and a total of 3 shows all three.
+            // total of 1 shows one row, and a total of 3 shows all three. Dutch, Roan and Belted
+            // also draw the light colour, so they show its row too.
             var total = PigLook.ColorsUsed(look.Pattern);
             ColourRow(ColourLabel(1), look.Color1, c => Change(l => l.Color1 = c));
             if (total >= 2)
             {
                 ColourRow(ColourLabel(2), look.Color2, c => Change(l => l.Color2 = c));
             }
-            if (total >= 3)
+            if (total >= 3 || look.Pattern is CoatPattern.Dutch or CoatPattern.Roan or CoatPattern.Belted)
             {
                 ColourRow(ColourLabel(3), look.Color3, c => Change(l => l.Color3 = c));
             }

@@ -50,7 +50,7 @@ public class ItemDatabase : ObjectDatabaseAsset<ItemDatabase, Item>
         db.name = "ItemDatabase";
         Instance = db;
         db.AddNewItem("Apple Berry Red", Item.ItemTags.Consumable, hunger: 0.1f, pools: SpawnPool.LowerTrunk | SpawnPool.UpperTrunk);
-        db.AddNewItem("ScoutCookies", Item.ItemTags.Consumable | Item.ItemTags.Contestant, hunger: 0.15f, uses: 3,
+        db.AddNewItem("ScoutCookies", Item.ItemTags.Consumable | Item.ItemTags.Packaged, hunger: 0.15f, uses: 3,
             rarity: Rarity.Uncommon, pools: SpawnPool.Luggage);
         return db;
     }

@@ -53,7 +53,7 @@ public class Item : MonoBehaviourPun
     {
         Consumable = 1 << 0,
         Mushroom = 1 << 1,
-        Contestant = 1 << 2,
+        Packaged = 1 << 2,
     }
 
     [Serializable]

@@ -45,6 +45,8 @@ public class CustomPigTests
             var creator = PigCreatorWindow.Instance;
             creator.GetComponentInChildren<TMP_InputField>().text = "Changed";
             Click(creator, "Swatch_" + colour);
+            Click(creator, "Dutch");
+            Assert.Contains(creator.GetComponentsInChildren<TMP_Text>(), t => t.text.StartsWith("Light colour"));
             Click(creator, "Cancel");
             Assert.Equal((json, "Nibbles"), (File.ReadAllText(PigsFile), CustomPigs.Find(nib.Key).Name));
 
@@ -143,7 +145,7 @@ public class CustomPigTests
     }
 
     [Fact]
-    public void BrokenPigsJsonLoadsAsNoPigsAndIsLogged()
+    public void BrokenPigsJsonLoadsAsNoPigsIsLoggedAndKeptAsideFromTheNextSave()
     {
         TextWriter console = Console.Out;
         var log = new StringWriter();
@@ -154,11 +156,14 @@ public class CustomPigTests
             Console.SetOut(log);
             Assert.Empty(CustomPigs.All);
             Assert.Contains("Could not read " + PigsFile, log.ToString());
+            CustomPigs.Save(new CustomPig { Name = "Nibbles" });
+            Assert.Equal("[{\"Id\": \"x\", \"Name\": ", File.ReadAllText(PigsFile + ".bad"));
         }
         finally
         {
             Console.SetOut(console);
             File.Delete(PigsFile);
+            File.Delete(PigsFile + ".bad");
             ResetCustomPigs();
         }
     }

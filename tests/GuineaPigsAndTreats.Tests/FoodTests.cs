@@ -168,7 +168,7 @@ public class FoodTests : System.IDisposable
             return item;
         }
         FoodVerdict V(string name, Item.ItemTags tags, params System.Type[] actions) => FoodRules.Evaluate(Make(name, tags, actions));
-        const Item.ItemTags food = Item.ItemTags.Consumable, bag = Item.ItemTags.Contestant;
+        const Item.ItemTags food = Item.ItemTags.Consumable, bag = Item.ItemTags.Packaged;
         System.Type eats = typeof(Action_RestoreHunger), poison = typeof(Action_InflictPoison), status = typeof(Action_ModifyStatus);
 
         Item treat = Make("x", food | Item.ItemTags.Mushroom);

@@ -185,11 +185,11 @@ public class MenuTests
     }
 
     [Fact]
-    public void KeysPanelWritesTheChosenKeyAndRefusesAGameKey()
+    public void KeysPanelWritesTheChosenKeyAndRefusesAGameKeyAndTheMenuKeyToARowThatIsOff()
     {
         Canvas canvas = UiKit.CreateCanvas("KeysTest", 700);
         bool closed = false;
-        string old = Plugin.CommandKey.Value;
+        (string old, string menu) = (Plugin.CommandKey.Value, Plugin.SummonKey.Value);
         try
         {
             KeysOverlay.Show((RectTransform)canvas.transform, () => closed = true);
@@ -204,13 +204,19 @@ public class MenuTests
             Assert.Equal("F8", Plugin.CommandKey.Value);
             Assert.True(Shows(canvas, "W is already used by the game."));
 
+            key.onClick.Invoke();
+            Host.Press(Key.Delete);
+            key.onClick.Invoke();
+            Host.Press(Key.G);
+            Assert.Equal(("", "G"), (Plugin.CommandKey.Value, Plugin.SummonKey.Value));
+
             Labelled(canvas, "Done").onClick.Invoke();
             Assert.True(closed);
             Assert.False(KeysOverlay.IsOpen);
         }
         finally
         {
-            Plugin.CommandKey.Value = old;
+            (Plugin.CommandKey.Value, Plugin.SummonKey.Value) = (old, menu);
             UnityEngine.Object.Destroy(canvas.gameObject);
             Host.Frames(1);
         }
