@@ -46,14 +46,18 @@ internal sealed class PigLook : IEquatable<PigLook> {
   /// <summary>Whether a pattern is a skin one.</summary>
   public static bool IsSkinPattern(CoatPattern pattern) => pattern >= CoatPattern.Skin;
 
-  /// <summary>How many colours, from the first, a pattern draws: the rest receive no paint, except the light colour
-  /// (Color3) that Dutch, Roan and Belted draw beside Color1.</summary>
+  /// <summary>How many colours a pattern draws: the rest receive no paint.</summary>
   public static int ColorsUsed(CoatPattern pattern) => pattern switch {
     CoatPattern.Self or CoatPattern.Agouti or CoatPattern.Skin => 1,
     CoatPattern.Dutch or CoatPattern.Roan or CoatPattern.Belted => 1,
     CoatPattern.Himalayan or CoatPattern.Tortoise or CoatPattern.Dalmatian => 2,
     _ => 3,
   };
+
+  /// <summary>Whether a pattern draws the light colour (Color3): all three colours, or Dutch, Roan and Belted beside
+  /// Color1.</summary>
+  public static bool DrawsLightColor(CoatPattern pattern)
+    => ColorsUsed(pattern) >= 3 || pattern is CoatPattern.Dutch or CoatPattern.Roan or CoatPattern.Belted;
 
   /// <summary>Whether the seed places anything.</summary>
   public static bool HasRandomPatches(CoatPattern pattern)

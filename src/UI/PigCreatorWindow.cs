@@ -254,15 +254,15 @@ namespace GuineaPigsAndTreats.UI
             }
 
             // Colour 1 always gets a row, and further rows appear only if the pattern uses them. A
-            // total of 1 shows one row, and a total of 3 shows all three. Dutch, Roan and Belted
-            // also draw the light colour, so they show its row too.
+            // total of 1 shows one row, and a total of 3 shows all three. The light colour's row
+            // shows whenever the pattern draws it.
             var total = PigLook.ColorsUsed(look.Pattern);
             ColourRow(ColourLabel(1), look.Color1, c => Change(l => l.Color1 = c));
             if (total >= 2)
             {
                 ColourRow(ColourLabel(2), look.Color2, c => Change(l => l.Color2 = c));
             }
-            if (total >= 3 || look.Pattern is CoatPattern.Dutch or CoatPattern.Roan or CoatPattern.Belted)
+            if (PigLook.DrawsLightColor(look.Pattern))
             {
                 ColourRow(ColourLabel(3), look.Color3, c => Change(l => l.Color3 = c));
             }

@@ -237,11 +237,9 @@ namespace GuineaPigsAndTreats.UI
             var parts = new System.Collections.Generic.List<string> { Colour(def.Look.Color1) };
             if (GuineaPigsAndTreats.Pigs.PigLook.ColorsUsed(def.Look.Pattern) >= 2)
                 parts.Add(Colour(def.Look.Color2));
-            // Dutch, Roan, Belted, Mantle and Blanket name a third colour even when ColorsUsed
-            // reports fewer than three.
-            if (GuineaPigsAndTreats.Pigs.PigLook.ColorsUsed(def.Look.Pattern) >= 3 || def.Look.Pattern is GuineaPigsAndTreats.Pigs.CoatPattern.Dutch
-                or GuineaPigsAndTreats.Pigs.CoatPattern.Roan or GuineaPigsAndTreats.Pigs.CoatPattern.Belted
-                or GuineaPigsAndTreats.Pigs.CoatPattern.Mantle or GuineaPigsAndTreats.Pigs.CoatPattern.Blanket)
+            // The third colour is named when the pattern draws it, and for Mantle and Blanket.
+            if (GuineaPigsAndTreats.Pigs.PigLook.DrawsLightColor(def.Look.Pattern) || def.Look.Pattern is GuineaPigsAndTreats.Pigs.CoatPattern.Mantle
+                or GuineaPigsAndTreats.Pigs.CoatPattern.Blanket)
                 parts.Add(Colour(def.Look.Color3));
             // Punctuation comes from Lang, so each language sets its own colon, list separator and
             // semicolon.
