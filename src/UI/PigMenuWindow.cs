@@ -157,7 +157,7 @@ internal sealed class PigMenuWindow : MenuWindow
         var layout = panel.gameObject.AddComponent<VerticalLayoutGroup>();
         layout.padding = new RectOffset(32, 32, 24, 24);
         // The panel's children are spaced 14 apart.
-        layout.spacing = ScrollbarWidth;
+        layout.spacing = 14f;
         layout.childAlignment = TextAnchor.UpperCenter;
         layout.childControlWidth = true;
         layout.childControlHeight = true;
@@ -182,7 +182,7 @@ internal sealed class PigMenuWindow : MenuWindow
         // Wraps the warning to the same width as the content above it.
         _warning.gameObject.AddComponent<LayoutElement>().preferredWidth = ContentWidth;
 
-        var bottom = Row(_panel, "Bottom", SlideSpacing, TextAnchor.MiddleCenter);
+        var bottom = Row(_panel, "Bottom", 18f, TextAnchor.MiddleCenter);
         UiKit.Fit(UiKit.Button(bottom, Lang.Get("menu.create"), 320f, OnCreate, out var create), create);
         UiKit.Fit(UiKit.Button(bottom,
             Lang.Get(Carousel ? "menu.layout_list" : "menu.layout_carousel"), 200f, OnLayoutButton, out var layoutLabel), layoutLabel);
@@ -192,7 +192,7 @@ internal sealed class PigMenuWindow : MenuWindow
         footer.gameObject.AddComponent<LayoutElement>().preferredWidth = ContentWidth;
         var hint = UiKit.Text(footer,
             Lang.Get("menu.hint", ("key", Plugin.SummonKey.Value.ToUpperInvariant())),
-            SlideSpacing, new Color(0.45f, 0.35f, 0.25f), TextAlignmentOptions.MidlineLeft);
+            18f, new Color(0.45f, 0.35f, 0.25f), TextAlignmentOptions.MidlineLeft);
         hint.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
         Link(footer, "DonationAlerts",
             UiKit.HeartSprite, Color.white, () => Support.Open("https://dalink.to/examplestreamer"));
@@ -305,7 +305,7 @@ internal sealed class PigMenuWindow : MenuWindow
         body.textWrappingMode = TextWrappingModes.Normal;
         body.gameObject.AddComponent<LayoutElement>().preferredWidth = 430f;
 
-        var buttons = Row(boxRect, "Buttons", ScrollbarWidth, TextAnchor.MiddleCenter);
+        var buttons = Row(boxRect, "Buttons", 14f, TextAnchor.MiddleCenter);
         IconButton(buttons, "DonationAlerts", 236f,
             UiKit.HeartSprite, Color.white, () => Support.Open("https://dalink.to/examplestreamer"));
         IconButton(buttons, "DeStream", 196f,
@@ -359,7 +359,7 @@ internal sealed class PigMenuWindow : MenuWindow
         title.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
 
         // Sized at 300 to fit the longest language label.
-        var language = UiKit.Button(row, Lang.MenuLanguageLabel(), SlideWidth,
+        var language = UiKit.Button(row, Lang.MenuLanguageLabel(), 300f,
                                     OnLanguageButton, out var name);
         name.fontSize = 22f;
         UiKit.Fit(language, name);
@@ -388,7 +388,7 @@ internal sealed class PigMenuWindow : MenuWindow
         // Width follows the viewport through the anchors; height comes from the fitter below.
         content.sizeDelta = Vector2.zero;
         var layout = content.gameObject.AddComponent<VerticalLayoutGroup>();
-        layout.spacing = ScrollbarWidth;
+        layout.spacing = 14f;
         layout.childControlWidth = true;
         layout.childControlHeight = true;
         layout.childForceExpandHeight = false;
@@ -577,7 +577,7 @@ internal sealed class PigMenuWindow : MenuWindow
 
         var top = slide
             ? card.rectTransform   // a slide stacks the portrait above
-            : Row(card.transform, "Top", SlideSpacing, TextAnchor.MiddleLeft);
+            : Row(card.transform, "Top", 18f, TextAnchor.MiddleLeft);
 
         // Fixed-size portrait plus an expanding info column.
         var holder = UiKit.Rect(top, "Portrait");
@@ -616,11 +616,11 @@ internal sealed class PigMenuWindow : MenuWindow
         var infoSize = info.gameObject.AddComponent<LayoutElement>();
         infoSize.preferredWidth = slide
             ? SlideWidth - 2 * 16
-            : CardWidth - 2 * 16 - 112f - SlideSpacing - 210f - SlideSpacing;
+            : CardWidth - 2 * 16 - 112f - 18f - 210f - 18f;
         infoSize.flexibleWidth = 1f;
 
         var anchor = slide ? TextAlignmentOptions.Center : TextAlignmentOptions.BottomLeft;
-        var nameRow = Row(info, "NameRow", ScrollbarWidth,
+        var nameRow = Row(info, "NameRow", 14f,
             slide ? TextAnchor.LowerCenter : TextAnchor.LowerLeft);
         var name = UiKit.Text(nameRow, def.DisplayName, slide ? 34f : 38f, UiKit.Ink, anchor);
         name.enableAutoSizing = true;
