@@ -851,8 +851,8 @@ internal sealed class PigMenuWindow : MenuWindow
             if (string.IsNullOrEmpty(text)
                 && _cards.Exists(c => !PigSummoner.CanCall(c.Def)))
             {
-                // Shown when any pig cannot be called; the figure in the message is fixed at 2.
-                text = Lang.Get("menu.max_pigs", ("max", 2));
+                // Shown when any pig cannot be called; the figure in the message is the cap.
+                text = Lang.Get("menu.max_pigs", ("max", PigSummoner.MaxPigsPerPlayer));
             }
             _warning.text = UiKit.KeepKoreanWords(text);
             // An inactive warning drops out of the layout, so the panel closes the gap.
