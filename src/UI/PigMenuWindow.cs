@@ -360,9 +360,9 @@ internal sealed class PigMenuWindow : MenuWindow
 
         // Sized at 300 to fit the longest language label.
         var language = UiKit.Button(row, Lang.MenuLanguageLabel(), 300f,
-                                    OnLanguageButton, out var name);
-        name.fontSize = 22f;
-        UiKit.Fit(language, name);
+                                    OnLanguageButton, out var languageLabel);
+        languageLabel.fontSize = 22f;
+        UiKit.Fit(language, languageLabel);
         language.GetComponent<LayoutElement>().preferredHeight = 44f;
     }
 
@@ -582,10 +582,10 @@ internal sealed class PigMenuWindow : MenuWindow
         // Fixed-size portrait plus an expanding info column.
         var holder = UiKit.Rect(top, "Portrait");
         float portraitSize = slide ? 140f : 112f;
-        var insert = holder.gameObject.AddComponent<LayoutElement>();
-        insert.minWidth = insert.preferredWidth = portraitSize;
-        insert.minHeight = insert.preferredHeight = portraitSize;
-        insert.flexibleWidth = 0f;
+        var holderSize = holder.gameObject.AddComponent<LayoutElement>();
+        holderSize.minWidth = holderSize.preferredWidth = portraitSize;
+        holderSize.minHeight = holderSize.preferredHeight = portraitSize;
+        holderSize.flexibleWidth = 0f;
         // The portrait is moved into a centring row after its size is set. SetParent with false
         // keeps its local layout values.
         if (slide)
@@ -597,11 +597,11 @@ internal sealed class PigMenuWindow : MenuWindow
         var portrait = def.IsCustom ? PigStudio.Portrait(def)
                                     : PigAssets.Portrait(def);
         var image = UiKit.Portrait(holder, portrait, PigStudio.BadgeColour(def));
-        var border = holder.GetComponent<Image>();
+        var disc = holder.GetComponent<Image>();
         // The portrait doubles as the View button.
-        border.raycastTarget = true;   // holds the View Pig button
+        disc.raycastTarget = true;   // holds the View Pig button
         var view = holder.gameObject.AddComponent<Button>();
-        view.targetGraphic = border;
+        view.targetGraphic = disc;
         view.onClick.AddListener(() => OnView(def));
 
         var info = UiKit.Rect(top, "Info");
@@ -627,7 +627,7 @@ internal sealed class PigMenuWindow : MenuWindow
         name.fontSizeMin = 22f;
         name.fontSizeMax = slide ? 34f : 38f;
         // The status line, filled in by Refresh.
-        var star = UiKit.Text(nameRow, "", 24f, UiKit.Accent, anchor);
+        var status = UiKit.Text(nameRow, "", 24f, UiKit.Accent, anchor);
 
         // The traits text goes through UiKit.KeepPartsTogether before display.
         var traitsText = UiKit.Text(info, UiKit.KeepPartsTogether(Traits(def)), slide ? 19f : 21f,
@@ -653,11 +653,11 @@ internal sealed class PigMenuWindow : MenuWindow
         // Built-in pigs get a View button; custom pigs get Edit and Rehome instead.
         if (!def.IsCustom)
         {
-            var view2 = UiKit.Button(buttonColumn, Lang.Get("menu.view"), buttonWidth,
+            var viewButton = UiKit.Button(buttonColumn, Lang.Get("menu.view"), buttonWidth,
                                      () => OnView(def), out var viewLabel);
-            view2.GetComponent<LayoutElement>().preferredHeight = 40f;
+            viewButton.GetComponent<LayoutElement>().preferredHeight = 40f;
             viewLabel.fontSize = 22f;
-            UiKit.Fit(view2, viewLabel);
+            UiKit.Fit(viewButton, viewLabel);
         }
         TextMeshProUGUI? rehomeLabel = null;
         if (def.IsCustom)
@@ -687,7 +687,7 @@ internal sealed class PigMenuWindow : MenuWindow
         // Every bio starts folded.
         bio.gameObject.SetActive(false);
 
-        _cards.Add(new Card { Def = def, Status = star, ButtonLabel = label,
+        _cards.Add(new Card { Def = def, Status = status, ButtonLabel = label,
                               Button = primary, Arrow = arrow, Bio = bio.gameObject,
                               Photo = def.IsCustom ? image : null,
                               RehomeLabel = rehomeLabel });
