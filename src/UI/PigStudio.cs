@@ -589,8 +589,8 @@ namespace GuineaPigsAndTreats.UI
             // blends in over one pixel from 117.5 to 118.5, and alpha falls from 255 to 0 between
             // 123.5 and 124.5.
             float middle = (size - 1) * 0.5f;
-            float edge = size * 0.5f * 0.96875f;
-            float ringStart = size * 0.5f * 0.91796875f;
+            float edge = size * 0.5f * UiKit.BadgeOuter;
+            float ringStart = size * 0.5f * UiKit.BadgeInner;
             var ring32 = (Color32)UiKit.BadgeRing;
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
