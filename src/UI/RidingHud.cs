@@ -60,24 +60,24 @@ namespace GuineaPigsAndTreats.UI
             foreach (var pair in _icons)
             {
                 // Tiles for pigs that are no longer among MyPigs are hidden.
-                if (!mine.Any(p => p.Def.Key == pair.Key) && pair.Value.Slot.gameObject.activeSelf)
-                    pair.Value.Slot.gameObject.SetActive(false);
+                if (!mine.Any(p => p.Def.Key == pair.Key) && pair.Value.Tile.gameObject.activeSelf)
+                    pair.Value.Tile.gameObject.SetActive(false);
             }
             foreach (var pig in mine)
             {
                 bool riding = pig.State == PigState.InBackpack;
                 var icon = GetIcon(pig.Def);
                 // A tile is active only while its pig is in the backpack.
-                if (icon.Slot.gameObject.activeSelf != riding) icon.Slot.gameObject.SetActive(riding);
+                if (icon.Tile.gameObject.activeSelf != riding) icon.Tile.gameObject.SetActive(riding);
                 if (riding)
                 {
                     any = true;
                     // Leaning and bobbing with her: each a little out of phase, so two
-                    // never move as one thing. The slot is the whole tile, so the portrait
-                    // moves inside it rather than the slot under the whole strip's layout.
+                    // never move as one thing. The portrait moves inside the tile rather than
+                    // the tile under the whole strip's layout.
                     float bob = Mathf.Abs(Mathf.Sin(now * 3f + index * 1.3f)) * 4f;
                     // Child 0 is the "Portrait" rect that GetIcon creates inside the tile.
-                    var portrait = icon.Slot.GetChild(0);
+                    var portrait = icon.Tile.GetChild(0);
                     portrait.localPosition = new Vector3(0f, bob, 0f);
                 }
                 index++;
@@ -116,14 +116,14 @@ namespace GuineaPigsAndTreats.UI
             var picture = UiKit.Portrait(slot, image, PigStudio.BadgeColour(def));
             // Starts hidden. The caller activates it the same frame if the pig is riding.
             tile.gameObject.SetActive(false);
-            icon = new Icon { Slot = tile, Picture = picture, HasPortrait = image != null };
+            icon = new Icon { Tile = tile, Picture = picture, HasPortrait = image != null };
             _icons[def.Key] = icon;
             return icon;
         }
 
         private sealed class Icon
         {
-            public RectTransform Slot = null!;
+            public RectTransform Tile = null!;
             public RawImage? Picture;
             /// <summary>Whether Picture holds an image yet.</summary>
             public bool HasPortrait;
