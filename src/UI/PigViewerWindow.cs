@@ -235,17 +235,17 @@ namespace GuineaPigsAndTreats.UI
             // The first colour is always listed. The second is listed only if the pattern uses at
             // least two colours.
             var parts = new System.Collections.Generic.List<string> { Colour(def.Look.Color1) };
-            if (GuineaPigsAndTreats.Pigs.PigLook.ColorsUsed(def.Look.Pattern) >= 2)
+            if (PigLook.ColorsUsed(def.Look.Pattern) >= 2)
                 parts.Add(Colour(def.Look.Color2));
             // The third colour is named when the pattern draws it, and for Mantle and Blanket.
-            if (GuineaPigsAndTreats.Pigs.PigLook.DrawsLightColor(def.Look.Pattern) || def.Look.Pattern is GuineaPigsAndTreats.Pigs.CoatPattern.Mantle
-                or GuineaPigsAndTreats.Pigs.CoatPattern.Blanket)
+            if (PigLook.DrawsLightColor(def.Look.Pattern) || def.Look.Pattern is CoatPattern.Mantle
+                or CoatPattern.Blanket)
                 parts.Add(Colour(def.Look.Color3));
             // Punctuation comes from Lang, so each language sets its own colon, list separator and
             // semicolon.
             return Lang.Get("pattern." + PigCreatorWindow.Name(def.Look.Pattern))
                    + Lang.Get("punct.colon") + string.Join(Lang.Get("punct.list"), parts)
-                   + Lang.Get("punct.semicolon") + Lang.Get(def.Look.Eyes == GuineaPigsAndTreats.Pigs.EyeColor.Red
+                   + Lang.Get("punct.semicolon") + Lang.Get(def.Look.Eyes == EyeColor.Red
                 ? "viewer.eyes_red" : "viewer.eyes_dark");
         }
 
