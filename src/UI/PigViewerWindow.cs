@@ -169,13 +169,13 @@ namespace GuineaPigsAndTreats.UI
             Heading(right, Lang.Get("menu.personality"));
             Paragraph(right, Bio(_def), 21f, UiKit.Ink);
 
-            var baked = "pig." + _def.Key + ".story";
+            var storyKey = "pig." + _def.Key + ".story";
             // Custom pigs never get a story section. Bundled pigs get one only if the language has
             // a story entry for their key.
-            if (!_def.IsCustom && Lang.Has(baked))
+            if (!_def.IsCustom && Lang.Has(storyKey))
             {
                 Heading(right, Lang.Get("viewer.story"));
-                Paragraph(right, Lang.Get(baked), 21f, UiKit.Ink);
+                Paragraph(right, Lang.Get(storyKey), 21f, UiKit.Ink);
             }
         }
 
