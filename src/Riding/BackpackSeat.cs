@@ -48,10 +48,10 @@ internal readonly struct BackpackSeat
             return false;
 
         Vector3 headPos = head.transform.position;
-        Vector3 backDown = (chest.transform.position - hip.transform.position).normalized;
+        Vector3 up = (chest.transform.position - hip.transform.position).normalized;
         // Normalizing a zero vector gives zero, so a hip and chest at the same point fall back to
         // world up.
-        if (backDown.sqrMagnitude < 0.5f) backDown = Vector3.up;
+        if (up.sqrMagnitude < 0.5f) up = Vector3.up;
         CharacterBackpackHandler handler = owner.refs.backpackHandler;
         BackpackOnBackVisuals visuals = handler != null ? handler.backpackVisuals : null;
         // Without backpack visuals, the anchor is 0.3 m behind the head along the flat look
@@ -60,13 +60,13 @@ internal readonly struct BackpackSeat
         Vector3 back = packPos - headPos;
         // Removing the part along the spine keeps Back at right angles to Up, as
         // LookRotation(Back, Up) needs later.
-        back -= backDown * Vector3.Dot(back, backDown);
+        back -= up * Vector3.Dot(back, up);
         // An anchor on the spine line would leave Back at zero length, so the reverse look
         // direction is used instead.
         if (back.sqrMagnitude < 0.0001f)
             back = -owner.data.lookDirection_Flat;
         back.Normalize();
-        Vector3 cross = Vector3.Cross(backDown, back);
+        Vector3 cross = Vector3.Cross(up, back);
         Vector3 side = cross.normalized;
 
         BackpackSlot.BackpackType heldBackpack = owner.player != null && owner.player.backpackSlot != null
@@ -84,16 +84,16 @@ internal readonly struct BackpackSeat
             float packDepth = PackDepth(handler.activeBackpackVisuals, packPos, back);
             // Example: with a pack depth of 0.2 and sizeFactor 1, the bottom is 0.32 m behind the
             // anchor and 0.18 m down the spine.
-            basketBottom = packPos + back * (packDepth + 0.12f * sizeFactor) - backDown * (0.18f * sizeFactor);
+            basketBottom = packPos + back * (packDepth + 0.12f * sizeFactor) - up * (0.18f * sizeFactor);
         }
         else
         {
             // Example: with sizeFactor 1, the bottom is 0.12 m down the spine from the anchor and
             // 0.06 m behind it.
-            basketBottom = packPos - backDown * (0.12f * sizeFactor) + back * (0.06f * sizeFactor);
+            basketBottom = packPos - up * (0.12f * sizeFactor) + back * (0.06f * sizeFactor);
         }
-        Vector3 top = basketBottom + backDown * (BasketHeight * sizeFactor);
-        seat = new BackpackSeat(top, backDown, back, side, basketBottom, onPack);
+        Vector3 top = basketBottom + up * (BasketHeight * sizeFactor);
+        seat = new BackpackSeat(top, up, back, side, basketBottom, onPack);
         return true;
     }
 
