@@ -66,8 +66,7 @@ internal readonly struct BackpackSeat
         if (back.sqrMagnitude < 0.0001f)
             back = -owner.data.lookDirection_Flat;
         back.Normalize();
-        Vector3 cross = Vector3.Cross(up, back);
-        Vector3 side = cross.normalized;
+        Vector3 side = Vector3.Cross(up, back).normalized;
 
         BackpackSlot.BackpackType heldBackpack = owner.player != null && owner.player.backpackSlot != null
             ? owner.player.backpackSlot.backpackType
