@@ -192,11 +192,11 @@ internal static class PigSounds
                 // would still be 0 and the file would be rejected.
                 if (bits != 16 || channels < 1) throw new InvalidDataException($"unsupported format ({bits} bit, {channels} channels)");
                 // The length is clamped to the bytes actually present, so a truncated file still
-                // loads. Here frames means total samples across all channels, not frames.
-                var frames = Math.Min(size, bytes.Length - body) / 2;
-                var data = new float[frames];
+                // loads.
+                var samples = Math.Min(size, bytes.Length - body) / 2;
+                var data = new float[samples];
                 var peak = 0f;
-                for (var i = 0; i < frames; i++)
+                for (var i = 0; i < samples; i++)
                 {
                     data[i] = BitConverter.ToInt16(bytes, body + i * 2) / 32768f;
                     peak = Math.Max(peak, Math.Abs(data[i]));
@@ -205,12 +205,12 @@ internal static class PigSounds
                 if (peak > 0.001f)
                 {
                     var scale = 0.95f / peak;
-                    for (var i = 0; i < frames; i++) data[i] *= scale;
+                    for (var i = 0; i < samples; i++) data[i] *= scale;
                 }
 
                 // The per-channel length is the interleaved sample count divided by the channel
                 // count.
-                var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), frames / channels, channels, rate, false);
+                var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), samples / channels, channels, rate, false);
                 clip.SetData(data, 0);
                 return clip;
             }
