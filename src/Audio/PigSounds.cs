@@ -142,7 +142,7 @@ internal static class PigSounds
         while (t < length - 0.05f)
         {
             var start = (int)(t * Rate);
-            var pitch = 0.55f + 0.45f * (float)random.NextDouble();
+            var level = 0.55f + 0.45f * (float)random.NextDouble();
             var lowpass = 0f;
             // Each burst is at most 260 samples long, about 6 ms, and is cut off at the end of the
             // buffer.
@@ -153,7 +153,7 @@ internal static class PigSounds
                 // fades long before the 260-sample cap.
                 var highpass = (x - lowpass) * Mathf.Exp(-i / (Rate * 0.0012f));
                 lowpass = x;
-                data[start + i] += highpass * pitch * 0.5f;
+                data[start + i] += highpass * level * 0.5f;
             }
             t += (1f / 13f) * (0.7f + 0.6f * (float)random.NextDouble());   // about thirteen bursts a second
         }
