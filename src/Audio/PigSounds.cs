@@ -143,7 +143,7 @@ internal static class PigSounds
         {
             var start = (int)(t * Rate);
             var level = 0.55f + 0.45f * (float)random.NextDouble();
-            var lowpass = 0f;
+            var previous = 0f;
             // Each burst is at most 260 samples long, about 6 ms, and is cut off at the end of the
             // buffer.
             for (var i = 0; i < 260 && start + i < data.Length; i++)
@@ -151,8 +151,8 @@ internal static class PigSounds
                 var x = (float)random.NextDouble() * 2f - 1f;
                 // The envelope has a time constant of 1.2 ms, about 53 samples, so each burst
                 // fades long before the 260-sample cap.
-                var highpass = (x - lowpass) * Mathf.Exp(-i / (Rate * 0.0012f));
-                lowpass = x;
+                var highpass = (x - previous) * Mathf.Exp(-i / (Rate * 0.0012f));
+                previous = x;
                 data[start + i] += highpass * level * 0.5f;
             }
             t += (1f / 13f) * (0.7f + 0.6f * (float)random.NextDouble());   // about thirteen bursts a second
