@@ -87,7 +87,7 @@ internal sealed class PigVisual : MonoBehaviour
     /// <summary>True while posed by <see cref="SetRidingPose" />.</summary>
     public bool Riding { get; private set; }
 
-    public Vector3 Center => _pivot.position + Vector3.up * (HopHeight * _baseScale);
+    public Vector3 Center => _pivot.position + Vector3.up * (0.09f * _baseScale);
 
     /// <summary>A point on the back just above the head bone (or the front of the back without a model).</summary>
     public Vector3 BackFront =>
@@ -343,7 +343,7 @@ internal sealed class PigVisual : MonoBehaviour
             }
             else if (_animator.CurrentName != settle && _animator.CurrentName != rest)
             {
-                _animator.Play(settle, PopDuration);
+                _animator.Play(settle, 0.2f);
             }
             else if (_animator.CurrentName == settle && _animator.CurrentFinished)
             {
@@ -446,7 +446,7 @@ internal sealed class PigVisual : MonoBehaviour
         {
             // Nose down, with a sniff.
             pitch = Mathf.Min(pitch, -6f);
-            animator.Sniff(PopDuration);
+            animator.Sniff(0.2f);
         }
         if (Doing(PigGesture.Groom) && !animator.HasClip("Groom"))
         {
