@@ -60,7 +60,7 @@ internal sealed class PigVisual : MonoBehaviour
     private readonly float[] _gestureUntil = new float[System.Enum.GetValues(typeof(PigGesture)).Length];
 
     /// <summary>A world-space point the head turns towards, if any.</summary>
-    public System.Nullable<Vector3> LookTarget { get; set; }
+    public Vector3? LookTarget { get; set; }
 
     public float Speed { get; set; }
     public PigState State { get; set; }
