@@ -308,9 +308,9 @@ internal sealed class PigVisual : MonoBehaviour
     private void AnimateModel(float dt)
     {
         // Whether the pig is currently lying, tucked or stretched.
-        var couchPose = _animator!.CurrentName is "LieDown_Tucked" or "Rest_Tucked";
+        var couchTucked = _animator!.CurrentName is "LieDown_Tucked" or "Rest_Tucked";
         var couchStretched = _animator.CurrentName is "LieDown_Stretched" or "Rest_Stretched";
-        var couched = couchPose || couchStretched;
+        var couched = couchTucked || couchStretched;
         // The stretched variant only counts when all its clips are there.
         var stretchPair = Stretched && _animator.HasClip("LieDown_Stretched") && _animator.HasClip("Rest_Stretched") && _animator.HasClip("GetUp_Stretched");
         // A rider rests tucked, eyes open, looking slowly from side to side.
@@ -332,7 +332,7 @@ internal sealed class PigVisual : MonoBehaviour
             var stillGettingUp = false;
             // Lying in the wrong variant, such as tucked when stretched is wanted, first plays
             // that variant's GetUp. The next frames then walk GetUp, settle and rest in order.
-            if (stretchPair ? couchPose : couchStretched)
+            if (stretchPair ? couchTucked : couchStretched)
             {
                 _animator.Play(couchStretched ? "GetUp_Stretched" : "GetUp_Tucked", 0.15f, 1.6f);
             }
