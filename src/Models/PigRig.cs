@@ -80,12 +80,12 @@ internal sealed class PigRig : MonoBehaviour
 
         // The skin deforms the mesh well outside its bind-pose bounds, and a stale bounds would
         // have the game frustum-culling the pig while it is visible.
-        var b2 = shared.Mesh.bounds;
-        b2.Expand(0.25f);
+        var bounds = shared.Mesh.bounds;
+        bounds.Expand(0.25f);
         // localBounds is in root-bone space, so the centre is moved from rig space into bone 0's
         // space. The mesh object sits at the rig root with an identity transform. Expand(0.25f)
         // grows the size by 0.25 in total, 0.125 on each side.
-        smr.localBounds = new Bounds(bones[0].InverseTransformPoint(root.transform.TransformPoint(b2.center)), b2.size);
+        smr.localBounds = new Bounds(bones[0].InverseTransformPoint(root.transform.TransformPoint(bounds.center)), bounds.size);
         rig.Renderer = smr;
         return rig;
     }
