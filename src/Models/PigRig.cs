@@ -183,12 +183,12 @@ internal sealed class PigRig : MonoBehaviour
             if (!data.Materials[data.SubMeshes[s].Material].Name.ToLowerInvariant().Contains("eyes")) continue;
             // A set, because triangles share vertices and each vertex should be counted once in
             // the centre.
-            var faces = new HashSet<int>(data.SubMeshes[s].Indices);
+            var eyeVertices = new HashSet<int>(data.SubMeshes[s].Indices);
             foreach (float side in new[] { -1f, 1f })
             {
                 var vertices = new List<int>();
                 Vector3 centre = Vector3.zero;
-                foreach (var v in faces)
+                foreach (var v in eyeVertices)
                 {
                     // Mathf.Sign returns 1 for 0, so vertices exactly on x = 0 join the positive
                     // side.
