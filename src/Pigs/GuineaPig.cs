@@ -574,8 +574,8 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 		// Beyond 3 m the pig runs at RunSpeed scaled by distance/8, clamped to 1–1.8. At 12 m that
 		// gives 3.2 × 1.5 = 4.8 before the multiplier; at 2 m it walks at 1.2.
 		run = distance > 3f;
-		float factor = run ? RunSpeed * Mathf.Clamp(distance / 8f, 1f, 1.8f) : 1.2f;
-		return factor * Def.SpeedMultiplier;
+		float speed = run ? RunSpeed * Mathf.Clamp(distance / 8f, 1f, 1.8f) : 1.2f;
+		return speed * Def.SpeedMultiplier;
 	}
 
 	private void UpdateGoingToBasket(Character owner, Vector3 ownerFeet, float distance, float verticalGap, float dt)
