@@ -545,11 +545,11 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 		// The target sits 0.22 m to the pig's own side of the owner's view line. Two pigs on
 		// opposite sides therefore do not pick the same spot.
 		Vector3 sideways = Vector3.Cross(Vector3.up, ownerFacing) * (_leftSide ? -0.22f : 0.22f);
-		Vector3 spotLike = ownerFeet + ownerFacing * ComeDistance + sideways;
+		Vector3 inFront = ownerFeet + ownerFacing * ComeDistance + sideways;
 		// The spot in front of the owner is used only on ground that is walkable and within 0.6 m
 		// in height of the owner's feet. Otherwise the pig stops at ComeDistance on the line from
 		// the owner to itself. With PersonalSpace 1, ComeDistance is 0.85 m.
-		_target = TryGround(spotLike, out Vector3 spot, out Vector3 spotNormal)
+		_target = TryGround(inFront, out Vector3 spot, out Vector3 spotNormal)
 			&& spotNormal.y >= MinGroundNormalY && Mathf.Abs(spot.y - ownerFeet.y) < 0.6f
 			? spot
 			: ownerFeet + Flat(transform.position - ownerFeet).normalized * ComeDistance;
