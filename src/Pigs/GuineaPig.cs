@@ -2219,10 +2219,10 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 			bool isJar = item.TryGetComponent(out PeaJarParts itemJar);
 			// The jar scene plays only for a favourite food from a jar with more than one use left
 			// before this use is consumed. Otherwise the pig just eats.
-			bool jar = isJar && favourite && PeaJarParts.UsesLeft(item) > 1;
+			bool jarScene = isJar && favourite && PeaJarParts.UsesLeft(item) > 1;
 			if (isJar) itemJar.OpenFor(2f);
 			IItemAcceptor.ConsumeOneUse(item);
-			if (jar)
+			if (jarScene)
 			{
 				StartJarSnack(item);
 			}
