@@ -1389,13 +1389,13 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 		if (State == PigState.Idle) LookAround(owner.Center, dt);
 	}
 
-	private void LookAround(Vector3 owner, float dt)
+	private void LookAround(Vector3 ownerPosition, float dt)
 	{
 		// On average about one new look direction every four seconds. Half the time it looks at
 		// the owner, otherwise within 80° of its current heading.
 		if (Random.value < dt * 0.25f)
 		{
-			Vector3 toOwner = owner - transform.position;
+			Vector3 toOwner = ownerPosition - transform.position;
 			toOwner.y = 0f;
 			_lookYaw = Random.value < 0.5f && toOwner.sqrMagnitude > 0.01f
 				? Quaternion.LookRotation(toOwner).eulerAngles.y
