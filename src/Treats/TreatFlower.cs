@@ -31,9 +31,9 @@ internal sealed class TreatFlower : MonoBehaviour
     {
         if (_flower == null) return;
         // Only while it's on the ground with a kinematic rig, as it lies where it spawned.
-        bool inHand = _item.itemState == ItemState.Ground
+        bool whereSpawned = _item.itemState == ItemState.Ground
                       && _item.rig != null && _item.rig.isKinematic;
         // Toggled only on a change, so an unchanged state does not call SetActive.
-        if (_flower.activeSelf != inHand) _flower.SetActive(inHand);
+        if (_flower.activeSelf != whereSpawned) _flower.SetActive(whereSpawned);
     }
 }
