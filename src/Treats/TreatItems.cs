@@ -131,10 +131,10 @@ internal static class TreatItems
         }
         // The patches are applied only after the lists are filled, since they read them.
         PeaGas.Init();
-        Harmony.CreateAndPatchAll(typeof(CookingPatch), "GalteTo.GuineaPigsAndTreats");
-        Harmony.CreateAndPatchAll(typeof(BushChancePatch), "GalteTo.GuineaPigsAndTreats");
-        Harmony.CreateAndPatchAll(typeof(BushPatch), "GalteTo.GuineaPigsAndTreats");
-        Harmony.CreateAndPatchAll(typeof(SpawnPatch), "GalteTo.GuineaPigsAndTreats");
+        Harmony.CreateAndPatchAll(typeof(CookingPatch), Plugin.Id);
+        Harmony.CreateAndPatchAll(typeof(BushChancePatch), Plugin.Id);
+        Harmony.CreateAndPatchAll(typeof(BushPatch), Plugin.Id);
+        Harmony.CreateAndPatchAll(typeof(SpawnPatch), Plugin.Id);
         LogSpawnOdds();
     }
 
