@@ -101,7 +101,7 @@ internal sealed class PeaJarParts : MonoBehaviour
         if (s_listening) return;
         s_listening = true;
         PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
-        Harmony.CreateAndPatchAll(typeof(CrouchPatch), "GalteTo.GuineaPigsAndTreats");
+        Harmony.CreateAndPatchAll(typeof(CrouchPatch), Plugin.Id);
     }
 
     /// <summary>How many uses the jar has left; one that never recorded any has one.</summary>
