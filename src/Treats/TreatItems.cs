@@ -86,22 +86,22 @@ internal static class TreatItems
                 try
                 {
                     // A treat made from the usual berry reuses the one already found.
-                    Item base_ = def.Source == SourceItem ? source : FindItem(database, def.Source);
-                    if (base_ == null)
+                    Item baseItem = def.Source == SourceItem ? source : FindItem(database, def.Source);
+                    if (baseItem == null)
                     {
                         Plugin.Log.LogError(
                             $"Treats: '{def.Source}' not found in the item database; no {def.Folder}.");
                         continue;
                     }
 
-                    Item item = CreateTemplate(def, base_, holder.transform);
+                    Item item = CreateTemplate(def, baseItem, holder.transform);
                     var content = new ItemContent(item);
                     content.Register(Plugin.Mod);
 
                     // A treat that shares the berry's id, or is not the item the database holds
                     // for its id, would be matched as another item by TryGet. It is left out of
                     // both lists.
-                    if (item.itemID == base_.itemID
+                    if (item.itemID == baseItem.itemID
                         || !database.itemLookup.TryGetValue(item.itemID, out Item registered)
                         || registered != item)
                     {
