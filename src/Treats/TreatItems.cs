@@ -689,14 +689,14 @@ internal static class TreatItems
                 : "Treats: not growing (TreatsGrowOnBushes is off)");
             foreach ((TreatDefinition def, Item item) in s_luggage)
             {
-                Item berry = FindItem(SingletonAsset<ItemDatabase>.Instance, def.Source);
-                // Each luggage treat is shown beside its source berry's odds.
+                Item source = FindItem(SingletonAsset<ItemDatabase>.Instance, def.Source);
+                // Each luggage treat is shown beside its source item's odds.
                 foreach (SpawnPool pool in new[] { SpawnPool.Luggage, SpawnPool.LuggageRare })
                 {
                     Plugin.Log.LogInfo(
                         $"Treats: chance per {pool} luggage item: {def.Folder} {LootData.GetPercentageOdds(item.itemID, pool):0.##}%" +
-                        (berry != null
-                            ? $", {def.Source} {LootData.GetPercentageOdds(berry.itemID, pool):0.##}%"
+                        (source != null
+                            ? $", {def.Source} {LootData.GetPercentageOdds(source.itemID, pool):0.##}%"
                             : ""));
                 }
             }
