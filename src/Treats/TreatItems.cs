@@ -881,7 +881,7 @@ internal static class TreatItems
         {
             float roll = UnityEngine.Random.value;
             // One treat 30% of the time, two 50%, three 20%.
-            int treats = roll < ChanceStep ? 1 : roll < 0.8f ? 2 : 3;
+            int treats = roll < 0.3f ? 1 : roll < 0.8f ? 2 : 3;
             if (byCampfire) treats = Mathf.Max(treats, 2);
             // Away from the campfire one berry stays, so three berries allow at most two treats. A
             // single berry skips this cap, and the clamp below turns it into a treat.
