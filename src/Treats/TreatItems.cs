@@ -639,10 +639,10 @@ internal static class TreatItems
         if (go.TryGetComponent(out Action_InflictPoison sick))
         {
             // The poison over time comes at a slow, fixed rate.
-            sick.poisonPerSecond = 0.01f;
+            sick.poisonPerSecond = TreatDefinition.RawZucchiniPoisonPerSecond;
             // The duration is the total divided by the fixed rate: a PoisonOverTime of 0.05 lasts
             // 5 seconds.
-            sick.inflictionTime = stats.PoisonOverTime / 0.01f;
+            sick.inflictionTime = stats.PoisonOverTime / TreatDefinition.RawZucchiniPoisonPerSecond;
             sick.enabled = stats.PoisonOverTime > 0f;
         }
     }
