@@ -34,7 +34,7 @@ internal sealed class TreatDefinition
     public TreatStats Stats(int cooked)
     {
         // Below 4 there is no poison; at 4 it is 0.1, at 5 it is 0.2.
-        float stale = cooked >= 4 ? 0.1f * (cooked - 3) : 0f;
+        float burnt = cooked >= 4 ? 0.1f * (cooked - 3) : 0f;
         // The last arm covers Zucchini and any other kind. Raw, it is the only one with
         // PoisonOverTime.
         return Kind switch
@@ -44,7 +44,7 @@ internal sealed class TreatDefinition
                 0 => new(0.1f, 0f, 0f, 0f, 0f),
                 1 or 2 => new(0.15f, 0f, 0f, 0f, 0f),
                 3 => new(0.06f, 0f, 0f, 0f, 0f),
-                _ => new(0.03f, 0f, 0f, stale, 0f),
+                _ => new(0.03f, 0f, 0f, burnt, 0f),
             },
             // Some stamina, and raw it cools the pig down as well.
             TreatKind.Cucumber => cooked switch
@@ -52,7 +52,7 @@ internal sealed class TreatDefinition
                 0 => new(0.08f, 0.1f, CucumberCooling, 0f, 0f),
                 1 or 2 => new(0.1f, 0.1f, 0f, 0f, 0f),
                 3 => new(0.04f, 0f, 0f, 0f, 0f),
-                _ => new(0.02f, 0f, 0f, stale, 0f),
+                _ => new(0.02f, 0f, 0f, burnt, 0f),
             },
             // Worth little as food on its own.
             TreatKind.PeaJar => cooked switch
@@ -60,14 +60,14 @@ internal sealed class TreatDefinition
                 0 => new(0.05f, 0f, 0f, 0f, 0f),
                 1 or 2 => new(0.08f, 0f, 0f, 0f, 0f),
                 3 => new(0.03f, 0f, 0f, 0f, 0f),
-                _ => new(0.02f, 0f, 0f, stale, 0f),
+                _ => new(0.02f, 0f, 0f, burnt, 0f),
             },
             _ => cooked switch
             {
                 0 => new(0.08f, 0.05f, 0f, 0f, 0.06f),
                 1 or 2 => new(0.5f, 0.05f, 0f, 0f, 0f),
                 3 => new(0.2f, 0f, 0f, 0f, 0f),
-                _ => new(0.08f, 0f, 0f, stale, 0f),
+                _ => new(0.08f, 0f, 0f, burnt, 0f),
             },
         };
     }
