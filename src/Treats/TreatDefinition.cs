@@ -10,7 +10,7 @@ internal sealed class TreatDefinition
 {
     /// <summary>The treat's lookup key.</summary>
     public string Key { get; init; } = "";
-    /// <summary>The treat's folder under <c>Assets/Items/</c>: also its item's own name, <c>GuineaPigs &lt;Folder&gt;</c>.</summary>
+    /// <summary>The treat's folder under <c>Treats/</c>: also its item's own name, <c>GuineaPigs &lt;Folder&gt;</c>.</summary>
     public string Folder { get; init; } = "";
     /// <summary>The vanilla item it's cloned from.</summary>
     public string Source { get; init; } = "Apple Berry Red";
