@@ -520,7 +520,7 @@ internal sealed class PeaJarParts : MonoBehaviour
         int n = 0;
         // Top flakes are held within 0.0755 of the axis, a little past the 0.0715 they are placed
         // within.
-        const float heap = 0.0755f;
+        const float topRadius = 0.0755f;
         foreach (var flake in _flakes)
         {
             var rest = flake.Rest + flake.Offset;
@@ -533,9 +533,9 @@ internal sealed class PeaJarParts : MonoBehaviour
             else
             {
                 var inward = new Vector2(rest.x, rest.z);
-                if (inward.magnitude > heap)
+                if (inward.magnitude > topRadius)
                 {
-                    inward = inward.normalized * heap;
+                    inward = inward.normalized * topRadius;
                     rest = new Vector3(inward.x, rest.y, inward.y);
                 }
             }
