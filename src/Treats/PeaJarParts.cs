@@ -264,7 +264,7 @@ internal sealed class PeaJarParts : MonoBehaviour
         float tip = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((_lidT - 0.45f) / 0.55f));
 
         // Unscrewed first, then tipped off to the side.
-        Quaternion rot = Quaternion.AngleAxis(-OfferTilt * tip, Vector3.forward) * Quaternion.AngleAxis(-320f * spin, Vector3.up);
+        Quaternion rot = Quaternion.AngleAxis(-65f * tip, Vector3.forward) * Quaternion.AngleAxis(-320f * spin, Vector3.up);
         // Lifted as it turns, with a hop in the middle of the tip, and moved out past the rim.
         Vector3 lift = Vector3.up * (0.012f * spin + 0.02f * tip + 0.03f * Mathf.Sin(tip * Mathf.PI))
                        + Vector3.right * (0.12f * tip);
