@@ -523,20 +523,20 @@ internal sealed class PeaJarParts : MonoBehaviour
         const float topRadius = 0.0755f;
         foreach (var flake in _flakes)
         {
-            var rest = flake.Rest + flake.Offset;
+            var position = flake.Rest + flake.Offset;
             if (flake.OnWall)
             {
-                var outward = new Vector3(rest.x, 0f, rest.z).normalized;
+                var outward = new Vector3(position.x, 0f, position.z).normalized;
                 // Pushes the flake back onto the wall radius after its offset.
-                rest = new Vector3(outward.x * WallRadius, rest.y, outward.z * WallRadius);
+                position = new Vector3(outward.x * WallRadius, position.y, outward.z * WallRadius);
             }
             else
             {
-                var inward = new Vector2(rest.x, rest.z);
-                if (inward.magnitude > topRadius)
+                var flat = new Vector2(position.x, position.z);
+                if (flat.magnitude > topRadius)
                 {
-                    inward = inward.normalized * topRadius;
-                    rest = new Vector3(inward.x, rest.y, inward.y);
+                    flat = flat.normalized * topRadius;
+                    position = new Vector3(flat.x, position.y, flat.y);
                 }
             }
             // The way it's moving tips it over.
@@ -548,7 +548,7 @@ internal sealed class PeaJarParts : MonoBehaviour
             for (int i = 0; i < model.Verts.Length; i++)
             {
                 // The running n keeps each flake on the index range MakeFlakes gave its triangles.
-                _vertices[n + i] = rest + rotation * (model.Verts[i] * flake.Scale);
+                _vertices[n + i] = position + rotation * (model.Verts[i] * flake.Scale);
                 _normals[n + i] = rotation * model.Normals[i];
             }
             n += model.Verts.Length;
