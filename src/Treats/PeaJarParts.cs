@@ -28,7 +28,7 @@ internal sealed class PeaJarParts : MonoBehaviour
     private Item _item;
     private Transform _visual;
     private Transform _lid;
-    /// <summary>Where the lid is heading: 1 open, 0 shut.</summary>
+    /// <summary>How far the lid has opened: 0 shut, 1 open.</summary>
     private float _lidT;
     /// <summary>What the lid looks like right now; done checking as soon as these match.</summary>
     private float _lidDrawn;
@@ -39,7 +39,7 @@ internal sealed class PeaJarParts : MonoBehaviour
     /// </summary>
     private bool _sentOpen;
     private float _openUntil;
-    /// <summary>Where the jar is heading as we hand it over: 0 at rest, 1 held out.</summary>
+    /// <summary>How far the jar has been held out as we hand it over: 0 at rest, 1 held out.</summary>
     private float _offer;
     /// <summary>How far the jar has been lowered to the pig's mouth: 0 held out, 1 in its mouth.</summary>
     private float _low;
