@@ -95,8 +95,7 @@ internal static class TreatItems
                     }
 
                     Item item = CreateTemplate(def, baseItem, holder.transform);
-                    var content = new ItemContent(item);
-                    content.Register(Plugin.Mod);
+                    new ItemContent(item).Register(Plugin.Mod);
 
                     // A treat that shares the berry's id, or is not the item the database holds
                     // for its id, would be matched as another item by TryGet. It is left out of
