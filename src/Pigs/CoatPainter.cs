@@ -187,9 +187,9 @@ internal static class CoatPainter
         // in y.
         double fold = Math.Pow(0.5 + 0.5 * Math.Cos((y + ripple) * 48.0), 6.0);
         double mask = SmoothStep(-0.62, -0.5, y) * SmoothStep(-0.05, -0.2, y) * SmoothStep(0.3, 0.5, z);
-        double square = ValueNoise(x, y, z, seed + 29, 14.0);
+        double grain = ValueNoise(x, y, z, seed + 29, 14.0);
         // A brightness factor near 1: up to 22% darker in folds, ±4% noise.
-        return 1.0 - 0.22 * fold * mask + 0.04 * square;
+        return 1.0 - 0.22 * fold * mask + 0.04 * grain;
     }
 
     /// <summary>
@@ -222,7 +222,7 @@ internal static class CoatPainter
     {
         int seed = look.Seed;
         // These bodies count as tufted for the sheen and soften agouti and roan.
-        bool bodyErmine = look.Body is CoatBody.Ermine or CoatBody.Himalayan or CoatBody.Texel;
+        bool tufted = look.Body is CoatBody.Ermine or CoatBody.Himalayan or CoatBody.Texel;
         // Shifts pattern borders by up to ±0.06.
         double variation = 0.06 * ValueNoise(x, y, z, seed + 3, 7.0);
         switch (look.Pattern)
@@ -265,8 +265,8 @@ internal static class CoatPainter
                 // Frequency 170 gives hair-scale banding.
                 double band = ValueNoise(x, y, z, seed + 11, 170.0);
                 double tipped = SmoothStep(-0.1, 0.6, band);
-                // Ermine-type bodies keep tipping at 0.15 to 0.4; the others range over 0 to 0.75.
-                double tipStrength = bodyErmine ? 0.15 + tipped * 0.25 : tipped * 0.75;
+                // Tufted bodies keep tipping at 0.15 to 0.4; the others range over 0 to 0.75.
+                double tipStrength = tufted ? 0.15 + tipped * 0.25 : tipped * 0.75;
                 double clear = 1.0 - 0.12 * SmoothStep(0.6, 0.9, z);
                 double bronze = SmoothStep(0.38, 0.26, z) * 0.7;
                 for (int i = 0; i < 3; i++)
@@ -283,7 +283,7 @@ internal static class CoatPainter
                 double fleck = ValueNoise(x, y, z, seed + 13, 110.0);
                 // Roan shows only above y ≈ -0.45 and is full from -0.3.
                 double banner = SmoothStep(-0.45, -0.3, y + variation);
-                double amount = bodyErmine ? 0.3 + 0.2 * SmoothStep(0.0, 0.4, fleck)
+                double amount = tufted ? 0.3 + 0.2 * SmoothStep(0.0, 0.4, fleck)
                     : SmoothStep(0.0, 0.4, fleck) * 0.75;
                 Mix(rgb, a, w, banner * amount);
                 break;
@@ -315,7 +315,7 @@ internal static class CoatPainter
             lift *= Wrinkles(x, y, z, seed);
         for (int i = 0; i < 3; i++)
             rgb[i] *= lift;
-        AddSheen(x, y, z, seed, look.Hairless, bodyErmine, rgb);
+        AddSheen(x, y, z, seed, look.Hairless, tufted, rgb);
         // Clamped last, as the lift and sheen can leave [0, 1].
         for (int i = 0; i < 3; i++)
             rgb[i] = Math.Max(0.0, Math.Min(1.0, rgb[i]));
@@ -333,9 +333,9 @@ internal static class CoatPainter
         // x and z are scaled by 55 but y only by 7, stretching the texture into streaks along y.
         double texture = 0.5 + 0.5 * ValueNoise(x * 55.0, y * 7.0, z * 55.0, seed + 61, 1.0);
         double back = SmoothStep(0.62, 0.9, z);
-        double tuftBoost = hairless ? 0.0 : tufted ? 0.5 : 1.0;
+        double textureWeight = hairless ? 0.0 : tufted ? 0.5 : 1.0;
         double add = gate * ((Sheen * (hairless ? 0.5 : 1.0)) * back * (0.75 + 0.25 * texture) +
-            0.05 * tuftBoost * (texture - 0.5));
+            0.05 * textureWeight * (texture - 0.5));
         for (int i = 0; i < 3; i++)
             rgb[i] += add * s_sheenTint[i];
     }
