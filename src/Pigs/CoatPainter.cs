@@ -326,7 +326,7 @@ internal static class CoatPainter
     private static void AddSheen(double x, double y, double z, int seed, bool hairless, bool tufted, double[] rgb)
     {
         // Measured after the lift. Sheen starts below 0.32 luminance and is full below 0.04.
-        double lum = 0.2126 * rgb[0] + 0.7152 * rgb[1] + 0.0722 * rgb[2];
+        double lum = Luminance(rgb);
         double gate = SmoothStep(0.32, 0.04, lum);
         if (gate <= 0.0)
             return;
