@@ -230,11 +230,11 @@ internal static class CoatPainter
             case CoatPattern.Dutch:
                 // Color1 covers y ≤ -0.43, except blaze and muzzle, and y ≥ 0.075. Color3 fills
                 // the band between.
-                double tip = SmoothStep(-0.4, -0.43, y + variation);
-                double bonnetOn = SmoothStep(0.045, 0.075, y + variation);
-                double bonnet = Math.Max(tip * (1.0 - Blaze(x, y, z, seed, 1.15)) * (1.0 - Muzzle(x, y, z)),
-                    bonnetOn);
-                Mix(rgb, w, a, bonnet);
+                double head = SmoothStep(-0.4, -0.43, y + variation);
+                double rear = SmoothStep(0.045, 0.075, y + variation);
+                double marked = Math.Max(head * (1.0 - Blaze(x, y, z, seed, 1.15)) * (1.0 - Muzzle(x, y, z)),
+                    rear);
+                Mix(rgb, w, a, marked);
                 break;
             case CoatPattern.Patches:
             case CoatPattern.SkinPatches:
