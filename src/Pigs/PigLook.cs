@@ -97,13 +97,13 @@ internal sealed class PigLook : IEquatable<PigLook> {
     // An array that is too short gives the default look as it stands, without Normalize: Golden
     // over Black, seed 1.
     if (bytes.Length < ByteLength) return look;
-    look.Body = Clamp<CoatBody>(bytes[0]);
-    look.Pattern = Clamp<CoatPattern>(bytes[1]);
-    look.Color1 = Clamp<CoatColor>(bytes[2]);
-    look.Color2 = Clamp<CoatColor>(bytes[3]);
-    look.Color3 = Clamp<CoatColor>(bytes[4]);
+    look.Body = ReadEnum<CoatBody>(bytes[0]);
+    look.Pattern = ReadEnum<CoatPattern>(bytes[1]);
+    look.Color1 = ReadEnum<CoatColor>(bytes[2]);
+    look.Color2 = ReadEnum<CoatColor>(bytes[3]);
+    look.Color3 = ReadEnum<CoatColor>(bytes[4]);
     look.Seed = BitConverter.ToInt32(bytes, 5);
-    look.Eyes = Clamp<EyeColor>(bytes[9]);
+    look.Eyes = ReadEnum<EyeColor>(bytes[9]);
     // Packed bytes can pair a hairless body with fur colours or the other way round, so Normalize
     // runs after reading.
     look.Normalize();
@@ -111,7 +111,7 @@ internal sealed class PigLook : IEquatable<PigLook> {
   }
 
   /// <summary>Reads an enum byte, falling back to the zero value rather than rejecting a newer kit's look.</summary>
-  private static T Clamp<T>(byte value) where T : struct, Enum
+  private static T ReadEnum<T>(byte value) where T : struct, Enum
     => Enum.IsDefined(typeof(T), value) ? (T)(object)value : default;
 
   // ----- Equality: the cache key -----
