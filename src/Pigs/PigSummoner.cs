@@ -231,16 +231,16 @@ internal sealed class PigSummoner : MonoBehaviour
 
             // Built-in pigs pick a side by Id parity. A custom pig takes the side the other pig
             // leaves free.
-            int side0 = def.IsCustom
+            int sideIndex = def.IsCustom
                 ? (MyPigs().Any(p => p.LeftSide) ? 1 : 0)
                 : def.Id % 2;
-            // Two metres in front of the feet, 0.6 m to the left when side0 is 0 (a LeftSide pig)
+            // Two metres in front of the feet, 0.6 m to the left when sideIndex is 0 (a LeftSide pig)
             // and to the right otherwise. The rotation faces the pig back at the player.
-            Vector3 position = character.data.groundPos + look * 2f + side * (side0 == 0 ? -0.6f : 0.6f);
+            Vector3 position = character.data.groundPos + look * 2f + side * (sideIndex == 0 ? -0.6f : 0.6f);
             Quaternion rotation = Quaternion.LookRotation(-look);
 
             object[] data = def.IsCustom
-                ? CustomPigs.NetworkData(def, Plugin.PigSize.Value, side0 == 0)
+                ? CustomPigs.NetworkData(def, Plugin.PigSize.Value, sideIndex == 0)
                 : new object[] { def.Id, Plugin.PigSize.Value };
             PhotonNetwork.Instantiate(PigNetwork.PrefabId, position, rotation, 0, data);
             ShowMessage(Lang.ForPig(def, "msg.arrived"));
