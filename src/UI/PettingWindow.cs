@@ -319,7 +319,7 @@ internal sealed class PettingWindow : MenuWindow
         {
             _liftedUntil = _elapsed + LiftHoldSeconds;
         }
-        else if (touching && (align > LiftHoldSeconds || (align < -0.35f && forwardStrength >= CalmReturnRatio)))
+        else if (touching && (align > 0.3f || (align < -0.35f && forwardStrength >= CalmReturnRatio)))
         {
             _liftedUntil = 0f;
         }
@@ -355,8 +355,8 @@ internal sealed class PettingWindow : MenuWindow
 
         // A full-aligned stroke at the ideal speed with no turn scores 1.0 (0.4 + 0.6). A jerky
         // stroke keeps only the 0.4 part.
-        float good = align > LiftHoldSeconds
-            ? align * speedFit * (RestartCooldown + 0.6f * smooth) : 0f;
+        float good = align > 0.3f
+            ? align * speedFit * (0.4f + 0.6f * smooth) : 0f;
 
         float bad = 0f;
         if (align < -0.35f)
@@ -378,12 +378,12 @@ internal sealed class PettingWindow : MenuWindow
             // At 2.0 heights per second this adds 1.05.
             bad += (speed - TooFastSpeed) * 1.5f;
         }
-        if (smooth < LiftHoldSeconds && speed > IdealStrokeSpeed)
+        if (smooth < 0.3f && speed > IdealStrokeSpeed)
         {
-            bad += RestartCooldown;
+            bad += 0.4f;
         }
 
-        _contentment += good * def.PettingGain * NetworkInterval * dt;
+        _contentment += good * def.PettingGain * 0.2f * dt;
         _contentment -= bad * 0.12f * dt;
 
         float trust = def.LearnsTrust ? _pig!.Trust : 0f;
@@ -422,7 +422,7 @@ internal sealed class PettingWindow : MenuWindow
         if (def.MayNip && _warnedAt < 0f && _irritation > WarnAt)
         {
             _warnedAt = _elapsed;
-            _pig.Gesture(PigGesture.Chatter, CalmReturnRatio);
+            _pig.Gesture(PigGesture.Chatter, 2.5f);
             PigSummoner.ShowMessage(Lang.ForPig(def, "petting.warning"));
         }
         else if (_warnedAt >= 0f && _irritation < 0.25f)
@@ -456,7 +456,7 @@ internal sealed class PettingWindow : MenuWindow
             // Hearts come every 0.9 seconds at 0.65 contentment, shortening to every 0.35 seconds
             // at full contentment.
             _nextHeart = Time.unscaledTime + Mathf.Lerp(
-                0.9f, IdealStrokeSpeed, Mathf.InverseLerp(0.65f, 1f, _contentment));
+                0.9f, 0.35f, Mathf.InverseLerp(0.65f, 1f, _contentment));
             SpawnHeart();
         }
 
