@@ -310,16 +310,16 @@ internal sealed class PettingWindow : MenuWindow
         // is 360 px/s, or 0.33, close to the ideal 0.35.
         float speed = delta.magnitude / dt / Screen.height; // screen heights per second
         float align = delta.sqrMagnitude > 0f ? Vector2.Dot(delta.normalized, up) : 0f;
-        float forwardStrength = Mathf.Max(speed / IdealStrokeSpeed, 0.01f);
+        float speedRatio = Mathf.Max(speed / IdealStrokeSpeed, 0.01f);
 
         // A slow pull against the fur reads as returning for the next stroke:
         // the paw lifts for a moment and scores nothing. Stroking with the fur,
         // or a fast pull against it, puts the paw back down.
-        if (touching && align < -0.35f && forwardStrength < CalmReturnRatio)
+        if (touching && align < -0.35f && speedRatio < CalmReturnRatio)
         {
             _liftedUntil = _elapsed + LiftHoldSeconds;
         }
-        else if (touching && (align > 0.3f || (align < -0.35f && forwardStrength >= CalmReturnRatio)))
+        else if (touching && (align > 0.3f || (align < -0.35f && speedRatio >= CalmReturnRatio)))
         {
             _liftedUntil = 0f;
         }
@@ -343,7 +343,7 @@ internal sealed class PettingWindow : MenuWindow
         // This is a bell curve in log space. It peaks at 1 for the ideal speed and gives the same
         // penalty for double or half speed: ln 2 squared is 0.48, divided by 0.72 is 0.67, and
         // exp(-0.67) is about 0.51.
-        float speedFit = Mathf.Exp(-Mathf.Pow(Mathf.Log(forwardStrength), 2f) / 0.72f);
+        float speedFit = Mathf.Exp(-Mathf.Pow(Mathf.Log(speedRatio), 2f) / 0.72f);
         float smooth = 1f;
         if (_lastDelta.sqrMagnitude > 1f)
         {
@@ -363,7 +363,7 @@ internal sealed class PettingWindow : MenuWindow
         {
             // Slow strokes against the fur still count at least half; very fast ones count at most
             // three times.
-            bad += -align * Mathf.Clamp(forwardStrength, 0.5f, 3f);
+            bad += -align * Mathf.Clamp(speedRatio, 0.5f, 3f);
             if (_elapsed >= _nextTip)
             {
                 _tipUntil = _elapsed + AgainstFurTipSeconds;
