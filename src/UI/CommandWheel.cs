@@ -292,13 +292,13 @@ internal sealed class CommandWheel : MenuWindow
             image.preserveAspect = true;
 
             var text = UiKit.Text(item, "", 21f, UiKit.Ink, TextAlignmentOptions.Top);
-            ((TMP_Text)text).rectTransform.sizeDelta = new Vector2(156f, 50f);
-            ((TMP_Text)text).rectTransform.anchoredPosition = new Vector2(0f, -45f);
-            ((TMP_Text)text).textWrappingMode = TextWrappingModes.Normal;
-            ((TMP_Text)text).lineSpacing = -12f;
-            ((TMP_Text)text).enableAutoSizing = true;
-            ((TMP_Text)text).fontSizeMin = 14f;
-            ((TMP_Text)text).fontSizeMax = 21f;
+            text.rectTransform.sizeDelta = new Vector2(156f, 50f);
+            text.rectTransform.anchoredPosition = new Vector2(0f, -45f);
+            text.textWrappingMode = TextWrappingModes.Normal;
+            text.lineSpacing = -12f;
+            text.enableAutoSizing = true;
+            text.fontSizeMin = 14f;
+            text.fontSizeMax = 21f;
 
             _items[i] = new Item { Wedge = wedges[i], Icon = image, Label = text };
         }
@@ -313,31 +313,31 @@ internal sealed class CommandWheel : MenuWindow
         _portraits.sizeDelta = new Vector2(200f, 84f);
 
         _names = UiKit.Text(wheel, "", 19f, UiKit.Accent, TextAlignmentOptions.Center);
-        ((TMP_Text)_names).rectTransform.sizeDelta = new Vector2(190f, 30f);
-        ((TMP_Text)_names).rectTransform.anchoredPosition = new Vector2(0f, -30f);
-        ((TMP_Text)_names).enableAutoSizing = true;
-        ((TMP_Text)_names).fontSizeMin = 12f;
-        ((TMP_Text)_names).fontSizeMax = 19f;
+        _names.rectTransform.sizeDelta = new Vector2(190f, 30f);
+        _names.rectTransform.anchoredPosition = new Vector2(0f, -30f);
+        _names.enableAutoSizing = true;
+        _names.fontSizeMin = 12f;
+        _names.fontSizeMax = 19f;
 
         _chosen = UiKit.Text(wheel, "", 24f, UiKit.Ink, TextAlignmentOptions.Center);
-        ((TMP_Text)_chosen).rectTransform.sizeDelta = new Vector2(196f, 44f);
-        ((TMP_Text)_chosen).rectTransform.anchoredPosition = new Vector2(0f, -62f);
-        ((TMP_Text)_chosen).textWrappingMode = TextWrappingModes.Normal;
-        ((TMP_Text)_chosen).enableAutoSizing = true;
-        ((TMP_Text)_chosen).fontSizeMin = 13f;
-        ((TMP_Text)_chosen).fontSizeMax = 24f;
+        _chosen.rectTransform.sizeDelta = new Vector2(196f, 44f);
+        _chosen.rectTransform.anchoredPosition = new Vector2(0f, -62f);
+        _chosen.textWrappingMode = TextWrappingModes.Normal;
+        _chosen.enableAutoSizing = true;
+        _chosen.fontSizeMin = 13f;
+        _chosen.fontSizeMax = 24f;
 
         var hintBack = UiKit.Panel(wheel, "HintBack", new Color(0.12f, 0.08f, 0.05f, 0.6f));
         hintBack.raycastTarget = false;
         hintBack.rectTransform.sizeDelta = new Vector2(700f, 76f);
         hintBack.rectTransform.anchoredPosition = new Vector2(0f, -362f);
         _hint = UiKit.Text(hintBack.rectTransform, "", 20f, new Color(1f, 0.95f, 0.85f), TextAlignmentOptions.Center);
-        UiKit.Stretch(((TMP_Text)_hint).rectTransform);
-        ((TMP_Text)_hint).textWrappingMode = TextWrappingModes.Normal;
-        ((TMP_Text)_hint).enableAutoSizing = true;
-        ((TMP_Text)_hint).fontSizeMin = 13f;
-        ((TMP_Text)_hint).fontSizeMax = 20f;
-        ((TMP_Text)_hint).margin = new Vector4(16f, 4f, 16f, 4f);
+        UiKit.Stretch(_hint.rectTransform);
+        _hint.textWrappingMode = TextWrappingModes.Normal;
+        _hint.enableAutoSizing = true;
+        _hint.fontSizeMin = 13f;
+        _hint.fontSizeMax = 20f;
+        _hint.margin = new Vector4(16f, 4f, 16f, 4f);
 
         _paw = UiKit.Rect(wheel, "Paw");
         _paw.sizeDelta = new Vector2(46f, 46f);
@@ -378,11 +378,11 @@ internal sealed class CommandWheel : MenuWindow
         SetItem(6, PigCommand.Groom, "viewer.groom", "groom", !riding);
 
         ShowPortraits();
-        ((TMP_Text)_names).text = UiKit.KeepKoreanWords(string.Join(Lang.Get("punct.list"), _targets.Select(p => Lang.PigName(p.Def))));
-        ((TMP_Text)_chosen).text = "";
+        _names.text = UiKit.KeepKoreanWords(string.Join(Lang.Get("punct.list"), _targets.Select(p => Lang.PigName(p.Def))));
+        _chosen.text = "";
 
         var key = Plugin.CommandKey.Value.Trim().ToUpperInvariant();
-        ((TMP_Text)_hint).text = UiKit.KeepKoreanWords(Lang.Get("wheel.hint", ("key", key)) + "\n" + Lang.Get("wheel.look_hint"));
+        _hint.text = UiKit.KeepKoreanWords(Lang.Get("wheel.hint", ("key", key)) + "\n" + Lang.Get("wheel.look_hint"));
 
         UiKit.ApplyGameFont(base.gameObject);
         // Highlights stay on until OnClose clears them.
@@ -399,11 +399,11 @@ internal sealed class CommandWheel : MenuWindow
         var item = _items[index];
         item.Command = command;
         item.Enabled = enabled;
-        ((TMP_Text)item.Label).text = UiKit.KeepKoreanWords(Lang.Get(labelKey));
+        item.Label.text = UiKit.KeepKoreanWords(Lang.Get(labelKey));
         // A missing icon hides the Image, so no blank square is drawn and the label alone marks
         // the wedge.
         item.Icon.sprite = Icon(icon);
-        ((Behaviour)item.Icon).enabled = item.Icon.sprite != null;
+        item.Icon.enabled = item.Icon.sprite != null;
     }
 
     private void ShowPortraits()
@@ -505,7 +505,7 @@ internal sealed class CommandWheel : MenuWindow
             var item = _items[i];
             // A disabled wedge never lights up, even when the pointer is over it.
             bool isHover = i == _hovered && item.Enabled;
-            ((Behaviour)item.Wedge).enabled = isHover;
+            item.Wedge.enabled = isHover;
             // Disabled items keep their colour at 35% opacity. Hovered ones turn white to stand
             // out on the accent wedge.
             float a = item.Enabled ? 1f : 0.35f;
@@ -514,7 +514,7 @@ internal sealed class CommandWheel : MenuWindow
             item.Label.color = new Color(colour.r, colour.g, colour.b, a);
         }
         bool chosen = _hovered >= 0 && _items[_hovered].Enabled;
-        ((TMP_Text)_chosen).text = chosen ? ((TMP_Text)_items[_hovered].Label).text : "";
+        _chosen.text = chosen ? _items[_hovered].Label.text : "";
         _paw.anchoredPosition = _pointer;
     }
 
