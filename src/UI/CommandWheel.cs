@@ -384,7 +384,7 @@ internal sealed class CommandWheel : MenuWindow
         var key = Plugin.CommandKey.Value.Trim().ToUpperInvariant();
         _hint.text = UiKit.KeepKoreanWords(Lang.Get("wheel.hint", ("key", key)) + "\n" + Lang.Get("wheel.look_hint"));
 
-        UiKit.ApplyGameFont(base.gameObject);
+        UiKit.ApplyGameFont(gameObject);
         // Highlights stay on until OnClose clears them.
         foreach (var pig in _targets) pig.Visual.SetHighlighted(true);
 
@@ -444,7 +444,7 @@ internal sealed class CommandWheel : MenuWindow
         // dead.
         if (_targets.Count == 0 || keyboard == null || Character.localCharacter == null || Character.localCharacter.data.dead)
         {
-            base.Close();
+            Close();
             return;
         }
 
@@ -488,7 +488,7 @@ internal sealed class CommandWheel : MenuWindow
             // Choose does nothing if the hover is empty or disabled, so releasing in the middle
             // just closes the wheel.
             Choose();
-            base.Close();
+            Close();
         }
     }
 
