@@ -127,13 +127,13 @@ namespace GuineaPigsAndTreats.UI
         private void AddRow(Transform parent, string labelKey, ConfigEntry<string> entry, bool mayBeOff)
         {
             var line = UiKit.Rect(parent, $"Row_{labelKey}");
-            var row = line.gameObject.AddComponent<HorizontalLayoutGroup>();
-            row.spacing = 20;
-            row.childAlignment = TextAnchor.MiddleLeft;
-            row.childControlWidth = true;
-            row.childControlHeight = true;
-            row.childForceExpandWidth = false;
-            row.childForceExpandHeight = false;
+            var layout = line.gameObject.AddComponent<HorizontalLayoutGroup>();
+            layout.spacing = 20;
+            layout.childAlignment = TextAnchor.MiddleLeft;
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            layout.childForceExpandWidth = false;
+            layout.childForceExpandHeight = false;
 
             var label = UiKit.Text(line, Lang.Get(labelKey), 23, UiKit.Ink, TextAlignmentOptions.MidlineLeft);
             label.textWrappingMode = TextWrappingModes.Normal;
@@ -141,13 +141,13 @@ namespace GuineaPigsAndTreats.UI
             width.preferredWidth = 440;
             width.minHeight = 52;
 
-            // The button's lambda captures row_, so each button starts listening on its own row;
+            // The button's lambda captures row, so each button starts listening on its own row;
             // Value is filled in only after the button exists.
-            var row_ = new Row { Entry = entry, MayBeOff = mayBeOff };
-            var key = UiKit.Button(line, "", 180, () => StartListening(row_), out var text);
+            var row = new Row { Entry = entry, MayBeOff = mayBeOff };
+            var key = UiKit.Button(line, "", 180, () => StartListening(row), out var text);
             UiKit.Fit(key, text);
-            row_.Value = text;
-            _rows.Add(row_);
+            row.Value = text;
+            _rows.Add(row);
         }
 
         /// <summary>Choosing a row starts listening for its key; choosing the same row again
