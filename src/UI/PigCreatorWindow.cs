@@ -191,8 +191,8 @@ namespace GuineaPigsAndTreats.UI
             Label(column, Lang.Get("creator.name"));
             var nameRow = Row(column, "NameRow", 10f, TextAnchor.MiddleLeft);
             _nameField = NameField(nameRow, _pig.Name);
-            UiKit.Button(nameRow, Lang.Get("creator.random_name"), 150f, OnRandomName, out var rand);
-            rand.fontSize = 22f;
+            UiKit.Button(nameRow, Lang.Get("creator.random_name"), 150f, OnRandomName, out var randomText);
+            randomText.fontSize = 22f;
 
             Label(column, Lang.Get("creator.gender"));
             var genderGrid = Grid(column, 2, 210f);
