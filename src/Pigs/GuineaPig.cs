@@ -433,7 +433,7 @@ internal sealed class GuineaPig : MonoBehaviourPun, IPunObservable, IPunInstanti
 				State = PigState.Lying;
 				_lyingTime = 0f;
 				_sleepRolled = false;
-				// A commanded Lie skips the sleep roll: _sleepRolled is false but _lyingTime
+				// A commanded Lie keeps the sleep roll: _sleepRolled is false and _lyingTime
 				// starts at zero, so Rest may still roll for sleep later. The nap lasts 60–120 s.
 				_napUntil = Time.time + Random.Range(60f, 120f);
 				_activityUntil = _napUntil;
