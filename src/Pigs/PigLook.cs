@@ -127,7 +127,7 @@ internal sealed class PigLook : IEquatable<PigLook> {
   /// </summary>
   public override int GetHashCode() => BitConverter.ToString(ToBytes()).GetHashCode();
 
-  /// <summary>A path-safe identifier of this exact look: the cache file's name.</summary>
+  /// <summary>A path-safe identifier of this exact look: the key of the coat and portrait caches.</summary>
   [JsonIgnore]
   public string CacheKey => BitConverter.ToString(ToBytes());
 }

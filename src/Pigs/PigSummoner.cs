@@ -63,7 +63,7 @@ internal sealed class PigSummoner : MonoBehaviour
         return def;
     }
 
-    // The settings screen changes a pig's size or coat in place. A pig keeps its
+    // The creator changes a pig's size or coat in place. A pig keeps its
     // size and skin until it goes home, so this drops the live one and the next
     // spawn pass brings it back in its new state.
     public static void Refresh(PigDefinition def)
